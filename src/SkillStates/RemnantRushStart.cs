@@ -1,4 +1,3 @@
-using EvriNia.Survivors.Rei.Components;
 using RoR2;
 using EntityStates;
 using UnityEngine;
