@@ -96,8 +96,8 @@ namespace EvriNia.Survivors.Rei.SkillStates
             ReiBlade blade = GetModelTransform() ? GetModelTransform().GetComponent<ReiBlade>() : null;
             if (blade)
             {
-                blade.Swing(slam: true, amped: true, duration: 0.35f);
-                blade.SetTrail(true, forSlash: true);
+                blade.Swing(rightHand: true, leftHand: true, holdTime: 0.35f);
+                blade.SetTrail(true, leftHand: true, on: true);
             }
             Util.PlaySound("Play_Rei_Boost", gameObject);
             ReiVoice.Play(gameObject, "Play_Rei_VO_Effort", 0.7f, 0.5f);
@@ -252,7 +252,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             ReiBlade blade = GetModelTransform() ? GetModelTransform().GetComponent<ReiBlade>() : null;
             if (blade)
             {
-                blade.SetTrail(true, forSlash: true, emitting: false);
+                blade.SetTrail(true, leftHand: true, on: false);
             }
             if (characterMotor)
             {

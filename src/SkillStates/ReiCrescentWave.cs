@@ -43,7 +43,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             PlayCrossfade("FullBody, Override", AttackClip(this), "Slash.playbackRate", 16.25f, PerfectEarly);
             var mt = GetModelTransform();
             blade = mt ? mt.GetComponent<ReiBlade>() : null;
-            if (blade) blade.Swing(left: true, right: true, dur: chargeTime + PerfectWindow + 1.2f);
+            if (blade) blade.Swing(leftHand: true, rightHand: true, holdTime: chargeTime + PerfectWindow + 1.2f);
             StartAimMode(chargeTime + 1.5f, false);
             Util.PlaySound("Play_Rei_Multitool", gameObject);
         }

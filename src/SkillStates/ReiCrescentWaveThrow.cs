@@ -64,7 +64,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             blade = mt ? mt.GetComponent<ReiBlade>() : null;
             if (blade)
             {
-                blade.Swing(left: true, right: true, dur: 0.8f);
+                blade.Swing(leftHand: true, rightHand: true, holdTime: 0.8f);
                 blade.Lance(true, 1f + 0.9f * charge);
                 blade.Lance(false, 1f + 0.9f * charge);
                 blade.SetTrail(true, true, true);

@@ -22,7 +22,7 @@ namespace EvriNia.Survivors.Henry
         {
             // Every key below is built from this prefix, so changing it changes the key of every
             // string registered here.
-            string prefix = "DEV_REI_";
+            string prefix = HenrySurvivor.HENRY_PREFIX;
 
             // Text before the color tag shows in the default color, and the tips after it take the
             // tag's color. Each tip ends with two line breaks so it shows as its own paragraph.
