@@ -12,9 +12,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     public struct AsyncOperationHandle<T>
     {
-        public AsyncOperationHandle(T result) { Result = result; }
-        public T Result { get; }
-        public T WaitForCompletion() => Result;
+        readonly T result;
+        public AsyncOperationHandle(T result) { this.result = result; }
+        public T WaitForCompletion() => result;
     }
 }
 
@@ -37,7 +37,9 @@ namespace UnityEngine.AddressableAssets
         public static object Placeholder(Type type, string key)
         {
             string name = Path.GetFileNameWithoutExtension(key);
+            if (type == typeof(GameObject) && name.EndsWith("Body")) return RoR2.GameBodies.Build(name);
             if (type == typeof(GameObject)) { var go = new GameObject(name); go.transform.SetParent(HostLoop.PrefabHolder, false); return go; }
+            if (type == typeof(Material)) return new Material(Shader.Find("Placeholder")) { name = name };
             object o;
             try { o = Activator.CreateInstance(type, true); }
             catch (MissingMethodException) { o = FormatterServices.GetUninitializedObject(type); }

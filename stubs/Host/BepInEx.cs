@@ -17,26 +17,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public enum DependencyFlags { HardDependency = 1 }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-        public string Location { get; set; }
-    }
+    public class PluginInfo { public string Location { get; set; } }
 
     public static class Paths
     {
@@ -50,7 +43,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta?.Name ?? GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().Name) + ".cfg"), true);
         }
@@ -67,10 +60,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
     }
@@ -108,7 +99,6 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, T value, string description) : base(file, def, typeof(T), defaultValue, description) { this.value = value; }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => value;
@@ -116,7 +106,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }

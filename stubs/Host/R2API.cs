@@ -114,16 +114,13 @@ namespace R2API.Networking.Interfaces
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { DifferentModVersionsAreOk }
 
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness)
-        { CompatibilityLevel = compatibility; VersionStrictness = versionStrictness; }
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
+        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness) { }
     }
 }
 
@@ -140,7 +137,7 @@ namespace KinematicCharacterController
     // Holds the two requests the plug-in makes of the motor; CharacterMotor reads them.
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        public float mustUngroundUntil = float.NegativeInfinity;
+        float mustUngroundUntil = float.NegativeInfinity;
         public bool MustUnground => Time.time < mustUngroundUntil;
         public bool MovementCollisionsSolvingActive { get; private set; } = true;
         public void ForceUnground(float time = 0.1f) => mustUngroundUntil = Time.time + time;

@@ -1,6 +1,5 @@
 // Stand-in for Unity's UNet networking (not the real library): only what the plug-in calls, written from its calls.
 // One process acting as host: server and client are both active; objects are found by netId through a registry.
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -9,17 +8,11 @@ namespace UnityEngine.Networking
     public static class NetworkServer { public static bool active { get; set; } = true; }
     public static class NetworkClient { public static bool active { get; set; } = true; }
 
-    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    public struct NetworkInstanceId
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
         public static readonly NetworkInstanceId Invalid = new NetworkInstanceId(uint.MaxValue);
-        public bool IsEmpty() => Value == 0;
-        public bool Equals(NetworkInstanceId o) => Value == o.Value;
-        public override bool Equals(object o) => o is NetworkInstanceId n && Equals(n);
-        public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 
@@ -29,8 +22,6 @@ namespace UnityEngine.Networking
         static uint lastId;
         uint id;
         public bool hasAuthority { get; set; } = true;
-        public bool isLocalPlayer { get; set; }
-        public bool isServer => NetworkServer.active;
 
         // A copied component carries its original's id; it gets a fresh one the first time it is asked.
         public NetworkInstanceId netId
@@ -55,7 +46,6 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool hasAuthority { get { var ni = GetComponent<NetworkIdentity>(); return ni ? ni.hasAuthority : NetworkServer.active; } }
-        public bool isServer => NetworkServer.active;
     }
 
     public class NetworkWriter
@@ -69,12 +59,6 @@ namespace UnityEngine.Networking
         public void Write(float v) => w.Write(v);
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         public void Write(NetworkInstanceId v) => w.Write(v.Value);
-        // A GameObject travels as the netId of its NetworkIdentity (Invalid without one).
-        public void Write(GameObject go)
-        {
-            var ni = go ? go.GetComponent<NetworkIdentity>() : null;
-            Write(ni ? ni.netId : NetworkInstanceId.Invalid);
-        }
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
     }
 
@@ -88,6 +72,5 @@ namespace UnityEngine.Networking
         public float ReadSingle() => r.ReadSingle();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
-        public GameObject ReadGameObject() { var ni = NetworkIdentity.Find(ReadNetworkId()); return ni ? ni.gameObject : null; }
     }
 }

@@ -34,11 +34,13 @@ namespace UnityEngine
         readonly Dictionary<int, float> transitionEnds = new Dictionary<int, float>();
         public readonly List<string> playLog = new List<string>();
 
-        // Java-style string hash: stable across runs, unlike string.GetHashCode.
+        // Java-style string hash: stable across runs, unlike string.GetHashCode. Names seen are kept to label hash-only plays.
+        static readonly Dictionary<int, string> hashedNames = new Dictionary<int, string>();
         public static int StringToHash(string name)
         {
             int h = 0;
             foreach (char c in name ?? "") h = unchecked(h * 31 + c);
+            hashedNames[h] = name ?? "";
             return h;
         }
 
@@ -73,9 +75,8 @@ namespace UnityEngine
             transitionEnds[layer] = Time.time + transition;
             playLog.Add(GetLayerName(layer) + "/" + label);
         }
-        string Label(int hash) => stateNames.FirstOrDefault(s => StringToHash(s) == hash) ?? hash.ToString();
+        string Label(int hash) => hashedNames.TryGetValue(hash, out var n) ? n : hash.ToString();
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Record(StringToHash(stateName), layer, normalizedTime, 0f, stateName);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Record(stateNameHash, layer, normalizedTime, 0f, Label(stateNameHash));
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
             => Record(StringToHash(stateName), layer, 0f, fixedTransitionDuration, stateName);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)

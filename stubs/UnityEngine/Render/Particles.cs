@@ -109,10 +109,8 @@ namespace UnityEngine
         public int particleCount => particles.Count;
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var s in Systems(withChildren)) { s.playing = true; s.emittingNow = true; } }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Play() { foreach (var s in Systems(true)) { s.playing = true; s.emittingNow = true; } }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var s in Systems(withChildren))
             {
