@@ -7,8 +7,12 @@ using System.Linq;
 using BepInEx;
 using EntityStates;
 using EvriNia;
+using EvriNia.Survivors.Rei;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace Rei.Example
 {
@@ -114,8 +118,78 @@ namespace Rei.Example
             Console.WriteLine($"[stats] move {Rei.moveSpeed:0.##} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0.#} damage {Rei.damage:0.#} health {Rei.healthComponent.health:0.#}/{Rei.maxHealth:0.#} barrier {Rei.healthComponent.barrier:0.#}");
         }
 
+        // The game's events: a new stage (Rei respawns there), teleporter, boss group, an item given, interactions.
+        void Event(string[] w)
+        {
+            var interactor = Rei.GetComponent<Interactor>();
+            switch (w[1])
+            {
+                case "stage": NextStage(w.Length > 2 ? w[2] : "stage"); break;
+                case "tpcharge": TeleporterInteraction.RaiseBeginCharging(Prop<TeleporterInteraction>()); break;
+                case "tpdone": TeleporterInteraction.RaiseCharged(Prop<TeleporterInteraction>()); break;
+                case "boss": BossGroup.RaiseStartServer(Prop<BossGroup>()); break;
+                case "bossdead": BossGroup.RaiseDefeatedServer(Prop<BossGroup>()); break;
+                case "interact":
+                    var it = w.Length > 2 && w[2] == "chest" ? (IInteractable)Prop<ChestBehavior>() : Prop<ShrineChanceBehavior>();
+                    GlobalEventManager.RaiseInteraction(interactor, it, ((Component)it).gameObject); break;
+                case "shrinefail": ShrineChanceBehavior.RaiseChancePurchase(true, interactor); break;
+                case "item":
+                    if (!Items.TryGetValue(w[2], out var def))
+                    {
+                        Items[w[2]] = def = ScriptableObject.CreateInstance<ItemDef>();
+                        def.name = w[2]; def.tier = Enum.Parse<ItemTier>(w.Length > 3 ? w[3] : "Tier1");
+                        ItemCatalog.Register(new[] { def });
+                    }
+                    Rei.master.inventory.GiveItem(def); break;
+                default: Console.WriteLine("unknown event: " + w[1]); break;
+            }
+        }
+        static readonly Dictionary<string, ItemDef> Items = new Dictionary<string, ItemDef>();
+
+        T Prop<T>() where T : Component { var go = new GameObject(typeof(T).Name); roots.Add(go); return go.AddComponent<T>(); }
+
+        // The run moves on: one more stage cleared (a loop every five), the new scene, and Rei's body spawned anew.
+        void NextStage(string scene)
+        {
+            var run = Run.instance;
+            run.stageClearCount++;
+            run.loopClearCount = run.stageClearCount / 5;
+            SceneCatalog.mostRecentSceneDef = ScriptableObject.CreateInstance<SceneDef>();
+            SceneCatalog.mostRecentSceneDef.baseSceneName = scene;
+            var master = Rei.master;
+            UnityEngine.Object.Destroy(Rei.gameObject);
+            Rei = master.SpawnBody(Vector3.zero, Quaternion.identity);
+            roots.Add(Rei.gameObject);
+        }
+
+        // A setting changed as a config manager does in game: the entry's value (saved to the .cfg file).
+        void Set(string name, string value)
+        {
+            var entry = (BepInEx.Configuration.ConfigEntryBase)typeof(ReiConfig).GetField(name).GetValue(null);
+            entry.BoxedValue = Convert.ChangeType(value, entry.SettingType, CultureInfo.InvariantCulture);
+            Console.WriteLine($"[config] {entry.Definition.Section} / {entry.Definition.Key} = {entry.BoxedValue}");
+        }
+
+        // A fresh enemy in front in place of the last one: plain, elite, champion or a boss.
+        void NewTarget(string kind)
+        {
+            var master = Target.master;
+            if (Target) UnityEngine.Object.Destroy(Target.gameObject);
+            master.isBoss = kind == "boss";
+            var ahead = Rei.characterDirection.forward;
+            Target = master.SpawnBody(Rei.transform.position + ahead * 3f, Quaternion.LookRotation(-ahead));
+            Target.isElite = kind == "elite";
+            Target.isChampion = kind == "champion";
+            roots.Add(Target.gameObject);
+        }
+
+        // A hit outside the skills (an item's proc, an enemy's attack) from one body on another.
+        static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
+            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // endstage, endrun, event stage [SCENE]|tpcharge|tpdone|boss|bossdead|item NAME [TIER]|interact [chest]|shrinefail,
+        // set SETTING VALUE, target [elite|champion|boss], hit N (Rei hits the target), hurt N (the enemy hits Rei), cuereq CUE.
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -137,6 +211,12 @@ namespace Rei.Example
                 case "stats": Stats(); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
+                case "event": Event(w); break;
+                case "set": Set(w[1], w[2]); break;
+                case "target": NewTarget(w.Length > 1 ? w[1] : ""); break;
+                case "hit": Hit(Target, Rei, F(1)); break;
+                case "hurt": Hit(Rei, Target, F(1)); break;
+                case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }

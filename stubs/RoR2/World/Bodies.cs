@@ -20,6 +20,7 @@ namespace RoR2
             go.AddComponent<CharacterMotor>();
             go.AddComponent<CharacterDirection>();
             go.AddComponent<CameraTargetParams>();
+            go.AddComponent<Interactor>();
             var machine = Machine(go, "Body", typeof(SpawnTeleporterState), typeof(GenericCharacterMain));
             var weapon = Machine(go, "Weapon", typeof(Idle), typeof(Idle));
             var death = go.AddComponent<CharacterDeathBehavior>();
