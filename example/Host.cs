@@ -183,13 +183,29 @@ namespace Rei.Example
             roots.Add(Target.gameObject);
         }
 
+        // A second player (not Rei) beside her, spawned on first use.
+        CharacterBody ally;
+        CharacterBody Ally()
+        {
+            if (ally) return ally;
+            var master = new GameObject("AllyMaster");
+            master.AddComponent<PlayerCharacterMasterController>().displayName = "Ally";
+            master.AddComponent<Inventory>();
+            var cm = master.AddComponent<CharacterMaster>();
+            cm.teamIndex = TeamIndex.Player;
+            cm.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+            ally = cm.SpawnBody(new Vector3(2f, 0f, 0f), Quaternion.identity);
+            roots.AddRange(new[] { master, ally.gameObject });
+            return ally;
+        }
+
         // A hit outside the skills (an item's proc, an enemy's attack) from one body on another.
         static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
 
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
         // endstage, endrun, event stage [SCENE]|tpcharge|tpdone|boss|bossdead|item NAME [TIER]|interact [chest]|shrinefail,
-        // set SETTING VALUE, target [elite|champion|boss], hit N (Rei hits the target), hurt N (the enemy hits Rei), cuereq CUE.
+        // set SETTING VALUE, target [elite|champion|boss], hit N [ally] (Rei or a second player hits the target), hurt N (the enemy hits Rei), cuereq CUE.
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -214,7 +230,7 @@ namespace Rei.Example
                 case "event": Event(w); break;
                 case "set": Set(w[1], w[2]); break;
                 case "target": NewTarget(w.Length > 1 ? w[1] : ""); break;
-                case "hit": Hit(Target, Rei, F(1)); break;
+                case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
                 case "hurt": Hit(Rei, Target, F(1)); break;
                 case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
                 default: Console.WriteLine("unknown command: " + command); break;
