@@ -7,6 +7,7 @@ using System.Linq;
 using BepInEx;
 using EntityStates;
 using EvriNia;
+using EvriNia.Survivors.Rei;
 using RoR2;
 using UnityEngine;
 
@@ -97,6 +98,7 @@ namespace Rei.Example
                 foreach (var s in body.GetComponents<GenericSkill>())
                     if (s.skillDef) Report(body.name + " " + s.skillName, $"{Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}");
             }
+            if (watchSkate) Report("skate", SkateLine());
         }
 
         void Report(string key, string value)
@@ -107,6 +109,52 @@ namespace Rei.Example
         }
 
         bool Held(string key) => held.TryGetValue(key, out var on) && on;
+
+        static Vector3 V(string xyz) { var v = xyz.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray(); return new Vector3(v[0], v[1], v[2]); }
+
+        // A box collider on the World layer, e.g. a wall to ride along.
+        void Wall(Vector3 at, Vector3 size)
+        {
+            var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = size;
+            roots.Add(go);
+        }
+
+        // The player edits a line of the plug-in's config file, and BepInEx reads the file again.
+        void Cfg(string key, string value)
+        {
+            var path = Plugin.Config.ConfigFilePath;
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(l => l.StartsWith(key + " =") ? key + " = " + value : l));
+            Plugin.Config.Reload();
+        }
+
+        // Another player's machine: there Rei is a copy owned from here, which gets what is sent to the clients.
+        public CharacterBody Peer;
+        void SpawnPeer()
+        {
+            Peer = UnityEngine.Object.Instantiate(BodyCatalog.FindBodyPrefab("ReiBody"), new Vector3(-30f, 0f, 0f), Quaternion.identity).GetComponent<CharacterBody>();
+            Peer.name = "ReiBody(other machine)";
+            Peer.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+            UnityEngine.Networking.NetworkIdentity.SeenOnOtherMachine(Rei.GetComponent<UnityEngine.Networking.NetworkIdentity>(), Peer.GetComponent<UnityEngine.Networking.NetworkIdentity>());
+            roots.Add(Peer.gameObject);
+        }
+
+        // The skate figures, rounded so that a change shows: momentum, the stats the hooks made, the FOV, and the rail ride.
+        bool watchSkate;
+        public string SkateLine()
+        {
+            var s = Rei.GetComponent<ReiSkateController>();
+            var m = Rei.characterMotor;
+            var line = $"momentum {s.momentum:0.0} move {Rei.moveSpeed:0} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0} fov {Rei.GetComponent<CameraTargetParams>().fovOverride:0}"
+                + $" speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0} y {Rei.transform.position.y:0}{(m.isGrounded ? " grounded" : "")}{(s.wallrunning ? " wallride" : "")}";
+            var p = Peer ? Peer.GetComponent<ReiSkateController>() : null;
+            if (p) line += $" | peer momentum {p.momentum:0.0}{(p.wallrunning ? " wallride" : "")}{(p.Amped ? " amp" : "")}{(p.grinding ? " grinding" : "")}";
+            if (!s.grinding) return line;
+            var rail = ReiRails.GrindRail.All.OrderBy(r => r.Closest(Rei.footPosition, out _, out _)).First();
+            rail.Closest(Rei.footPosition, out float at, out _);
+            return line + $" grinding {rail.name} at {at:0}/{rail.Length:0} speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0}";
+        }
 
         public void Stats()
         {
@@ -135,8 +183,14 @@ namespace Rei.Example
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
+                case "skate": watchSkate = true; Console.WriteLine("[skate] " + SkateLine()); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
+                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
+                case "rail": roots.Add(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray()).gameObject); break;
+                case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
+                case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
+                case "peer": SpawnPeer(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }

@@ -127,7 +127,8 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        void Reload()
+        // Reads the file: values of bound entries are set (as after an edit of the file), others are kept for a later Bind.
+        public void Reload()
         {
             string section = "";
             foreach (var raw in File.ReadAllLines(ConfigFilePath))
@@ -136,7 +137,11 @@ namespace BepInEx.Configuration
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
-                if (eq > 0) orphans[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+                if (eq <= 0) continue;
+                var k = (section, line.Substring(0, eq).Trim());
+                string text = line.Substring(eq + 1).Trim();
+                if (!entries.TryGetValue(k, out var e)) orphans[k] = text;
+                else try { e.BoxedValue = ConfigEntryBase.Parse(e.SettingType, text); } catch (Exception) { }
             }
         }
 

@@ -83,15 +83,24 @@ namespace R2API.Networking
         static readonly HashSet<Type> registered = new HashSet<Type>();
         public static void RegisterMessageType<T>() where T : INetMessage, new() => registered.Add(typeof(T));
 
-        // Host and client are this one process, so a message reaches exactly one receiver: here.
-        internal static void Deliver(INetMessage message)
+        // Host and client are this one process, so a message reaches one receiver: here. A message to the clients
+        // also reaches the other player's machine when the host has set one up (NetworkIdentity.SeenOnOtherMachine).
+        internal static void Deliver(INetMessage message, NetworkDestination destination)
         {
             Type t = message.GetType();
             if (!registered.Contains(t)) throw new InvalidOperationException("Network message type not registered: " + t.FullName);
             var w = new NetworkWriter();
             message.Serialize(w);
+            byte[] bytes = w.ToArray();
+            Receive(t, bytes);
+            if ((destination & NetworkDestination.Clients) == 0 || !NetworkIdentity.HasOtherMachine) return;
+            NetworkIdentity.onOtherMachine = true; NetworkServer.active = false;
+            try { Receive(t, bytes); } finally { NetworkIdentity.onOtherMachine = false; NetworkServer.active = true; }
+        }
+        static void Receive(Type t, byte[] bytes)
+        {
             var received = (INetMessage)Activator.CreateInstance(t);
-            received.Deserialize(new NetworkReader(w.ToArray()));
+            received.Deserialize(new NetworkReader(bytes));
             received.OnReceived();
         }
     }
@@ -108,7 +117,7 @@ namespace R2API.Networking.Interfaces
 
     public static class NetMessageExtensions
     {
-        public static void Send(this INetMessage message, NetworkDestination destination) => NetworkingAPI.Deliver(message);
+        public static void Send(this INetMessage message, NetworkDestination destination) => NetworkingAPI.Deliver(message, destination);
     }
 }
 

@@ -37,9 +37,15 @@ namespace UnityEngine.Networking
         void Awake() => Assign();
         void OnDestroy() { if (registry.TryGetValue(id, out var o) && ReferenceEquals(o, this)) registry.Remove(id); }
 
-        // The live identity with this id, or null.
+        // The live identity with this id, or null; while a message is read on the other player's machine, its copy.
         public static NetworkIdentity Find(NetworkInstanceId netId) =>
-            registry.TryGetValue(netId.Value, out var ni) && ni ? ni : null;
+            (onOtherMachine ? otherMachine : registry).TryGetValue(netId.Value, out var ni) && ni ? ni : null;
+
+        // The other player's machine, for the host's part: there the object 'original' is 'copy', owned from elsewhere.
+        static readonly Dictionary<uint, NetworkIdentity> otherMachine = new Dictionary<uint, NetworkIdentity>();
+        internal static bool onOtherMachine;
+        internal static bool HasOtherMachine { get { foreach (var ni in otherMachine.Values) if (ni) return true; return false; } }
+        public static void SeenOnOtherMachine(NetworkIdentity original, NetworkIdentity copy) { copy.hasAuthority = false; otherMachine[original.netId.Value] = copy; }
     }
 
     // The game's networked components; their authority comes from the object's NetworkIdentity (the host's without one).

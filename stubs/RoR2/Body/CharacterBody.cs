@@ -49,7 +49,8 @@ namespace RoR2
         public ModelLocator modelLocator => C(ref ml);
         public Inventory inventory => master ? master.inventory : null;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
-        public bool hasEffectiveAuthority => NetworkServer.active || hasAuthority;
+        // A body owned by another player's machine (its identity without authority) is not driven here, even on the host.
+        public bool hasEffectiveAuthority => hasAuthority;
 
         public float radius { get { var c = GetComponent<CapsuleCollider>(); return c ? c.radius : 1f; } }
         public Transform aimOriginTransform;
@@ -97,7 +98,7 @@ namespace RoR2
             maxShield = baseMaxShield + levelMaxShield * lv;
             regen = baseRegen + levelRegen * lv;
             float ms = baseMoveSpeed + levelMoveSpeed * lv;
-            moveSpeed = ms * (1f + a.moveSpeedMultAdd);
+            moveSpeed = ms * (1f + a.moveSpeedMultAdd + 0.14f * (inventory ? inventory.GetItemCountEffective(RoR2Content.Items.Hoof) : 0));   // Paul's Goat Hoof +14% a stack
             if (sprinting) moveSpeed *= sprintingSpeedMultiplier;
             acceleration = ms > 0f ? baseAcceleration * moveSpeed / ms : baseAcceleration;
             jumpPower = baseJumpPower + levelJumpPower * lv;
@@ -196,7 +197,7 @@ namespace RoR2
         public static class Items
         {
             public static readonly ItemDef Syringe = ItemCatalog.Make("Syringe", ItemTier.Tier1), Crowbar = ItemCatalog.Make("Crowbar", ItemTier.Tier1),
-                JumpBoost = ItemCatalog.Make("JumpBoost", ItemTier.Tier2);
+                JumpBoost = ItemCatalog.Make("JumpBoost", ItemTier.Tier2), Hoof = ItemCatalog.Make("Hoof", ItemTier.Tier1);
         }
     }
 }
