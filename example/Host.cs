@@ -146,7 +146,7 @@ namespace Rei.Example
         {
             var s = Rei.GetComponent<ReiSkateController>();
             var m = Rei.characterMotor;
-            var line = $"momentum {s.momentum:0.0} move {Rei.moveSpeed:0} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0} fov {Rei.GetComponent<CameraTargetParams>().fovOverride:0}"
+            var line = $"momentum {s.momentum:0.0} move {Rei.moveSpeed:0} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0} fov {Rei.GetComponent<CameraTargetParams>().fovOverride:0} air control {m.airControl:0.##}"
                 + $" speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0} y {Rei.transform.position.y:0}{(m.isGrounded ? " grounded" : "")}{(s.wallrunning ? " wallride" : "")}";
             var p = Peer ? Peer.GetComponent<ReiSkateController>() : null;
             if (p) line += $" | peer momentum {p.momentum:0.0}{(p.wallrunning ? " wallride" : "")}{(p.Amped ? " amp" : "")}{(p.grinding ? " grinding" : "")}";
@@ -186,6 +186,7 @@ namespace Rei.Example
                 case "skate": watchSkate = true; Console.WriteLine("[skate] " + SkateLine()); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
+                case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
                 case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
                 case "rail": roots.Add(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray()).gameObject); break;
                 case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
