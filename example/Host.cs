@@ -112,6 +112,17 @@ namespace Rei.Example
 
         static Vector3 V(string xyz) { var v = xyz.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray(); return new Vector3(v[0], v[1], v[2]); }
 
+        // A rail placed as a stage would, shown once its look is built (a frame later): the tube, the beads, the flow.
+        void Rail(ReiRails.GrindRail rail)
+        {
+            roots.Add(rail.gameObject);
+            Frame();
+            var tube = rail.transform.Find("Tube");
+            var flow = rail.transform.Find("Flow")?.GetComponent<LineRenderer>();
+            Console.WriteLine($"[rail] {rail.name}: length {rail.Length:0.#}, {rail.samples.Count} samples, tube {(tube ? tube.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0)} vertices, "
+                + $"{rail.GetComponentsInChildren<MeshRenderer>().Count(r => r.name == "Bead")} beads, flow {(flow ? flow.positionCount : 0)} points offset {(flow && flow.material ? flow.material.mainTextureOffset.x : 0f):0.##}");
+        }
+
         // A box collider on the World layer, e.g. a wall to ride along.
         void Wall(Vector3 at, Vector3 size)
         {
@@ -153,7 +164,8 @@ namespace Rei.Example
             if (!s.grinding) return line;
             var rail = ReiRails.GrindRail.All.OrderBy(r => r.Closest(Rei.footPosition, out _, out _)).First();
             rail.Closest(Rei.footPosition, out float at, out _);
-            return line + $" grinding {rail.name} at {at:0}/{rail.Length:0} speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0}";
+            ReiRails.Grinding.TryGetGrind(m, out _, out float speed, out _);
+            return line + $" grinding {rail.name} at {at:0}/{rail.Length:0} speed {speed:0}";
         }
 
         public void Stats()
@@ -188,7 +200,7 @@ namespace Rei.Example
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
                 case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
-                case "rail": roots.Add(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray()).gameObject); break;
+                case "rail": Rail(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray())); break;
                 case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
                 case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
                 case "peer": SpawnPeer(); break;
