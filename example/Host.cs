@@ -101,6 +101,7 @@ namespace Rei.Example
                 foreach (var s in body.GetComponents<GenericSkill>())
                     if (s.skillDef) Report(body.name + " " + s.skillName, $"{Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}");
             }
+            if (watchSkate) Report("skate", SkateLine());
         }
 
         void Report(string key, string value)
@@ -111,6 +112,64 @@ namespace Rei.Example
         }
 
         bool Held(string key) => held.TryGetValue(key, out var on) && on;
+
+        static Vector3 V(string xyz) { var v = xyz.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray(); return new Vector3(v[0], v[1], v[2]); }
+
+        // A rail placed as a stage would, shown once its look is built (a frame later): the tube, the beads, the flow.
+        void Rail(ReiRails.GrindRail rail)
+        {
+            roots.Add(rail.gameObject);
+            Frame();
+            var tube = rail.transform.Find("Tube");
+            var flow = rail.transform.Find("Flow")?.GetComponent<LineRenderer>();
+            Console.WriteLine($"[rail] {rail.name}: length {rail.Length:0.#}, {rail.samples.Count} samples, tube {(tube ? tube.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0)} vertices, "
+                + $"{rail.GetComponentsInChildren<MeshRenderer>().Count(r => r.name == "Bead")} beads, flow {(flow ? flow.positionCount : 0)} points offset {(flow && flow.material ? flow.material.mainTextureOffset.x : 0f):0.##}");
+        }
+
+        // A box collider on the World layer, e.g. a wall to ride along.
+        void Wall(Vector3 at, Vector3 size)
+        {
+            var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = size;
+            roots.Add(go);
+        }
+
+        // The player edits a line of the plug-in's config file, and BepInEx reads the file again.
+        void Cfg(string key, string value)
+        {
+            var path = Plugin.Config.ConfigFilePath;
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(l => l.StartsWith(key + " =") ? key + " = " + value : l));
+            Plugin.Config.Reload();
+        }
+
+        // Another player's machine: there Rei is a copy owned from here, which gets what is sent to the clients.
+        public CharacterBody Peer;
+        void SpawnPeer()
+        {
+            Peer = UnityEngine.Object.Instantiate(BodyCatalog.FindBodyPrefab("ReiBody"), new Vector3(-30f, 0f, 0f), Quaternion.identity).GetComponent<CharacterBody>();
+            Peer.name = "ReiBody(other machine)";
+            Peer.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+            UnityEngine.Networking.NetworkIdentity.SeenOnOtherMachine(Rei.GetComponent<UnityEngine.Networking.NetworkIdentity>(), Peer.GetComponent<UnityEngine.Networking.NetworkIdentity>());
+            roots.Add(Peer.gameObject);
+        }
+
+        // The skate figures, rounded so that a change shows: momentum, the stats the hooks made, the FOV, and the rail ride.
+        bool watchSkate;
+        public string SkateLine()
+        {
+            var s = Rei.GetComponent<ReiSkateController>();
+            var m = Rei.characterMotor;
+            var line = $"momentum {s.momentum:0.0} move {Rei.moveSpeed:0} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0} fov {Rei.GetComponent<CameraTargetParams>().fovOverride:0} air control {m.airControl:0.##}"
+                + $" speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0} y {Rei.transform.position.y:0}{(m.isGrounded ? " grounded" : "")}{(s.wallrunning ? " wallride" : "")}";
+            var p = Peer ? Peer.GetComponent<ReiSkateController>() : null;
+            if (p) line += $" | peer momentum {p.momentum:0.0}{(p.wallrunning ? " wallride" : "")}{(p.Amped ? " amp" : "")}{(p.grinding ? " grinding" : "")}";
+            if (!s.grinding) return line;
+            var rail = ReiRails.GrindRail.All.OrderBy(r => r.Closest(Rei.footPosition, out _, out _)).First();
+            rail.Closest(Rei.footPosition, out float at, out _);
+            ReiRails.Grinding.TryGetGrind(m, out _, out float speed, out _);
+            return line + $" grinding {rail.name} at {at:0}/{rail.Length:0} speed {speed:0}";
+        }
 
         public void Stats()
         {
@@ -225,6 +284,7 @@ namespace Rei.Example
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
+                case "skate": watchSkate = true; Console.WriteLine("[skate] " + SkateLine()); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 case "event": Event(w); break;
@@ -233,6 +293,12 @@ namespace Rei.Example
                 case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
                 case "hurt": Hit(Rei, Target, F(1)); break;
                 case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
+                case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
+                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
+                case "rail": Rail(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray())); break;
+                case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
+                case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
+                case "peer": SpawnPeer(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }
