@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Rei.Example
 {
-    public class Host : IDisposable
+    public partial class Host : IDisposable
     {
         public static HenryPlugin Plugin { get; private set; }
         public CharacterBody Rei, Target;
@@ -51,7 +51,8 @@ namespace Rei.Example
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
-            if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            var run = new GameObject("Run").AddComponent<Run>();   // each scene is a fresh run, its stopwatch at 0
+            Run.RaiseRunStart(run);
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
@@ -64,7 +65,8 @@ namespace Rei.Example
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
             host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
-            host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            PlayerCamera(host);
+            host.roots.AddRange(new[] { run.gameObject, ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
             return host;
         }
 
@@ -137,6 +139,12 @@ namespace Rei.Example
                 case "stats": Stats(); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
+                case "skin": Skin(int.Parse(w[1])); break;
+                case "hurt": Hurt(F(1)); break;
+                case "stage": NextStage(int.Parse(w[1])); break;
+                case "spawnai": SpawnAI(); break;
+                case "anim": Anim(command.Substring(5).Split('/')); break;
+                case "look": Look(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }

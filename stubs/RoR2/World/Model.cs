@@ -181,6 +181,8 @@ namespace RoR2
     {
         public SkinDef[] skins = new SkinDef[0];
         public int currentSkinIndex = -1;
+        // A body's model wears its loadout's skin (the default, index 0) from its first frame.
+        void Start() { var cm = GetComponent<CharacterModel>(); if (cm && cm.body && currentSkinIndex < 0) ApplySkin(0); }
         public void ApplySkin(int skinIndex)
         {
             if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
