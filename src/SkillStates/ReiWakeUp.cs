@@ -56,7 +56,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
             // 80 frames / 30 fps / 2.2 s ≈ 1.21, so the stir frames end as the fade does.
             SetRate(StirFrames / Fps / RiseAt);                     // the stir frames fill the fade exactly
-            if (isAuthority)
+            if (isAuthority && characterBody && characterBody.isPlayerControlled)
             {
                 // The camera and fade belong to the local player only.
                 cam = new GameObject("ReiWakeCam").AddComponent<WakeCam>();
