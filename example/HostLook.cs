@@ -34,7 +34,7 @@ namespace Rei.Example
         {
             var sc = Model.GetComponent<ModelSkinController>();
             sc.ApplySkin(n);
-            var shown = Model.Cast<Transform>().Where(t => t.gameObject.activeSelf && t.GetComponent<Renderer>() && !t.GetComponent<ParticleSystem>() && !t.name.StartsWith("ReiBlade")).Select(t => t.name);
+            var shown = Model.Cast<Transform>().Where(t => t.gameObject.activeSelf && t.GetComponent<Renderer>() && !t.GetComponent<ParticleSystem>() && !t.GetComponent<EvriNia.Survivors.Rei.ReiFlameHair>() && !t.name.StartsWith("ReiBlade")).Select(t => t.name);
             var display = SurvivorCatalog.allSurvivorDefs.First(d => d.bodyPrefab == BodyCatalog.FindBodyPrefab("ReiBody")).displayPrefab.GetComponent<ModelSkinController>();
             var icon = sc.skins[n].icon;
             Console.WriteLine($"[skin] display holds the same {display.skins.Length} skins: {display.skins.SequenceEqual(sc.skins)}; icon {icon.texture.width}x{icon.texture.height} ring {icon.texture.GetPixel(64 + 45, 64)}");
