@@ -16,7 +16,7 @@ using UnityEngine.Networking;
 
 namespace Rei.Example
 {
-    public class Host : IDisposable
+    public partial class Host : IDisposable
     {
         public static HenryPlugin Plugin { get; private set; }
         public CharacterBody Rei, Target;
@@ -55,7 +55,8 @@ namespace Rei.Example
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
-            if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            var run = new GameObject("Run").AddComponent<Run>();   // each scene is a fresh run, its stopwatch at 0
+            Run.RaiseRunStart(run);
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
@@ -68,7 +69,8 @@ namespace Rei.Example
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
             host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
-            host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            PlayerCamera(host);
+            host.roots.AddRange(new[] { run.gameObject, ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
             return host;
         }
 
@@ -291,7 +293,6 @@ namespace Rei.Example
                 case "set": Set(w[1], w[2]); break;
                 case "target": NewTarget(w.Length > 1 ? w[1] : ""); break;
                 case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
-                case "hurt": Hit(Rei, Target, F(1)); break;
                 case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
                 case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
                 case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
@@ -299,6 +300,12 @@ namespace Rei.Example
                 case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
                 case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
                 case "peer": SpawnPeer(); break;
+                case "skin": Skin(int.Parse(w[1])); break;
+                case "hurt": Hurt(F(1)); break;
+                case "stage": NextStage(int.Parse(w[1])); break;
+                case "spawnai": SpawnAI(); break;
+                case "anim": Anim(command.Substring(5).Split('/')); break;
+                case "look": Look(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }
