@@ -88,7 +88,7 @@ namespace Rei.Example
             bank.jump.PushState(Held("jump")); bank.sprint.PushState(Held("sprint"));
             foreach (var k in held.Keys.ToList()) if (k.StartsWith("tap:")) { held.Remove(k); held.Remove(k.Substring(4)); }
             HostLoop.Step();
-            foreach (var body in new[] { Rei, Target }.Where(b => b))
+            foreach (var body in new[] { Rei, Target }.Concat(Enemies).Where(b => b))
             {
                 var buffs = new List<string>();
                 for (int i = 0; BuffCatalog.GetBuffDef((BuffIndex)i); i++)
@@ -114,6 +114,37 @@ namespace Rei.Example
             Console.WriteLine($"[stats] move {Rei.moveSpeed:0.##} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0.#} damage {Rei.damage:0.#} health {Rei.healthComponent.health:0.#}/{Rei.maxHealth:0.#} barrier {Rei.healthComponent.barrier:0.#}");
         }
 
+        // Another enemy body of the same kind as the first, named apart so that its lines can be told apart.
+        public readonly List<CharacterBody> Enemies = new List<CharacterBody>();
+        public CharacterBody Enemy(Vector3 at)
+        {
+            var master = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
+            var body = master.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f));
+            body.name = $"LemurianBody#{Enemies.Count + 2}";
+            Enemies.Add(body);
+            roots.AddRange(new[] { master.gameObject, body.gameObject });
+            return body;
+        }
+
+        // A World-layer box collider (a wall or ledge to grapple, ride or bump into).
+        public void Wall(Vector3 at, Vector3 size)
+        {
+            var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+            wall.transform.position = at;
+            wall.AddComponent<BoxCollider>().size = size;
+            roots.Add(wall);
+        }
+
+        // Where Rei is and how fast she moves, and how far each enemy is (to see a pull).
+        public void Where()
+        {
+            var m = Rei.GetComponent<CharacterMotor>();
+            Console.WriteLine($"[where] {Rei.name} at {Rei.transform.position} velocity {(m ? m.velocity : Vector3.zero)} grounded {(m && m.isGrounded)}" +
+                string.Concat(CharacterBody.readOnlyInstancesList.Where(b => b && b != Rei && b.healthComponent.alive).Select(b => $", {b.name} {Vector3.Distance(Rei.corePosition, b.corePosition):0.0} m")));
+        }
+
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
         // endstage, endrun.
         public void Do(string command)
@@ -135,6 +166,9 @@ namespace Rei.Example
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
+                case "where": Where(); break;
+                case "enemy": Enemy(new Vector3(F(1), F(2), F(3))); break;
+                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 default: Console.WriteLine("unknown command: " + command); break;

@@ -58,7 +58,8 @@ namespace RoR2
             bool was = isGrounded;
             bool unground = Motor && Motor.MustUnground;
             isGrounded = false;
-            if (!unground && velocity.y <= 0f && Physics.Raycast(center, Vector3.down, out RaycastHit hit, half + 0.1f, LayerIndex.world.mask))
+            // The ray starts at the top of the capsule, so feet that sank a little into the ground still find it.
+            if (!unground && velocity.y <= 0f && Physics.Raycast(center + Vector3.up * half, Vector3.down, out RaycastHit hit, 2f * half + 0.1f, LayerIndex.world.mask))
             {
                 isGrounded = true;
                 estimatedGroundNormal = hit.normal;
