@@ -167,6 +167,7 @@ namespace Rei.Example
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
                 case "where": Where(); break;
+                case "cooldowns": foreach (var s in Rei.GetComponents<GenericSkill>()) Console.WriteLine($"[cooldown] {s.skillName}: {Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}, {s.cooldownRemaining:0.##} s left"); break;
                 case "enemy": Enemy(new Vector3(F(1), F(2), F(3))); break;
                 case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
