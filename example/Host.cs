@@ -94,7 +94,7 @@ namespace Rei.Example
             bank.jump.PushState(Held("jump")); bank.sprint.PushState(Held("sprint"));
             foreach (var k in held.Keys.ToList()) if (k.StartsWith("tap:")) { held.Remove(k); held.Remove(k.Substring(4)); }
             HostLoop.Step();
-            foreach (var body in new[] { Rei, Target }.Where(b => b))
+            foreach (var body in new[] { Rei, Target }.Concat(Enemies).Where(b => b))
             {
                 var buffs = new List<string>();
                 for (int i = 0; BuffCatalog.GetBuffDef((BuffIndex)i); i++)
@@ -126,15 +126,6 @@ namespace Rei.Example
             var flow = rail.transform.Find("Flow")?.GetComponent<LineRenderer>();
             Console.WriteLine($"[rail] {rail.name}: length {rail.Length:0.#}, {rail.samples.Count} samples, tube {(tube ? tube.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0)} vertices, "
                 + $"{rail.GetComponentsInChildren<MeshRenderer>().Count(r => r.name == "Bead")} beads, flow {(flow ? flow.positionCount : 0)} points offset {(flow && flow.material ? flow.material.mainTextureOffset.x : 0f):0.##}");
-        }
-
-        // A box collider on the World layer, e.g. a wall to ride along.
-        void Wall(Vector3 at, Vector3 size)
-        {
-            var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
-            go.transform.position = at;
-            go.AddComponent<BoxCollider>().size = size;
-            roots.Add(go);
         }
 
         // The player edits a line of the plug-in's config file, and BepInEx reads the file again.
@@ -264,6 +255,37 @@ namespace Rei.Example
         static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
 
+        // Another enemy body of the same kind as the first, named apart so that its lines can be told apart.
+        public readonly List<CharacterBody> Enemies = new List<CharacterBody>();
+        public CharacterBody Enemy(Vector3 at)
+        {
+            var master = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
+            var body = master.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f));
+            body.name = $"LemurianBody#{Enemies.Count + 2}";
+            Enemies.Add(body);
+            roots.AddRange(new[] { master.gameObject, body.gameObject });
+            return body;
+        }
+
+        // A World-layer box collider (a wall or ledge to grapple, ride or bump into).
+        public void Wall(Vector3 at, Vector3 size)
+        {
+            var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+            wall.transform.position = at;
+            wall.AddComponent<BoxCollider>().size = size;
+            roots.Add(wall);
+        }
+
+        // Where Rei is and how fast she moves, and how far each enemy is (to see a pull).
+        public void Where()
+        {
+            var m = Rei.GetComponent<CharacterMotor>();
+            Console.WriteLine($"[where] {Rei.name} at {Rei.transform.position} velocity {(m ? m.velocity : Vector3.zero)} grounded {(m && m.isGrounded)}" +
+                string.Concat(CharacterBody.readOnlyInstancesList.Where(b => b && b != Rei && b.healthComponent.alive).Select(b => $", {b.name} {Vector3.Distance(Rei.corePosition, b.corePosition):0.0} m")));
+        }
+
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
         // endstage, endrun, event stage [SCENE]|tpcharge|tpdone|boss|bossdead|item NAME [TIER]|interact [chest]|shrinefail,
         // set SETTING VALUE, target [elite|champion|boss], hit N [ally] (Rei or a second player hits the target), hurt N (the enemy hits Rei), cuereq CUE.
@@ -287,6 +309,10 @@ namespace Rei.Example
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
                 case "skate": watchSkate = true; Console.WriteLine("[skate] " + SkateLine()); break;
+                case "where": Where(); break;
+                case "cooldowns": foreach (var s in Rei.GetComponents<GenericSkill>()) Console.WriteLine($"[cooldown] {s.skillName}: {Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}, {s.cooldownRemaining:0.##} s left"); break;
+                case "enemy": Enemy(new Vector3(F(1), F(2), F(3))); break;
+                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 case "event": Event(w); break;
@@ -295,7 +321,6 @@ namespace Rei.Example
                 case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
                 case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
                 case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
-                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
                 case "rail": Rail(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray())); break;
                 case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
                 case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
