@@ -65,7 +65,22 @@ namespace Rei.Example
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
             host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
             host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            // The player's HUD following Rei, with its four skill icons, as the game makes it.
+            var hud = new GameObject("HUD").AddComponent<RoR2.UI.HUD>();
+            hud.targetBodyObject = host.Rei.gameObject;
+            hud.skillIcons = Enumerable.Range(0, 4).Select(i => new GameObject("SkillIcon" + i, typeof(RectTransform)).AddComponent<RoR2.UI.SkillIcon>()).ToArray();
+            foreach (var icon in hud.skillIcons) icon.transform.SetParent(hud.transform, false);
+            host.roots.Add(hud.gameObject);
             return host;
+        }
+
+        // Another enemy of the monster team at x y z.
+        void Enemy(Vector3 at)
+        {
+            var m = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
+            m.teamIndex = TeamIndex.Monster;
+            m.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
+            roots.AddRange(new[] { m.gameObject, m.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f)).gameObject });
         }
 
         readonly List<GameObject> roots = new List<GameObject>();
@@ -112,9 +127,13 @@ namespace Rei.Example
         {
             Rei.RecalculateStats();
             Console.WriteLine($"[stats] move {Rei.moveSpeed:0.##} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0.#} damage {Rei.damage:0.#} health {Rei.healthComponent.health:0.#}/{Rei.maxHealth:0.#} barrier {Rei.healthComponent.barrier:0.#}");
+            var v = Rei.characterMotor.velocity;
+            var goo = Rei.GetComponent<EvriNia.Survivors.Rei.ReiGoo>();
+            var bar = RoR2.UI.HUD.readOnlyInstanceList.Select(h => h.skillIcons[2].transform.Find("ReiGooBoostBar/Fill")).FirstOrDefault(f => f && f.gameObject.activeInHierarchy);
+            Console.WriteLine($"[speed] {new Vector3(v.x, 0f, v.z).magnitude:0.##} at {Rei.transform.position} goo {(goo ? goo.boostGoo : 0f):0.#}{(bar ? $" bar {((RectTransform)bar).sizeDelta.x:0.#}/176" : "")}");
         }
 
-        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
+        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, enemy x y z, aim x y z, wait N, stats,
         // endstage, endrun.
         public void Do(string command)
         {
@@ -132,6 +151,7 @@ namespace Rei.Example
                     skill.SetBaseSkill(skill.skillFamily.variants[w.Length > 2 ? int.Parse(w[2]) : 1].skillDef);
                     break;
                 case "move": Input.moveVector = new Vector3(F(1), 0f, F(2)); break;
+                case "enemy": Enemy(new Vector3(F(1), F(2), F(3))); break;
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;

@@ -158,6 +158,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
+            if (dry) return; // refused: it leaves on this tick without draining or ramming
             float dt = Time.fixedDeltaTime;
             if (characterBody) characterBody.isSprinting = true;
 

@@ -13,6 +13,8 @@ namespace RoR2
             var go = new GameObject(name);
             go.transform.SetParent(HostLoop.PrefabHolder, false);
             go.AddComponent<NetworkIdentity>();
+            go.layer = LayerMask.NameToLayer("Body"); // the body's hull: feet at the root
+            go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
             var health = go.AddComponent<HealthComponent>();
