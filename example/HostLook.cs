@@ -96,7 +96,13 @@ namespace Rei.Example
             foreach (var chain in new[] { "Cape_01_07_Jnt", "Hair_01_06_Jnt" })
                 if (Find(chain)) Console.WriteLine($"[look] {chain} at {P(Find(chain).position - Rei.transform.position)} from the body");
             var smoke = Find("ReiSmokeHairVolume")?.GetComponent<ParticleSystem>();
-            if (smoke) Console.WriteLine($"[look] smoke hair {smoke.particleCount} particles, {(smoke.GetComponent<ParticleSystemRenderer>().enabled ? "shown" : "hidden")}");
+            if (smoke)
+            {
+                var parts = new ParticleSystem.Particle[smoke.particleCount];
+                var head = Find("Head_Top_Jnt").position;
+                var tip = parts.Take(smoke.GetParticles(parts)).Select(q => q.position).OrderBy(q => -(q - head).sqrMagnitude).FirstOrDefault();
+                Console.WriteLine($"[look] smoke hair {smoke.particleCount} particles, {(smoke.GetComponent<ParticleSystemRenderer>().enabled ? "shown" : "hidden")}, plume tip at {P(tip - Rei.transform.position)} from the body");
+            }
             var flame = Model.GetComponentInChildren<EvriNia.Survivors.Rei.ReiFlameHair>(true);
             if (flame) Console.WriteLine($"[look] flame hair mesh {flame.GetComponent<MeshFilter>().sharedMesh.vertexCount} verts, {(flame.GetComponent<Renderer>().enabled ? "shown" : "hidden")}");
             var fade = UnityEngine.Object.FindObjectsOfType<Canvas>().FirstOrDefault(c => c.name == "ReiWakeFade");

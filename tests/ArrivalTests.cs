@@ -13,7 +13,7 @@ namespace Rei.Tests
     {
         static EntityStateMachine Body(Rei.Example.Host h) => EntityStateMachine.FindByCustomName(h.Rei.gameObject, "Body");
         static int Fades() => Object.FindObjectsOfType<Canvas>().Count(c => c.name == "ReiWakeFade");
-        static bool CamHeld() => CameraRigController.readOnlyInstancesList.Any(r => r.localUserViewer != null && Object.FindObjectOfType<WakeCam>() is WakeCam c && r.IsOverrideCam(c));
+        static bool CamHeld() => CameraRigController.readOnlyInstancesList.Any(r => r.localUserViewer != null && Object.FindObjectsOfType<WakeCam>().Any(c => r.IsOverrideCam(c)));
 
         [Fact]
         public void WakeUp_Hurt_Death_AndTheAIMaster_ThroughTheExample()
@@ -107,7 +107,9 @@ namespace Rei.Tests
             host.Do("spawnai");
             host.Do("wait 2");
             Assert.Equal(1, Fades());
-            Assert.Single(Object.FindObjectsOfType<WakeCam>());
+            var ai = CharacterBody.readOnlyInstancesList.Last(b => b.name.StartsWith("ReiBody"));
+            Assert.IsType<ReiWakeUp>(EntityStateMachine.FindByCustomName(ai.gameObject, "Body").state);
+            Assert.DoesNotContain(Object.FindObjectsOfType<WakeCam>(), c => c.body == ai);
         }
     }
 }

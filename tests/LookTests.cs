@@ -104,6 +104,10 @@ namespace Rei.Tests
             host.Do("wait 40");
             Assert.True(host.Rei.characterMotor.velocity.z > 5f);
             Assert.True(Rel("Cape_01_07_Jnt").z < capeRest.z - 0.05f);
+            var smoke = Part(host, "ReiSmokeHairVolume").GetComponent<ParticleSystem>();
+            var parts = new ParticleSystem.Particle[80];
+            Assert.Equal(80, smoke.GetParticles(parts));
+            Assert.True(parts.Min(p => p.position.z - host.Rei.transform.position.z) < -1.5f);   // the plume streams behind her
             Assert.True(Model(host).GetComponent<Animator>().applyRootMotion);
             Assert.NotNull(Model(host).GetComponent<ReiRootMotionSink>());
             Assert.Equal(Vector3.zero, Model(host).position - host.Rei.transform.position);

@@ -127,6 +127,7 @@ namespace UnityEngine
                 particles.Add(new Particle { position = p.position, velocity = p.velocity, startSize = main.startSize.constantMax,
                     startLifetime = life, remainingLifetime = life, startColor = main.startColor.color });
         }
+        public int GetParticles(Particle[] list) { int n = Math.Min(list.Length, particles.Count); particles.CopyTo(0, list, 0, n); return n; }
         public void SetParticles(Particle[] list, int size)
         {
             particles.Clear();
