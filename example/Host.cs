@@ -59,16 +59,27 @@ namespace Rei.Example
             var cm = master.AddComponent<CharacterMaster>();
             cm.teamIndex = TeamIndex.Player;
             cm.bodyPrefab = BodyCatalog.FindBodyPrefab("ReiBody");
-            host.Rei = cm.SpawnBody(Vector3.zero, Quaternion.identity);
+            host.Rei = cm.SpawnBody(Vector3.up, Quaternion.identity); // the body's centre, a metre above the ground
             var enemy = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
-            host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
+            host.Target = enemy.SpawnBody(new Vector3(0f, 1f, 4f), Quaternion.Euler(0f, 180f, 0f));
             host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
             return host;
         }
 
         readonly List<GameObject> roots = new List<GameObject>();
+
+        // One more enemy (a Lemurian of the monster team) with its body centre at the point.
+        public CharacterBody SpawnEnemy(Vector3 at)
+        {
+            var master = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
+            var body = master.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f));
+            roots.AddRange(new[] { master.gameObject, body.gameObject });
+            return body;
+        }
 
         // Leaves the scene empty for the next spawn (tests spawn again in the same process).
         public void Dispose()
@@ -115,7 +126,7 @@ namespace Rei.Example
         }
 
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // endstage, endrun, enemy x y z (spawn one more), target x y z (move the first enemy).
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -135,6 +146,8 @@ namespace Rei.Example
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
+                case "enemy": SpawnEnemy(new Vector3(F(1), F(2), F(3))); break;
+                case "target": Target.transform.position = new Vector3(F(1), F(2), F(3)); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 default: Console.WriteLine("unknown command: " + command); break;
