@@ -52,6 +52,7 @@ namespace Rei.Example
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
             if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            host.roots.Add(Run.instance.gameObject); // each scene is a run of its own: the next spawn starts a new one
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
