@@ -13,12 +13,12 @@ namespace Rei.Tests
     // Needle (NeedleStab, NeedleFlurry) and Echo Rush (EchoRush, ReiEcho). Rei's damage stat is 12.
     public class SpecialTests
     {
-        // The damage the game reports while it is open: (time, victim, damage).
+        // The hits the game reports while it is open: (time, the hit's damage before crit and armor).
         sealed class Hits : IDisposable
         {
-            public readonly List<(float at, CharacterBody victim, float damage)> All = new List<(float, CharacterBody, float)>();
+            public readonly List<(float at, float damage)> All = new List<(float, float)>();
             public Hits() => GlobalEventManager.onServerDamageDealt += On;
-            void On(DamageReport r) => All.Add((Time.fixedTime, r.victimBody, r.damageDealt));
+            void On(DamageReport r) => All.Add((Time.fixedTime, r.damageInfo.damage));
             public void Dispose() => GlobalEventManager.onServerDamageDealt -= On;
         }
 
