@@ -22,7 +22,7 @@ namespace Rei.Tests
             public void Dispose() => GlobalEventManager.onServerDamageDealt -= On;
         }
 
-        // Rei awake and still, the target 4 m in front of her (where she stops after waking differs from run to run).
+        // Rei awake and still, the target 4 m in front of where she stopped.
         static Host Ready()
         {
             var host = World.SpawnAwake();
