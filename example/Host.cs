@@ -64,7 +64,7 @@ namespace Rei.Example
             var cm = master.AddComponent<CharacterMaster>();
             cm.teamIndex = TeamIndex.Player;
             cm.bodyPrefab = BodyCatalog.FindBodyPrefab("ReiBody");
-            host.Rei = cm.SpawnBody(Vector3.zero, Quaternion.identity);
+            host.Rei = cm.SpawnBody(Vector3.up, Quaternion.identity); // the body's centre, a metre above the ground
             var enemy = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
@@ -329,7 +329,7 @@ namespace Rei.Example
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
                 case "event": Event(w); break;
                 case "set": Set(w[1], w[2]); break;
-                case "target": NewTarget(w.Length > 1 ? w[1] : ""); break;
+                case "target": if (w.Length > 3) Target.transform.position = new Vector3(F(1), F(2), F(3)); else NewTarget(w.Length > 1 ? w[1] : ""); break;
                 case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
                 case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
                 case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
