@@ -84,6 +84,27 @@ namespace Rei.Tests
             finally { Defaults(host); }
         }
 
+        // At frequency 3 the shrine line's 30 s cooldown is 10 s: 6 s on it stays silent while another cue speaks,
+        // 12 s on it speaks again.
+        [Fact]
+        public void PerCueCooldown_HoldsItsCue_NotTheOthers()
+        {
+            using var host = Awake("3");
+            try
+            {
+                Run(host, "move 0 1;wait 20;move 0 0;wait 120");
+                Chat.lines.Clear();
+                Run(host, "event shrinefail;wait 360;event shrinefail;event interact chest;wait 360;event shrinefail");
+                var chest = ReiLines.ByCue[(int)ReiCue.Chest].Select(l => l.text);
+                var said = Chat.lines.Select(l => l.Split("<i>")[1].Split("</i>")[0]).ToList();
+                Assert.Equal(3, said.Count);
+                Assert.Equal("That's no good...", said[0]);
+                Assert.Contains(said[1], chest);
+                Assert.Equal("That's no good...", said[2]);
+            }
+            finally { Defaults(host); }
+        }
+
         // A cue with no group from a client is dropped by the server.
         [Fact]
         public void CueRequest_PastTheGroups_IsDropped()
