@@ -175,7 +175,7 @@ namespace Rei.Example
         }
 
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // endstage, endrun, skate, tp x y z, wall x y z sx sy sz, rail x,y,z ..., item NAME N, cfg KEY VALUE, peer.
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

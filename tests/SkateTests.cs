@@ -40,6 +40,21 @@ namespace Rei.Tests
             Assert.Equal(health, rei.healthComponent.health);
         }
 
+        // A jump at full momentum gains HiJumpBoost (peak 20.4 m instead of 11.5 m); the fall pulls 15% harder.
+        [Fact]
+        public void Jump_AtFullMomentum_HiJumps_AndFallsHarder()
+        {
+            using var host = World.SpawnAwake();
+            var m = host.Rei.characterMotor;
+            foreach (var c in new[] { "move 0 1", "wait 330", "press jump" }) host.Do(c);
+            float peak = 0f;
+            for (int i = 0; i < 130; i++) { host.Do("wait"); peak = System.Math.Max(peak, host.Rei.transform.position.y); }
+            Assert.InRange(peak, 19.5f, 21f);
+            float vy = m.velocity.y;
+            host.Do("wait 10");
+            Assert.Equal(-9.81f * 1.15f * 10f / 60f, m.velocity.y - vy, 2);
+        }
+
         // Momentum builds at MomentumBuildRate a second while skating, and drains to nothing once stopped.
         [Theory]
         [InlineData(0.2f)]
