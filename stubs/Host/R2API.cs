@@ -94,8 +94,9 @@ namespace R2API.Networking
             byte[] bytes = w.ToArray();
             Receive(t, bytes);
             if ((destination & NetworkDestination.Clients) == 0 || !NetworkIdentity.HasOtherMachine) return;
-            NetworkIdentity.onOtherMachine = true; NetworkServer.active = false;
-            try { Receive(t, bytes); } finally { NetworkIdentity.onOtherMachine = false; NetworkServer.active = true; }
+            bool server = NetworkServer.active;
+            NetworkIdentity.onOtherMachine = true; NetworkServer.active = false;   // a client there
+            try { Receive(t, bytes); } finally { NetworkIdentity.onOtherMachine = false; NetworkServer.active = server; }
         }
         static void Receive(Type t, byte[] bytes)
         {
