@@ -18,7 +18,7 @@ namespace Rei.Example
         public CharacterBody Rei, Target;
         public Stage Stage;
         readonly Dictionary<string, bool> held = new Dictionary<string, bool>();
-        readonly Dictionary<string, string> seen = new Dictionary<string, string>();
+        readonly Dictionary<string, string> seen = new Dictionary<string, string> { ["trial"] = "", ["strike"] = "" };
 
         // BepInEx's part: the plug-in's object with its config folder and logger, so Awake runs. Then the game
         // collects the content packs. Once per process, as a game session loads a plug-in once.
@@ -53,6 +53,12 @@ namespace Rei.Example
             var host = new Host();
             if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
+            // The stage's scene as the game loads it: a stage scene def and a ground node graph over the floor.
+            var scene = ScriptableObject.CreateInstance<SceneDef>();
+            scene.baseSceneName = "golemplains"; scene.sceneType = SceneType.Stage;
+            SceneCatalog.mostRecentSceneDef = scene;
+            var nodes = host.Stage.gameObject.AddComponent<SceneInfo>().groundNodes = ScriptableObject.CreateInstance<RoR2.Navigation.NodeGraph>();
+            for (int x = -100; x <= 100; x += 5) for (int z = -100; z <= 100; z += 5) nodes.nodePositions.Add(new Vector3(x, 0f, z));
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
             master.AddComponent<Inventory>();
@@ -64,6 +70,15 @@ namespace Rei.Example
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
             host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
+            // The player's HUD following Rei, with its main container, as the game makes it.
+            var hud = new GameObject("HUD").AddComponent<RoR2.UI.HUD>();
+            hud.targetBodyObject = host.Rei.gameObject;
+            (hud.mainContainer = new GameObject("MainContainer", typeof(RectTransform))).transform.SetParent(hud.transform, false);
+            hud.cameraRigController = hud.gameObject.AddComponent<CameraRigController>();
+            hud.cameraRigController.target = host.Rei.gameObject;
+            hud.cameraRigController.sceneCam = new GameObject("SceneCamera").AddComponent<Camera>();
+            hud.cameraRigController.sceneCam.transform.SetParent(hud.transform, false);
+            host.roots.Add(hud.gameObject);
             host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
             return host;
         }
@@ -94,16 +109,39 @@ namespace Rei.Example
                 for (int i = 0; BuffCatalog.GetBuffDef((BuffIndex)i); i++)
                     if (body.GetBuffCount((BuffIndex)i) > 0) buffs.Add(BuffCatalog.GetBuffDef((BuffIndex)i).name + "x" + body.GetBuffCount((BuffIndex)i));
                 Report(body.name + " buffs", string.Join(", ", buffs));
+                if (body == Rei) { Report("trial", TrialLine(), $" (at {Time.time:0.0} s)"); Report("strike", StrikeLine()); }
                 foreach (var s in body.GetComponents<GenericSkill>())
                     if (s.skillDef) Report(body.name + " " + s.skillName, $"{Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}");
             }
         }
 
-        void Report(string key, string value)
+        // What the trial HUD shows (its label and whole seconds left) and where the current crystal stands.
+        string TrialLine()
+        {
+            var hud = RoR2.UI.HUD.readOnlyInstanceList.Select(h => h.mainContainer ? h.mainContainer.transform.Find("ReiTrialHud") : null).FirstOrDefault(t => t);
+            var group = hud ? hud.GetComponent<CanvasGroup>() : null;
+            if (!group || group.alpha <= 0f) return "";
+            string Text(string n) => hud.Find(n).GetComponent<TMPro.TextMeshProUGUI>().text;
+            var rush = Rei.GetComponent<EvriNia.Survivors.Rei.ReiRemnantRush>();
+            var c = rush.phase == EvriNia.Survivors.Rei.ReiRemnantRush.Phase.Trial ? rush.Current : null;
+            return $"{Text("Label")} {Text("Time").Split('.')[0]}{(c ? $", crystal {rush.broken + 1}/{rush.points} at {c.transform.position}" : "")}";
+        }
+
+        // The finale's camera while it holds the player's camera rig, and its shockwave while it shows.
+        string StrikeLine()
+        {
+            var cam = UnityEngine.Object.FindObjectOfType<EvriNia.Survivors.Rei.SkillStates.ReiFinaleCam>();
+            var wave = UnityEngine.Object.FindObjectOfType<EvriNia.Survivors.Rei.SkillStates.ReiShockwave>();
+            var rig = CameraRigController.readOnlyInstancesList.FirstOrDefault(r => r.target == Rei.gameObject);
+            return string.Join(", ", new[] { cam && rig && rig.IsOverrideCam(cam) ? "ReiFinaleCam holds the camera" : "",
+                wave ? $"ReiShockwave at {wave.transform.position}" : "" }.Where(x => x.Length > 0));
+        }
+
+        void Report(string key, string value, string note = "")
         {
             if (seen.TryGetValue(key, out var old) && old == value) return;
             seen[key] = value;
-            Console.WriteLine($"[{key}] {(value.Length > 0 ? value : "none")}");
+            Console.WriteLine($"[{key}] {(value.Length > 0 ? value : "none")}{note}");
         }
 
         bool Held(string key) => held.TryGetValue(key, out var on) && on;
@@ -132,6 +170,7 @@ namespace Rei.Example
                     skill.SetBaseSkill(skill.skillFamily.variants[w.Length > 2 ? int.Parse(w[2]) : 1].skillDef);
                     break;
                 case "move": Input.moveVector = new Vector3(F(1), 0f, F(2)); break;
+                case "teleport": Rei.transform.position = new Vector3(F(1), F(2), F(3)); Rei.characterMotor.velocity = Vector3.zero; break;
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;

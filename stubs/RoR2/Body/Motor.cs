@@ -41,7 +41,7 @@ namespace RoR2
             rootMotion = Vector3.zero;
             var cap = GetComponent<CapsuleCollider>();
             float r = cap ? cap.radius : 0.5f, half = cap ? cap.height * 0.5f : 1f;
-            Vector3 center = transform.position + (cap ? cap.center : Vector3.zero);
+            Vector3 center = transform.position + (cap ? cap.center : Vector3.up * half);   // no capsule: the transform is the feet
 
             // Walls stop the part of the move that points into them.
             Vector3 flat = new Vector3(move.x, 0f, move.z);
