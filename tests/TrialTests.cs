@@ -78,5 +78,82 @@ namespace Rei.Tests
             WaitTrial(host);
             Assert.InRange(Time.time - failedAt, ReiRemnantRush.FailRetry, ReiRemnantRush.FailRetry + 1.1f);
         }
+    
+        // Reach of a break: a skill pressed beside the crystal (5.5 m), the volley aimed (18 m), the wave aimed (25 m).
+        [Theory]
+        [InlineData("boost", 5f, true)]
+        [InlineData("boost", 7f, false)]
+        [InlineData("volley", 15f, true)]
+        [InlineData("volley", 22f, false)]
+        [InlineData("wave", 22f, true)]
+        public void ACrystalBreaks_OnlyWithinTheSkillsReach(string skill, float distance, bool breaks)
+        {
+            using var host = World.SpawnAwake();
+            var rush = host.Rei.GetComponent<ReiRemnantRush>();
+            Assert.True(rush.Begin());
+            Assert.False(rush.Begin());
+            var c = rush.Current.Center;
+            // Rei stands past the crystal, facing away from it (a boost dashes along her facing).
+            Go(host, "teleport", c + new Vector3(0f, -c.y, Mathf.Sqrt(distance * distance - c.y * c.y)));
+            if (skill == "boost") host.Do("press 3");
+            else
+            {
+                host.Do(skill == "volley" ? "alt 1" : "alt 2");
+                Go(host, "aim", c - host.Rei.inputBank.aimOrigin);
+                if (skill == "volley") host.Do("press 1");
+                else foreach (var cmd in new[] { "hold 2", "wait 30", "release 2" }) host.Do(cmd);
+            }
+            host.Do("wait 30");
+            Assert.Equal(breaks ? 1 : 0, rush.broken);
+            Assert.InRange(rush.timer, 0f, rush.maxTime);
+        }
+
+        [Fact]
+        public void FinalStrikeWithNoTarget_RefundsTheStock_AndStaysReady()
+        {
+            using var host = World.SpawnAwake();
+            var rush = host.Rei.GetComponent<ReiRemnantRush>();
+            rush.Begin();
+            BreakAll(host, rush);
+            host.Do("aim 0 1 0");
+            host.Do("press 4");
+            host.Do("wait 2");
+            Assert.Equal(ReiRemnantRush.Phase.Ready, rush.phase);
+            Assert.Same(ReiRemnantRush.strikeSkillDef, host.Rei.skillLocator.special.skillDef);
+            Assert.Equal(1, host.Rei.skillLocator.special.stock);
+            Assert.IsType<ReiMain>(EntityStateMachine.FindByCustomName(host.Rei.gameObject, "Body").state);
+        }
+
+        // An unused strike is withdrawn after 15 s, and the next trial waits the long interval, not the 20 s retry.
+        [Fact]
+        public void UnusedFinalStrike_IsWithdrawnAfter15s_AndNoQuickRetry()
+        {
+            using var host = World.SpawnAwake();
+            var rush = host.Rei.GetComponent<ReiRemnantRush>();
+            rush.Begin();
+            BreakAll(host, rush);
+            while (rush.timer > 0.1f) host.Do("wait 1");
+            Assert.InRange(Time.time - rush.lastResult, 14.8f, 15f);
+            Assert.Same(ReiRemnantRush.strikeSkillDef, host.Rei.skillLocator.special.skillDef);
+            host.Do("wait 10");
+            Assert.Equal(ReiRemnantRush.Phase.Idle, rush.phase);
+            Assert.True(rush.lastFailed);
+            Assert.Equal("ReiNeedle", host.Rei.skillLocator.special.skillDef.skillName);
+            host.Do("wait 1500");
+            Assert.Equal(ReiRemnantRush.Phase.Idle, rush.phase);
+        }
+
+        [Theory]
+        [InlineData("golemplains", SceneType.Stage, true)]
+        [InlineData("arena", SceneType.Intermission, true)]
+        [InlineData("bazaar", SceneType.Stage, false)]
+        [InlineData(null, SceneType.Stage, false)]
+        public void TrialsRun_OnlyOnStagesAndIntermissions_BarTheListedScenes(string scene, SceneType type, bool allowed)
+        {
+            var def = ScriptableObject.CreateInstance<SceneDef>();
+            def.baseSceneName = scene; def.sceneType = type;
+            SceneCatalog.mostRecentSceneDef = scene != null ? def : null;
+            Assert.Equal(allowed, ReiRemnantRush.SceneAllowsTrials());
+        }
     }
 }
