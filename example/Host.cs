@@ -153,7 +153,7 @@ namespace Rei.Example
         }
 
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // endstage, endrun, teleport x y z (puts Rei there).
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
