@@ -7,8 +7,12 @@ using System.Linq;
 using BepInEx;
 using EntityStates;
 using EvriNia;
+using EvriNia.Survivors.Rei;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace Rei.Example
 {
@@ -51,7 +55,8 @@ namespace Rei.Example
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
-            if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            // A run per scene: Dispose ends it with the scene, so the next spawn starts a new run.
+            if (!Run.instance) { var run = new GameObject("Run").AddComponent<Run>(); host.roots.Add(run.gameObject); Run.RaiseRunStart(run); }
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             // The stage's scene as the game loads it: a stage scene def and a ground node graph over the floor.
             var scene = ScriptableObject.CreateInstance<SceneDef>();
@@ -113,6 +118,7 @@ namespace Rei.Example
                 foreach (var s in body.GetComponents<GenericSkill>())
                     if (s.skillDef) Report(body.name + " " + s.skillName, $"{Language.GetString(s.skillDef.skillNameToken)} stock {s.stock}/{s.maxStock}");
             }
+            if (watchSkate) Report("skate", SkateLine());
         }
 
         // What the trial HUD shows (its label and whole seconds left) and where the current crystal stands.
@@ -146,14 +152,158 @@ namespace Rei.Example
 
         bool Held(string key) => held.TryGetValue(key, out var on) && on;
 
+        static Vector3 V(string xyz) { var v = xyz.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray(); return new Vector3(v[0], v[1], v[2]); }
+
+        // A rail placed as a stage would, shown once its look is built (a frame later): the tube, the beads, the flow.
+        void Rail(ReiRails.GrindRail rail)
+        {
+            roots.Add(rail.gameObject);
+            Frame();
+            var tube = rail.transform.Find("Tube");
+            var flow = rail.transform.Find("Flow")?.GetComponent<LineRenderer>();
+            Console.WriteLine($"[rail] {rail.name}: length {rail.Length:0.#}, {rail.samples.Count} samples, tube {(tube ? tube.GetComponent<MeshFilter>().sharedMesh.vertexCount : 0)} vertices, "
+                + $"{rail.GetComponentsInChildren<MeshRenderer>().Count(r => r.name == "Bead")} beads, flow {(flow ? flow.positionCount : 0)} points offset {(flow && flow.material ? flow.material.mainTextureOffset.x : 0f):0.##}");
+        }
+
+        // A box collider on the World layer, e.g. a wall to ride along.
+        void Wall(Vector3 at, Vector3 size)
+        {
+            var go = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = size;
+            roots.Add(go);
+        }
+
+        // The player edits a line of the plug-in's config file, and BepInEx reads the file again.
+        void Cfg(string key, string value)
+        {
+            var path = Plugin.Config.ConfigFilePath;
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(l => l.StartsWith(key + " =") ? key + " = " + value : l));
+            Plugin.Config.Reload();
+        }
+
+        // Another player's machine: there Rei is a copy owned from here, which gets what is sent to the clients.
+        public CharacterBody Peer;
+        void SpawnPeer()
+        {
+            Peer = UnityEngine.Object.Instantiate(BodyCatalog.FindBodyPrefab("ReiBody"), new Vector3(-30f, 0f, 0f), Quaternion.identity).GetComponent<CharacterBody>();
+            Peer.name = "ReiBody(other machine)";
+            Peer.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+            UnityEngine.Networking.NetworkIdentity.SeenOnOtherMachine(Rei.GetComponent<UnityEngine.Networking.NetworkIdentity>(), Peer.GetComponent<UnityEngine.Networking.NetworkIdentity>());
+            roots.Add(Peer.gameObject);
+        }
+
+        // The skate figures, rounded so that a change shows: momentum, the stats the hooks made, the FOV, and the rail ride.
+        bool watchSkate;
+        public string SkateLine()
+        {
+            var s = Rei.GetComponent<ReiSkateController>();
+            var m = Rei.characterMotor;
+            var line = $"momentum {s.momentum:0.0} move {Rei.moveSpeed:0} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0} fov {Rei.GetComponent<CameraTargetParams>().fovOverride:0} air control {m.airControl:0.##}"
+                + $" speed {new Vector3(m.velocity.x, 0f, m.velocity.z).magnitude:0} y {Rei.transform.position.y:0}{(m.isGrounded ? " grounded" : "")}{(s.wallrunning ? " wallride" : "")}";
+            var p = Peer ? Peer.GetComponent<ReiSkateController>() : null;
+            if (p) line += $" | peer momentum {p.momentum:0.0}{(p.wallrunning ? " wallride" : "")}{(p.Amped ? " amp" : "")}{(p.grinding ? " grinding" : "")}";
+            if (!s.grinding) return line;
+            var rail = ReiRails.GrindRail.All.OrderBy(r => r.Closest(Rei.footPosition, out _, out _)).First();
+            rail.Closest(Rei.footPosition, out float at, out _);
+            ReiRails.Grinding.TryGetGrind(m, out _, out float speed, out _);
+            return line + $" grinding {rail.name} at {at:0}/{rail.Length:0} speed {speed:0}";
+        }
+
         public void Stats()
         {
             Rei.RecalculateStats();
             Console.WriteLine($"[stats] move {Rei.moveSpeed:0.##} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0.#} damage {Rei.damage:0.#} health {Rei.healthComponent.health:0.#}/{Rei.maxHealth:0.#} barrier {Rei.healthComponent.barrier:0.#}");
         }
 
+        // The game's events: a new stage (Rei respawns there), teleporter, boss group, an item given, interactions.
+        void Event(string[] w)
+        {
+            var interactor = Rei.GetComponent<Interactor>();
+            switch (w[1])
+            {
+                case "stage": NextStage(w.Length > 2 ? w[2] : "stage"); break;
+                case "tpcharge": TeleporterInteraction.RaiseBeginCharging(Prop<TeleporterInteraction>()); break;
+                case "tpdone": TeleporterInteraction.RaiseCharged(Prop<TeleporterInteraction>()); break;
+                case "boss": BossGroup.RaiseStartServer(Prop<BossGroup>()); break;
+                case "bossdead": BossGroup.RaiseDefeatedServer(Prop<BossGroup>()); break;
+                case "interact":
+                    var it = w.Length > 2 && w[2] == "chest" ? (IInteractable)Prop<ChestBehavior>() : Prop<ShrineChanceBehavior>();
+                    GlobalEventManager.RaiseInteraction(interactor, it, ((Component)it).gameObject); break;
+                case "shrinefail": ShrineChanceBehavior.RaiseChancePurchase(true, interactor); break;
+                case "item":
+                    if (!Items.TryGetValue(w[2], out var def))
+                    {
+                        Items[w[2]] = def = ScriptableObject.CreateInstance<ItemDef>();
+                        def.name = w[2]; def.tier = Enum.Parse<ItemTier>(w.Length > 3 ? w[3] : "Tier1");
+                        ItemCatalog.Register(new[] { def });
+                    }
+                    Rei.master.inventory.GiveItem(def); break;
+                default: Console.WriteLine("unknown event: " + w[1]); break;
+            }
+        }
+        static readonly Dictionary<string, ItemDef> Items = new Dictionary<string, ItemDef>();
+
+        T Prop<T>() where T : Component { var go = new GameObject(typeof(T).Name); roots.Add(go); return go.AddComponent<T>(); }
+
+        // The run moves on: one more stage cleared (a loop every five), the new scene, and Rei's body spawned anew.
+        void NextStage(string scene)
+        {
+            var run = Run.instance;
+            run.stageClearCount++;
+            run.loopClearCount = run.stageClearCount / 5;
+            SceneCatalog.mostRecentSceneDef = ScriptableObject.CreateInstance<SceneDef>();
+            SceneCatalog.mostRecentSceneDef.baseSceneName = scene;
+            var master = Rei.master;
+            UnityEngine.Object.Destroy(Rei.gameObject);
+            Rei = master.SpawnBody(Vector3.zero, Quaternion.identity);
+            roots.Add(Rei.gameObject);
+        }
+
+        // A setting changed as a config manager does in game: the entry's value (saved to the .cfg file).
+        void Set(string name, string value)
+        {
+            var entry = (BepInEx.Configuration.ConfigEntryBase)typeof(ReiConfig).GetField(name).GetValue(null);
+            entry.BoxedValue = Convert.ChangeType(value, entry.SettingType, CultureInfo.InvariantCulture);
+            Console.WriteLine($"[config] {entry.Definition.Section} / {entry.Definition.Key} = {entry.BoxedValue}");
+        }
+
+        // A fresh enemy in front in place of the last one: plain, elite, champion or a boss.
+        void NewTarget(string kind)
+        {
+            var master = Target.master;
+            if (Target) UnityEngine.Object.Destroy(Target.gameObject);
+            master.isBoss = kind == "boss";
+            var ahead = Rei.characterDirection.forward;
+            Target = master.SpawnBody(Rei.transform.position + ahead * 3f, Quaternion.LookRotation(-ahead));
+            Target.isElite = kind == "elite";
+            Target.isChampion = kind == "champion";
+            roots.Add(Target.gameObject);
+        }
+
+        // A second player (not Rei) beside her, spawned on first use.
+        CharacterBody ally;
+        CharacterBody Ally()
+        {
+            if (ally) return ally;
+            var master = new GameObject("AllyMaster");
+            master.AddComponent<PlayerCharacterMasterController>().displayName = "Ally";
+            master.AddComponent<Inventory>();
+            var cm = master.AddComponent<CharacterMaster>();
+            cm.teamIndex = TeamIndex.Player;
+            cm.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+            ally = cm.SpawnBody(new Vector3(2f, 0f, 0f), Quaternion.identity);
+            roots.AddRange(new[] { master, ally.gameObject });
+            return ally;
+        }
+
+        // A hit outside the skills (an item's proc, an enemy's attack) from one body on another.
+        static void Hit(CharacterBody victim, CharacterBody attacker, float damage) =>
+            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+
         // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun, teleport x y z (puts Rei there).
+        // endstage, endrun, event stage [SCENE]|tpcharge|tpdone|boss|bossdead|item NAME [TIER]|interact [chest]|shrinefail,
+        // set SETTING VALUE, target [elite|champion|boss], hit N [ally] (Rei or a second player hits the target), hurt N (the enemy hits Rei), cuereq CUE.
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -170,12 +320,24 @@ namespace Rei.Example
                     skill.SetBaseSkill(skill.skillFamily.variants[w.Length > 2 ? int.Parse(w[2]) : 1].skillDef);
                     break;
                 case "move": Input.moveVector = new Vector3(F(1), 0f, F(2)); break;
-                case "teleport": Rei.transform.position = new Vector3(F(1), F(2), F(3)); Rei.characterMotor.velocity = Vector3.zero; break;
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
+                case "skate": watchSkate = true; Console.WriteLine("[skate] " + SkateLine()); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;
                 case "endrun": Run.RaiseServerGameOver(Run.instance, null); break;
+                case "event": Event(w); break;
+                case "set": Set(w[1], w[2]); break;
+                case "target": NewTarget(w.Length > 1 ? w[1] : ""); break;
+                case "hit": Hit(Target, w.Length > 2 ? Ally() : Rei, F(1)); break;
+                case "hurt": Hit(Rei, Target, F(1)); break;
+                case "cuereq": new ReiNet.CueReqMsg { body = Rei.GetComponent<NetworkIdentity>().netId, cue = (byte)Enum.Parse<ReiCue>(w[1]) }.Send(NetworkDestination.Server); break;
+                case "tp": Rei.transform.position = new Vector3(F(1), F(2), F(3)); break;
+                case "wall": Wall(new Vector3(F(1), F(2), F(3)), new Vector3(F(4), F(5), F(6))); break;
+                case "rail": Rail(ReiRails.GrindRail.Make(null, "Rail", w.Skip(1).Select(V).ToArray())); break;
+                case "item": Rei.inventory.GiveItem((ItemDef)typeof(RoR2Content.Items).GetField(w[1]).GetValue(null), w.Length > 2 ? int.Parse(w[2]) : 1); break;
+                case "cfg": Cfg(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
+                case "peer": SpawnPeer(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }

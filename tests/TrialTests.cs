@@ -27,13 +27,13 @@ namespace Rei.Tests
         {
             for (int i = 0; i < 3; i++)
             {
-                Go(host, "teleport", rush.Current.Center - new Vector3(0f, rush.Current.Center.y, 2.5f));
+                Go(host, "tp", rush.Current.Center - new Vector3(0f, rush.Current.Center.y, 2.5f));
                 host.Do("press 3");
                 host.Do("wait 30");
                 Assert.Equal(i + 1, rush.broken);
             }
             var c = rush.Current.Center;
-            Go(host, "teleport", c - new Vector3(0f, c.y, 10f));
+            Go(host, "tp", c - new Vector3(0f, c.y, 10f));
             Go(host, "aim", c - host.Rei.inputBank.aimOrigin);
             host.Do("press 2");
             host.Do("wait 60");
@@ -51,7 +51,7 @@ namespace Rei.Tests
             Assert.Equal(0, host.Rei.skillLocator.secondary.stock);
 
             var body = EntityStateMachine.FindByCustomName(host.Rei.gameObject, "Body");
-            Go(host, "teleport", host.Target.transform.position - new Vector3(0f, 0f, 8f));
+            Go(host, "tp", host.Target.transform.position - new Vector3(0f, 0f, 8f));
             host.Do("aim 0 0.1 1");
             host.Do("press 4");
             Assert.IsType<RemnantZip>(body.state);
@@ -94,7 +94,7 @@ namespace Rei.Tests
             Assert.False(rush.Begin());
             var c = rush.Current.Center;
             // Rei stands past the crystal, facing away from it (a boost dashes along her facing).
-            Go(host, "teleport", c + new Vector3(0f, -c.y, Mathf.Sqrt(distance * distance - c.y * c.y)));
+            Go(host, "tp", c + new Vector3(0f, -c.y, Mathf.Sqrt(distance * distance - c.y * c.y)));
             if (skill == "boost") host.Do("press 3");
             else
             {
