@@ -75,6 +75,8 @@ namespace Rei.Tests
             Assert.True(rush.lastFailed);
             host.Do("wait 30");
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<ReiTrialCrystal>());
+            var hud = RoR2.UI.HUD.readOnlyInstanceList.Single(h => h.targetBodyObject == host.Rei.gameObject).mainContainer.transform;
+            Assert.Equal("TIME UP", hud.Find("ReiTrialHud/Label").GetComponent<TMPro.TextMeshProUGUI>().text);
             WaitTrial(host);
             Assert.InRange(Time.time - failedAt, ReiRemnantRush.FailRetry, ReiRemnantRush.FailRetry + 1.1f);
         }
