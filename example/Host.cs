@@ -51,7 +51,8 @@ namespace Rei.Example
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
-            if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            var run = new GameObject("Run").AddComponent<Run>();   // each scene is a fresh run on its first stage
+            Run.RaiseRunStart(run);
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
@@ -59,12 +60,12 @@ namespace Rei.Example
             var cm = master.AddComponent<CharacterMaster>();
             cm.teamIndex = TeamIndex.Player;
             cm.bodyPrefab = BodyCatalog.FindBodyPrefab("ReiBody");
-            host.Rei = cm.SpawnBody(Vector3.zero, Quaternion.identity);
+            host.Rei = cm.SpawnBody(Vector3.up, Quaternion.identity);
             var enemy = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
-            host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
-            host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            host.Target = enemy.SpawnBody(new Vector3(0f, 1f, 4f), Quaternion.Euler(0f, 180f, 0f));
+            host.roots.AddRange(new[] { ground, run.gameObject, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
             return host;
         }
 
@@ -114,8 +115,8 @@ namespace Rei.Example
             Console.WriteLine($"[stats] move {Rei.moveSpeed:0.##} attack speed {Rei.attackSpeed:0.##} armor {Rei.armor:0.#} damage {Rei.damage:0.#} health {Rei.healthComponent.health:0.#}/{Rei.maxHealth:0.#} barrier {Rei.healthComponent.barrier:0.#}");
         }
 
-        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, target x y z (place the
+        // enemy), wait N, stats, endstage, endrun.
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -133,6 +134,7 @@ namespace Rei.Example
                     break;
                 case "move": Input.moveVector = new Vector3(F(1), 0f, F(2)); break;
                 case "aim": Input.aimDirection = new Vector3(F(1), F(2), F(3)).normalized; break;
+                case "target": Target.transform.position = new Vector3(F(1), F(2), F(3)); break;
                 case "wait": for (int i = 0, n = w.Length > 1 ? int.Parse(w[1]) : 1; i < n; i++) Frame(); break;
                 case "stats": Stats(); break;
                 case "endstage": Stage.RaiseServerStageComplete(Stage); break;

@@ -169,8 +169,8 @@ namespace RoR2.Skills
         public virtual void OnFixedUpdate(GenericSkill skill, float dt) { }
     }
 
-    // Each use hands the next state its step; the step goes back to 0 once the skill has sat
-    // unused for stepGraceDuration.
+    // Each use hands the next state its step; the step goes back to 0 once the skill has been
+    // ready to use (CanExecute) for longer than stepGraceDuration.
     public class SteppedSkillDef : SkillDef
     {
         public int stepCount = 2;
@@ -196,8 +196,7 @@ namespace RoR2.Skills
 
         public override void OnFixedUpdate(GenericSkill skill, float dt)
         {
-            if (skill.StateRunning()) { skill.stepGrace = 0f; return; }
-            skill.stepGrace += dt;
+            skill.stepGrace = CanExecute(skill) ? skill.stepGrace + dt : 0f;
             if (skill.stepGrace > stepGraceDuration) skill.step = 0;
         }
     }
