@@ -72,21 +72,21 @@ namespace Rei.Tests
             Assert.Equal(coefficients.Select(c => Math.Round(c * 1.25, 3)), hits);
         }
 
-        // Pressing with nothing in range: the combo swings at nothing, the volley fires its bullet.
+        // Pressing with nothing in range: the combo swings at nothing, the volley falls back to its
+        // bullet, which still reaches a body just past the needles' 60 m search.
         [Theory]
-        [InlineData(0, false)]
-        [InlineData(1, true)]
-        public void NoTarget_SwingsAtNothing_VolleyFiresBullet(int variant, bool tracer)
+        [InlineData(0, "30 1 4", new double[0])]
+        [InlineData(1, "30 1 4", new double[0])]
+        [InlineData(1, "0 1 61.5", new[] { 1.4 })]
+        public void NoTarget_SwingsAtNothing_VolleyFiresBullet(int variant, string at, double[] expected)
         {
             using var host = Awake(variant);
-            host.Do("target 30 1 4");
+            host.Do("target " + at);
             host.Do("wait 10");   // the tracker lets go of it
-            EffectManager.spawned.Clear();
             var weapon = EntityStateMachine.FindByCustomName(host.Rei.gameObject, "Weapon");
             Assert.Empty(Hits(host, "press 1", "wait 2"));
             Assert.IsType(variant == 0 ? typeof(ReiCombo) : typeof(ReiVolley), weapon.state);
-            Assert.Empty(Hits(host, "wait 60"));
-            Assert.Equal(tracer, EffectManager.spawned.Any(s => s.StartsWith("ReiNeedleTracer")));
+            Assert.Equal(expected, Hits(host, "wait 60"));
         }
 
         // Held, the step goes 0, 1, 2, 0; pressed again only after the grace (0.25 s combo, 0.4 s

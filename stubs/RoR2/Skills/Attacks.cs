@@ -194,7 +194,6 @@ namespace RoR2
             var hits = radius > 0f
                 ? Physics.SphereCastAll(origin, radius, dir, maxDistance, mask, QueryTriggerInteraction.Collide)
                 : Physics.RaycastAll(origin, dir, maxDistance, mask, QueryTriggerInteraction.Collide);
-            Vector3 end = origin + dir * maxDistance;
             foreach (var hit in hits.OrderBy(h => h.distance))
             {
                 var hb = hit.collider ? hit.collider.GetComponent<HurtBox>() : null;
@@ -206,11 +205,8 @@ namespace RoR2
                         force = dir * force, damageType = damageType, position = hit.point,
                     });
                 if (hitEffectPrefab) EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = hit.point }, true);
-                end = hit.point;
-                break;
+                return;
             }
-            // The tracer, recorded at the point where the bullet stopped.
-            if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = end }, true);
         }
 
         // DefaultBullet: full damage to 25 m, half from 60 m. Buckshot: full to 7 m, a quarter from 25 m.

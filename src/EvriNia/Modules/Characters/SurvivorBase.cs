@@ -139,7 +139,7 @@ namespace EvriNia.Modules.Characters
         // The model's hurtboxes (or its MainHurtbox child) become one group that damages the body.
         private static void SetupHurtBoxes(GameObject model, HealthComponent healthComponent)
         {
-            List<HurtBox> hurtBoxes = new List<HurtBox>(model.GetComponentsInChildren<HurtBox>());
+            List<HurtBox> hurtBoxes = new List<HurtBox>(model.GetComponentsInChildren<HurtBox>(true));
             Transform main = model.GetComponent<ChildLocator>().FindChild("MainHurtbox");
             if (hurtBoxes.Count == 0 && main) hurtBoxes.Add(main.gameObject.AddComponent<HurtBox>());
             if (hurtBoxes.Count == 0) { Log.Error("[Rei] " + model.name + " has no hurtbox"); return; }
