@@ -55,7 +55,8 @@ namespace Rei.Example
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             var host = new Host();
-            if (!Run.instance) Run.RaiseRunStart(new GameObject("Run").AddComponent<Run>());
+            var run = new GameObject("Run").AddComponent<Run>(); // each scene a new run (its stopwatch from 0, no stage cleared)
+            Run.RaiseRunStart(run);
             host.Stage = new GameObject("Stage").AddComponent<Stage>();
             var master = new GameObject("ReiMaster");
             master.AddComponent<PlayerCharacterMasterController>();
@@ -69,6 +70,7 @@ namespace Rei.Example
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
             host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
             host.roots.AddRange(new[] { ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            host.roots.Add(run.gameObject);
             return host;
         }
 
