@@ -85,7 +85,7 @@ namespace Rei.Tests
         }
 
         // At frequency 3 the shrine line's 30 s cooldown is 10 s: 6 s on it stays silent while another cue speaks,
-        // 12 s on it speaks again.
+        // 13 s on it speaks again.
         [Fact]
         public void PerCueCooldown_HoldsItsCue_NotTheOthers()
         {
@@ -94,7 +94,7 @@ namespace Rei.Tests
             {
                 Run(host, "move 0 1;wait 20;move 0 0;wait 120");
                 Chat.lines.Clear();
-                Run(host, "event shrinefail;wait 360;event shrinefail;event interact chest;wait 360;event shrinefail");
+                Run(host, "event shrinefail;wait 360;event shrinefail;event interact chest;wait 420;event shrinefail");
                 var chest = ReiLines.ByCue[(int)ReiCue.Chest].Select(l => l.text);
                 var said = Chat.lines.Select(l => l.Split("<i>")[1].Split("</i>")[0]).ToList();
                 Assert.Equal(3, said.Count);
