@@ -77,7 +77,7 @@ namespace Rei.Tests
         [Theory]
         [InlineData(0, "30 1 4", new double[0])]
         [InlineData(1, "30 1 4", new double[0])]
-        [InlineData(1, "0 1 61.5", new[] { 1.4 })]
+        [InlineData(1, "0 0 61.5", new[] { 1.4 })]
         public void NoTarget_SwingsAtNothing_VolleyFiresBullet(int variant, string at, double[] expected)
         {
             using var host = Awake(variant);

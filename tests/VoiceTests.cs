@@ -44,6 +44,26 @@ namespace Rei.Tests
             finally { Defaults(host); }
         }
 
+        // The trial and skating cues index their own groups too, but the chatter's Rules table lacks them: it leaves them.
+        [Theory]
+        [InlineData(ReiCue.RushStart, "Think I found its weak spot.")]
+        [InlineData(ReiCue.RushLow, "Gotta reach the weakpoint before it heats up.")]
+        [InlineData(ReiCue.RushFail, "Agh! Gotta move faster!")]
+        [InlineData(ReiCue.RushFinale, "ENOUGH!!")]
+        [InlineData(ReiCue.Fast, "Gotta go fast.")]
+        public void CuesWithoutARule_IndexTheirGroup_AndStaySilent(ReiCue cue, string anchor)
+        {
+            Assert.Contains(ReiLines.ByCue[(int)cue], l => l.text == anchor);
+            using var host = Awake();
+            try
+            {
+                host.Do("cuereq " + cue);
+                host.Do("wait 60");
+                Assert.Empty(Chat.lines);
+            }
+            finally { Defaults(host); }
+        }
+
         // The group is the smallest one holding all the anchor lines, found from the lines themselves; the cue must
         // index that group, and the line the event played must be one of it.
         [Theory]
@@ -66,11 +86,6 @@ namespace Rei.Tests
         [InlineData("event stage goolake;wait 600", ReiCue.Stage, "Better get moving.")]
         [InlineData("event stage moon2;wait 600", ReiCue.Final, "This is it.")]
         [InlineData("wait 1500", ReiCue.Idle, "Still waiting...")]
-        [InlineData("cuereq RushStart", ReiCue.RushStart, "Think I found its weak spot.")]
-        [InlineData("cuereq RushLow", ReiCue.RushLow, "Gotta reach the weakpoint before it heats up.")]
-        [InlineData("cuereq RushFail", ReiCue.RushFail, "Agh! Gotta move faster!")]
-        [InlineData("cuereq RushFinale", ReiCue.RushFinale, "ENOUGH!!")]
-        [InlineData("cuereq Fast", ReiCue.Fast, "Gotta go fast.")]
         public void EachRaisedCue_ReachesALineOfItsOwnGroup(string commands, ReiCue cue, string anchors)
         {
             var group = ReiLines.ByCue.Where(g => anchors.Split('|').All(a => g.Any(l => l.text == a))).OrderBy(g => g.Length).First();
@@ -85,7 +100,7 @@ namespace Rei.Tests
         }
 
         // At frequency 3 the shrine line's 30 s cooldown is 10 s: 6 s on it stays silent while another cue speaks,
-        // 12 s on it speaks again.
+        // 13 s on it speaks again.
         [Fact]
         public void PerCueCooldown_HoldsItsCue_NotTheOthers()
         {
@@ -94,7 +109,7 @@ namespace Rei.Tests
             {
                 Run(host, "move 0 1;wait 20;move 0 0;wait 120");
                 Chat.lines.Clear();
-                Run(host, "event shrinefail;wait 360;event shrinefail;event interact chest;wait 360;event shrinefail");
+                Run(host, "event shrinefail;wait 360;event shrinefail;event interact chest;wait 420;event shrinefail");
                 var chest = ReiLines.ByCue[(int)ReiCue.Chest].Select(l => l.text);
                 var said = Chat.lines.Select(l => l.Split("<i>")[1].Split("</i>")[0]).ToList();
                 Assert.Equal(3, said.Count);

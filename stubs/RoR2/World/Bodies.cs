@@ -17,6 +17,10 @@ namespace RoR2
             go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
+            var aim = new GameObject("AimOrigin");
+            aim.transform.SetParent(go.transform, false);
+            aim.transform.localPosition = new Vector3(0f, 1.5f, 0f);   // the eyes, where aim rays start
+            body.aimOriginTransform = aim.transform;
             var health = go.AddComponent<HealthComponent>();
             go.AddComponent<InputBankTest>();
             go.AddComponent<CharacterMotor>();
