@@ -41,6 +41,8 @@ namespace Rei.Example
                 $"[damage] {(r.attackerBody ? r.attackerBody.name : "world")} -> {r.victimBody?.name}: {r.damageDealt:0.#}{(r.damageInfo.crit ? " crit" : "")}, health {r.victim.health:0.#}/{r.victim.fullHealth:0.#}");
             GlobalEventManager.onCharacterDeathGlobal += r => Console.WriteLine($"[death] {r.victimBody?.name}");
             Plugin = new GameObject("BepInEx_Manager").AddComponent<HenryPlugin>();
+            var cfg = Plugin.Config.ConfigFilePath;
+            Console.WriteLine($"[config] {File.ReadAllLines(cfg).Count(l => l.Contains(" = "))} settings bound, saved to {cfg}");
             ContentManager.LoadContent();
             var survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.cachedName == "ReiBody");
             Console.WriteLine($"[survivor] {Language.GetString(survivor.displayNameToken)}: {Language.GetString(survivor.descriptionToken).Split('<')[0]}");
@@ -326,11 +328,7 @@ namespace Rei.Example
                 string.Concat(CharacterBody.readOnlyInstancesList.Where(b => b && b != Rei && b.healthComponent.alive).Select(b => $", {b.name} {Vector3.Distance(Rei.corePosition, b.corePosition):0.0} m")));
         }
 
-        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, aim x y z, wait N, stats,
-        // endstage, endrun, event stage [SCENE]|tpcharge|tpdone|boss|bossdead|item NAME [TIER]|interact [chest]|shrinefail,
-        // set SETTING VALUE, target [elite|champion|boss], hit N [ally] (Rei or a second player hits the target), hurt N (the enemy hits Rei), cuereq CUE.
-        // Commands: press/hold/release 1-4|jump|sprint, alt 1-4 (loadout), move x z, enemy x y z, aim x y z, wait N, stats,
-        // endstage, endrun.
+        // One command of the example (the README lists them).
         public void Do(string command)
         {
             var w = command.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
