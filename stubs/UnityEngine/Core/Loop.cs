@@ -53,18 +53,6 @@ namespace UnityEngine
             components.RemoveAll(c => c.destroyed);
             gameObjects.RemoveAll(g => g.destroyed);
         }
-        public static void Run(int frames) { for (int i = 0; i < frames; i++) Step(); }
-
-        // Destroys every object (with OnDisable/OnDestroy), resets time and the random seed.
-        public static void Reset()
-        {
-            foreach (var g in gameObjects.ToArray()) if (g && g.transform.parent == null) DestroyNow(g);
-            gameObjects.Clear(); components.Clear(); pending.Clear();
-            holder = null; fixedAcc = 0f;
-            Time.time = Time.deltaTime = Time.fixedTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0; Time.fixedDeltaTime = 1f / 60f;
-            Random.InitState(Random.DefaultSeed);
-        }
 
         static bool Alive(MonoBehaviour b) => !b.destroyed && b.isActiveAndEnabled;
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();

@@ -49,7 +49,6 @@ namespace UnityEngine
         public int GetLayerIndex(string layerName) => layerNames.IndexOf(layerName);
         string GetLayerName(int layer) => layer >= 0 && layer < layerNames.Count ? layerNames[layer] : "";
         public float GetLayerWeight(int layer) => weights.TryGetValue(layer, out var w) ? w : layer == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layer, float weight) => weights[layer] = weight;
         public bool HasState(int layer, int stateHash) =>
             stateNames.Count == 0 || stateNames.Any(s => StringToHash(s) == stateHash || StringToHash(GetLayerName(layer) + "." + s) == stateHash);
 
@@ -65,7 +64,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => values[id] = value;
         public float GetFloat(string name) => Get<float>(StringToHash(name));
         public void SetBool(string name, bool value) => Set(name, value);
-        public bool GetBool(string name) => Get<bool>(StringToHash(name));
 
         void Record(int stateHash, int layer, float normalizedTime, float transition, string label)
         {

@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(int id, Color value) => values[Shader.NameOf(id)] = value;
-        public Color GetColor(int id) => values.TryGetValue(Shader.NameOf(id), out var v) && v is Color c ? c : default;
     }
 
     public class Material : Object
@@ -55,7 +54,6 @@ namespace UnityEngine
         public Color GetColor(string name) => Get<Color>(name);
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => Get<Vector2>("_MainTex_Offset"); set => values["_MainTex_Offset"] = value; }
         public Vector2 mainTextureScale { get => values.ContainsKey("_MainTex_Scale") ? Get<Vector2>("_MainTex_Scale") : Vector2.one; set => values["_MainTex_Scale"] = value; }
@@ -95,7 +93,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) => pixels[Index(x, y)] = c;
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public void SetPixels(Color[] colors) { if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, pixels, pixels.Length); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         // Pixels are used as they are set; there is no GPU copy to upload.
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }

@@ -133,20 +133,16 @@ namespace UnityEngine
         Vector3[] positions { get; set; } = new Vector3[0];
         public int positionCount { get => positions.Length; set { var p = positions; Array.Resize(ref p, Math.Max(0, value)); positions = p; } }
         public void SetPosition(int index, Vector3 p) => positions[index] = p;
-        public Vector3 GetPosition(int index) => positions[index];
         public bool useWorldSpace = true, loop;
         public float widthMultiplier = 1f;
-        public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
         public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
         public int numCapVertices, numCornerVertices;
         public LineTextureMode textureMode;
-        public LineAlignment alignment;
     }
 
     public class TrailRenderer : Renderer
     {
-        public float time = 5f, minVertexDistance = 0.1f, widthMultiplier = 1f;
+        public float time = 5f, minVertexDistance = 0.1f;
         public AnimationCurve widthCurve = new AnimationCurve(new Keyframe(0f, 1f));
         public Color startColor = Color.white, endColor = Color.white;
         public Gradient colorGradient = new Gradient();
@@ -188,22 +184,5 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = (keys ?? new Keyframe[0]).OrderBy(k => k.time).ToArray(); }
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        // Cubic Hermite between the neighbouring keys, clamped outside them.
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 0; i + 1 < keys.Length; i++)
-            {
-                Keyframe a = keys[i], b = keys[i + 1];
-                if (t > b.time) continue;
-                float dt = b.time - a.time;
-                if (dt <= 0f) return b.value;
-                float s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
-                return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * dt * a.outTangent
-                     + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * dt * b.inTangent;
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 }
