@@ -125,7 +125,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffIndex i) => i >= 0 && (int)i < buffs.Length ? buffs[(int)i] : 0;
         public int GetBuffCount(BuffDef d) => d ? GetBuffCount(d.buffIndex) : 0;
-        public bool HasBuff(BuffIndex i) => GetBuffCount(i) > 0;
         public bool HasBuff(BuffDef d) => GetBuffCount(d) > 0;
 
         public void SetBuffCount(BuffIndex i, int count)
@@ -139,9 +138,7 @@ namespace RoR2
             MarkAllStatsDirty();
         }
         public void AddBuff(BuffIndex i) => SetBuffCount(i, GetBuffCount(i) + 1);
-        public void AddBuff(BuffDef d) { if (d) AddBuff(d.buffIndex); }
         public void RemoveBuff(BuffIndex i) => SetBuffCount(i, GetBuffCount(i) - 1);
-        public void RemoveBuff(BuffDef d) { if (d) RemoveBuff(d.buffIndex); }
 
         // A stacking buff gets a stack with its own timer; a non-stacking one refreshes to the longer time.
         public void AddTimedBuff(BuffIndex i, float duration)

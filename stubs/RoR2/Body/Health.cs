@@ -126,7 +126,6 @@ namespace RoR2
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
         public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
-        public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
     }
 
     public struct ProcChainMask { }
@@ -167,7 +166,6 @@ namespace RoR2
     {
         static readonly Dictionary<TeamIndex, List<TeamComponent>> members = new Dictionary<TeamIndex, List<TeamComponent>>();
         static List<TeamComponent> List(TeamIndex t) { if (!members.TryGetValue(t, out var l)) members[t] = l = new List<TeamComponent>(); return l; }
-        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex t) => List(t).AsReadOnly();
 
         TeamIndex team = TeamIndex.None;
         bool listed;

@@ -80,22 +80,12 @@ namespace EntityStates
         public static void PlayAnimationOnAnimator(Animator a, string layerName, string stateName, string rateParam, float duration, float transition = 0f) =>
             Hooks.Run_PlayAnimationOnAnimator_Animator_string_string_string_float_float((an, l, s, p, d, t) =>
             { if (!an) return; an.SetFloat(p, Rate(d)); Play(an, l, s, t); }, a, layerName, stateName, rateParam, duration, transition);
-        public static void PlayAnimationOnAnimator(Animator a, string layerName, int stateHash) =>
-            Hooks.Run_PlayAnimationOnAnimator_Animator_string_int((an, l, h) => Play(an, l, h, 0f), a, layerName, stateHash);
-        public static void PlayAnimationOnAnimator(Animator a, string layerName, int stateHash, int rateParamHash, float duration) =>
-            Hooks.Run_PlayAnimationOnAnimator_Animator_string_int_int_float((an, l, h, p, d) =>
-            { if (!an) return; an.SetFloat(p, Rate(d)); Play(an, l, h, 0f); }, a, layerName, stateHash, rateParamHash, duration);
 
         public void PlayCrossfade(string layerName, string stateName, float crossfadeDuration) =>
             Hooks.Run_PlayCrossfade_string_string_float((self, l, s, c) => Play(self.GetModelAnimator(), l, s, c), this, layerName, stateName, crossfadeDuration);
         public void PlayCrossfade(string layerName, string stateName, string rateParam, float duration, float crossfadeDuration) =>
             Hooks.Run_PlayCrossfade_string_string_string_float_float((self, l, s, p, d, c) =>
             { var an = self.GetModelAnimator(); if (!an) return; an.SetFloat(p, Rate(d)); Play(an, l, s, c); }, this, layerName, stateName, rateParam, duration, crossfadeDuration);
-        public void PlayCrossfade(string layerName, int stateHash, float crossfadeDuration) =>
-            Hooks.Run_PlayCrossfade_string_int_float((self, l, h, c) => Play(self.GetModelAnimator(), l, h, c), this, layerName, stateHash, crossfadeDuration);
-        public void PlayCrossfade(string layerName, int stateHash, int rateParamHash, float duration, float crossfadeDuration) =>
-            Hooks.Run_PlayCrossfade_string_int_int_float_float((self, l, h, p, d, c) =>
-            { var an = self.GetModelAnimator(); if (!an) return; an.SetFloat(p, Rate(d)); Play(an, l, h, c); }, this, layerName, stateHash, rateParamHash, duration, crossfadeDuration);
     }
 
     public class Uninitialized : EntityState { public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any; }

@@ -107,7 +107,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         static readonly List<GameObject> bodies = new List<GameObject>();
-        public static IEnumerable<GameObject> allBodyPrefabs => bodies;
         internal static void Register(IEnumerable<GameObject> prefabs) { foreach (var b in prefabs) if (b && !bodies.Contains(b)) bodies.Add(b); }
         public static GameObject FindBodyPrefab(string bodyName) => bodies.Find(b => b && b.name == bodyName);
     }
@@ -117,7 +116,6 @@ namespace RoR2
         static readonly List<GameObject> masters = new List<GameObject>();
         public static IEnumerable<GameObject> allMasters => masters;
         internal static void Register(IEnumerable<GameObject> prefabs) { foreach (var m in prefabs) if (m && !masters.Contains(m)) masters.Add(m); }
-        public static GameObject FindMasterPrefab(string masterName) => masters.Find(m => m && m.name == masterName);
     }
 
     public static class SurvivorCatalog
@@ -144,7 +142,6 @@ namespace RoR2
             var d = prefab ? effects.Find(e => e.prefab == prefab) : null;
             return d != null ? d.index : EffectIndex.Invalid;
         }
-        public static EffectDef GetEffectDef(EffectIndex index) => (int)index >= 0 && (int)index < effects.Count ? effects[(int)index] : null;
     }
 
     public static class NetworkSoundEventCatalog
@@ -167,7 +164,6 @@ namespace RoR2
     {
         static readonly List<UnlockableDef> defs = new List<UnlockableDef>();
         internal static void Register(IEnumerable<SurvivorDef> list) { foreach (var s in list) if (s && s.unlockableDef && !defs.Contains(s.unlockableDef)) defs.Add(s.unlockableDef); }
-        public static UnlockableDef GetUnlockableDef(string name) => defs.Find(d => d.name == name);
     }
 
     public class SurvivorDef : ScriptableObject
@@ -187,7 +183,6 @@ namespace RoR2
     {
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName => prefab ? prefab.name : null;
         public EffectDef() { }
         public EffectDef(GameObject effectPrefab) { prefab = effectPrefab; }
     }
