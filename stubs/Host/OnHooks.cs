@@ -100,21 +100,11 @@ namespace On.EntityStates
         public delegate void hook_PlayAnimationOnAnimator_Animator_string_int(orig_PlayAnimationOnAnimator_Animator_string_int orig, Animator modelAnimator, string layerName, int animationStateHash);
         static hook_PlayAnimationOnAnimator_Animator_string_int paSI;
         public static event hook_PlayAnimationOnAnimator_Animator_string_int PlayAnimationOnAnimator_Animator_string_int { add => paSI += value; remove => paSI -= value; }
-        public static void Run_PlayAnimationOnAnimator_Animator_string_int(orig_PlayAnimationOnAnimator_Animator_string_int orig, Animator modelAnimator, string layerName, int animationStateHash)
-        {
-            foreach (hook_PlayAnimationOnAnimator_Animator_string_int h in HookList.Of(paSI)) { var inner = orig; orig = (a, l, s) => h(inner, a, l, s); }
-            orig(modelAnimator, layerName, animationStateHash);
-        }
 
         public delegate void orig_PlayAnimationOnAnimator_Animator_string_int_int_float(Animator modelAnimator, string layerName, int animationStateHash, int playbackRateParamHash, float duration);
         public delegate void hook_PlayAnimationOnAnimator_Animator_string_int_int_float(orig_PlayAnimationOnAnimator_Animator_string_int_int_float orig, Animator modelAnimator, string layerName, int animationStateHash, int playbackRateParamHash, float duration);
         static hook_PlayAnimationOnAnimator_Animator_string_int_int_float paSIIF;
         public static event hook_PlayAnimationOnAnimator_Animator_string_int_int_float PlayAnimationOnAnimator_Animator_string_int_int_float { add => paSIIF += value; remove => paSIIF -= value; }
-        public static void Run_PlayAnimationOnAnimator_Animator_string_int_int_float(orig_PlayAnimationOnAnimator_Animator_string_int_int_float orig, Animator modelAnimator, string layerName, int animationStateHash, int playbackRateParamHash, float duration)
-        {
-            foreach (hook_PlayAnimationOnAnimator_Animator_string_int_int_float h in HookList.Of(paSIIF)) { var inner = orig; orig = (a, l, s, p, d) => h(inner, a, l, s, p, d); }
-            orig(modelAnimator, layerName, animationStateHash, playbackRateParamHash, duration);
-        }
 
         // instance EntityState.PlayCrossfade overloads
         public delegate void orig_PlayCrossfade_string_string_float(State self, string layerName, string animationStateName, float crossfadeDuration);
@@ -141,20 +131,10 @@ namespace On.EntityStates
         public delegate void hook_PlayCrossfade_string_int_float(orig_PlayCrossfade_string_int_float orig, State self, string layerName, int animationStateHash, float crossfadeDuration);
         static hook_PlayCrossfade_string_int_float pcSIF;
         public static event hook_PlayCrossfade_string_int_float PlayCrossfade_string_int_float { add => pcSIF += value; remove => pcSIF -= value; }
-        public static void Run_PlayCrossfade_string_int_float(orig_PlayCrossfade_string_int_float orig, State self, string layerName, int animationStateHash, float crossfadeDuration)
-        {
-            foreach (hook_PlayCrossfade_string_int_float h in HookList.Of(pcSIF)) { var inner = orig; orig = (st, l, s, c) => h(inner, st, l, s, c); }
-            orig(self, layerName, animationStateHash, crossfadeDuration);
-        }
 
         public delegate void orig_PlayCrossfade_string_int_int_float_float(State self, string layerName, int animationStateHash, int playbackRateParamHash, float duration, float crossfadeDuration);
         public delegate void hook_PlayCrossfade_string_int_int_float_float(orig_PlayCrossfade_string_int_int_float_float orig, State self, string layerName, int animationStateHash, int playbackRateParamHash, float duration, float crossfadeDuration);
         static hook_PlayCrossfade_string_int_int_float_float pcSIIFF;
         public static event hook_PlayCrossfade_string_int_int_float_float PlayCrossfade_string_int_int_float_float { add => pcSIIFF += value; remove => pcSIIFF -= value; }
-        public static void Run_PlayCrossfade_string_int_int_float_float(orig_PlayCrossfade_string_int_int_float_float orig, State self, string layerName, int animationStateHash, int playbackRateParamHash, float duration, float crossfadeDuration)
-        {
-            foreach (hook_PlayCrossfade_string_int_int_float_float h in HookList.Of(pcSIIFF)) { var inner = orig; orig = (st, l, s, p, d, c) => h(inner, st, l, s, p, d, c); }
-            orig(self, layerName, animationStateHash, playbackRateParamHash, duration, crossfadeDuration);
-        }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the game's health, damage and teams (not the real library): only what the plug-in calls, written from its calls.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -67,12 +67,6 @@ namespace EntityStates
             a.speed = 1f;
             a.CrossFadeInFixedTime(state, fade, a.GetLayerIndex(layer), 0f);
         }
-        static void Play(Animator a, string layer, int hash, float fade)
-        {
-            if (!a) return;
-            a.speed = 1f;
-            a.CrossFadeInFixedTime(hash, fade, a.GetLayerIndex(layer));
-        }
         static float Rate(float duration) => duration > 0f ? 1f / duration : 1f;
 
         public static void PlayAnimationOnAnimator(Animator a, string layerName, string stateName) =>

@@ -19,10 +19,6 @@ namespace UnityEngine
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
     }
 
-    public class Rigidbody : Component
-    {
-    }
-
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -35,7 +31,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public abstract Bounds bounds { get; }
         // Nearest point of the (solid) collider to p; p itself when inside.
         public abstract Vector3 ClosestPoint(Vector3 p);

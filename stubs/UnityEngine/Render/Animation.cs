@@ -61,7 +61,6 @@ namespace UnityEngine
             float cur = GetFloat(name);
             Set(name, dampTime <= 0f ? value : cur + (value - cur) * Mathf.Clamp01(deltaTime / dampTime));
         }
-        public void SetFloat(int id, float value) => values[id] = value;
         public float GetFloat(string name) => Get<float>(StringToHash(name));
         public void SetBool(string name, bool value) => Set(name, value);
 
