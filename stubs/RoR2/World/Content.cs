@@ -33,7 +33,6 @@ namespace RoR2
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> items = new List<T>();
-        public int Length => items.Count;
         public void Add(T[] assets) { if (assets != null) items.AddRange(assets); }
         public T[] ToArray() => items.ToArray();
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
