@@ -72,7 +72,7 @@ namespace Rei.Example
             var cm = master.AddComponent<CharacterMaster>();
             cm.teamIndex = TeamIndex.Player;
             cm.bodyPrefab = BodyCatalog.FindBodyPrefab("ReiBody");
-            host.Rei = cm.SpawnBody(Vector3.up, Quaternion.identity); // the body's centre, a metre above the ground
+            host.Rei = cm.SpawnBody(Vector3.zero, Quaternion.identity);
             var enemy = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
             enemy.teamIndex = TeamIndex.Monster;
             enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
