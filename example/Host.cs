@@ -66,18 +66,9 @@ namespace Rei.Example
             SceneCatalog.mostRecentSceneDef = scene;
             var nodes = host.Stage.gameObject.AddComponent<SceneInfo>().groundNodes = ScriptableObject.CreateInstance<RoR2.Navigation.NodeGraph>();
             for (int x = -100; x <= 100; x += 5) for (int z = -100; z <= 100; z += 5) nodes.nodePositions.Add(new Vector3(x, 0f, z));
-            var master = new GameObject("ReiMaster");
-            master.AddComponent<PlayerCharacterMasterController>();
-            master.AddComponent<Inventory>();
-            var cm = master.AddComponent<CharacterMaster>();
-            cm.teamIndex = TeamIndex.Player;
-            cm.bodyPrefab = BodyCatalog.FindBodyPrefab("ReiBody");
-            host.Rei = cm.SpawnBody(Vector3.zero, Quaternion.identity);
-            var enemy = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
-            enemy.teamIndex = TeamIndex.Monster;
-            enemy.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
-            host.Target = enemy.SpawnBody(new Vector3(0f, 0f, 4f), Quaternion.Euler(0f, 180f, 0f));
-            host.roots.AddRange(new[] { run.gameObject, ground, master, enemy.gameObject, host.Stage.gameObject, host.Rei.gameObject, host.Target.gameObject });
+            host.Rei = host.Player("ReiMaster", BodyCatalog.FindBodyPrefab("ReiBody"), Vector3.zero);
+            host.Target = host.Monster(new Vector3(0f, 0f, 4f));
+            host.roots.AddRange(new[] { run.gameObject, ground, host.Stage.gameObject });
             // The player's HUD following Rei, with its main container, four skill icons and camera rig, as the game makes it.
             var hud = new GameObject("HUD").AddComponent<RoR2.UI.HUD>();
             hud.targetBodyObject = host.Rei.gameObject;
@@ -250,10 +241,7 @@ namespace Rei.Example
             run.loopClearCount = run.stageClearCount / 5;
             SceneCatalog.mostRecentSceneDef = ScriptableObject.CreateInstance<SceneDef>();
             SceneCatalog.mostRecentSceneDef.baseSceneName = scene;
-            var master = Rei.master;
-            UnityEngine.Object.Destroy(Rei.gameObject);
-            Rei = master.SpawnBody(Vector3.zero, Quaternion.identity);
-            roots.Add(Rei.gameObject);
+            Respawn();
         }
 
         // A setting changed as a config manager does in game: the entry's value (saved to the .cfg file).
@@ -282,15 +270,34 @@ namespace Rei.Example
         CharacterBody Ally()
         {
             if (ally) return ally;
-            var master = new GameObject("AllyMaster");
-            master.AddComponent<PlayerCharacterMasterController>().displayName = "Ally";
+            ally = Player("AllyMaster", UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion(), new Vector3(2f, 0f, 0f));
+            ally.master.playerCharacterMasterController.displayName = "Ally";
+            return ally;
+        }
+
+        // A player's master (with its inventory) and the body it spawns.
+        CharacterBody Player(string name, GameObject bodyPrefab, Vector3 at)
+        {
+            var master = new GameObject(name);
+            master.AddComponent<PlayerCharacterMasterController>();
             master.AddComponent<Inventory>();
             var cm = master.AddComponent<CharacterMaster>();
             cm.teamIndex = TeamIndex.Player;
-            cm.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
-            ally = cm.SpawnBody(new Vector3(2f, 0f, 0f), Quaternion.identity);
-            roots.AddRange(new[] { master, ally.gameObject });
-            return ally;
+            cm.bodyPrefab = bodyPrefab;
+            var body = cm.SpawnBody(at, Quaternion.identity);
+            roots.AddRange(new[] { master, body.gameObject });
+            return body;
+        }
+
+        // A monster's master and the enemy body (the game's Lemurian) it spawns, facing Rei's start.
+        CharacterBody Monster(Vector3 at)
+        {
+            var master = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
+            var body = master.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f));
+            roots.AddRange(new[] { master.gameObject, body.gameObject });
+            return body;
         }
 
         // A hit outside the skills (an item's proc, an enemy's attack) from one body on another.
@@ -301,13 +308,9 @@ namespace Rei.Example
         public readonly List<CharacterBody> Enemies = new List<CharacterBody>();
         public CharacterBody Enemy(Vector3 at)
         {
-            var master = new GameObject("EnemyMaster").AddComponent<CharacterMaster>();
-            master.teamIndex = TeamIndex.Monster;
-            master.bodyPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Lemurian/LemurianBody.prefab").WaitForCompletion();
-            var body = master.SpawnBody(at, Quaternion.Euler(0f, 180f, 0f));
+            var body = Monster(at);
             body.name = $"LemurianBody#{Enemies.Count + 2}";
             Enemies.Add(body);
-            roots.AddRange(new[] { master.gameObject, body.gameObject });
             return body;
         }
 

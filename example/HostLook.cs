@@ -53,12 +53,18 @@ namespace Rei.Example
         void NextStage(int cleared)
         {
             Run.instance.stageClearCount = cleared;
+            Respawn();
+            Console.WriteLine($"[stage] {cleared} cleared, run time {Run.instance.GetRunStopwatch():0.#} s");
+        }
+
+        // Rei's master spawns her body anew, as on entering a stage, and the player's camera follows it.
+        void Respawn()
+        {
             var master = Rei.master;
             UnityEngine.Object.Destroy(Rei.gameObject);
             Rei = master.SpawnBody(Vector3.zero, Quaternion.identity);
             roots.Add(Rei.gameObject);
             PlayerCamera(this);
-            Console.WriteLine($"[stage] {cleared} cleared, run time {Run.instance.GetRunStopwatch():0.#} s");
         }
 
         // spawnai: the catalogue's monster master for Rei's body, spawned as an enemy.
