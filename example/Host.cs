@@ -42,7 +42,7 @@ namespace Rei.Example
             GlobalEventManager.onCharacterDeathGlobal += r => Console.WriteLine($"[death] {r.victimBody?.name}");
             Plugin = new GameObject("BepInEx_Manager").AddComponent<HenryPlugin>();
             var cfg = Plugin.Config.ConfigFilePath;
-            Console.WriteLine($"[config] {File.ReadAllLines(cfg).Count(l => l.Contains(" = "))} settings bound, saved to {cfg}");
+            Console.WriteLine($"[config] {File.ReadAllLines(cfg).Count(l => !l.StartsWith("#") && l.Contains(" = "))} settings bound, saved to {cfg}");
             ContentManager.LoadContent();
             var survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.cachedName == "ReiBody");
             Console.WriteLine($"[survivor] {Language.GetString(survivor.displayNameToken)}: {Language.GetString(survivor.descriptionToken).Split('<')[0]}");

@@ -56,6 +56,11 @@ namespace EvriNia.Survivors.Rei
             { ReiCue.Finisher,    new Rule(0.60f, 35f,  false) },
             { ReiCue.Chest,       new Rule(0.55f, 25f,  false) },
             { ReiCue.Whiff,       new Rule(0.80f, 20f,  false) },
+            { ReiCue.RushStart,   new Rule(1.00f,  0f,  true)  },
+            { ReiCue.RushLow,     new Rule(1.00f,  0f,  true)  },
+            { ReiCue.RushFail,    new Rule(1.00f,  0f,  true)  },
+            { ReiCue.RushFinale,  new Rule(1.00f,  0f,  true)  },
+            { ReiCue.Fast,        new Rule(0.50f, 60f,  false) },
         };
 
         // Minimum gap between any two of his lines, scaled by the voice frequency setting.

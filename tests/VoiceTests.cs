@@ -44,22 +44,17 @@ namespace Rei.Tests
             finally { Defaults(host); }
         }
 
-        // The trial and skating cues index their own groups too, but the chatter's Rules table lacks them: it leaves them.
-        [Theory]
-        [InlineData(ReiCue.RushStart, "Think I found its weak spot.")]
-        [InlineData(ReiCue.RushLow, "Gotta reach the weakpoint before it heats up.")]
-        [InlineData(ReiCue.RushFail, "Agh! Gotta move faster!")]
-        [InlineData(ReiCue.RushFinale, "ENOUGH!!")]
-        [InlineData(ReiCue.Fast, "Gotta go fast.")]
-        public void CuesWithoutARule_IndexTheirGroup_AndStaySilent(ReiCue cue, string anchor)
+        // A Remnant Trial started by the plug-in's own timer (60-180 s in) has Rei say a line of the RushStart group.
+        [Fact]
+        public void TrialStart_PlaysARushStartLine_WithItsSubtitle()
         {
-            Assert.Contains(ReiLines.ByCue[(int)cue], l => l.text == anchor);
             using var host = Awake();
             try
             {
-                host.Do("cuereq " + cue);
-                host.Do("wait 60");
-                Assert.Empty(Chat.lines);
+                var rush = host.Rei.GetComponent<ReiRemnantRush>();
+                for (int i = 0; i < 200 && rush.phase != ReiRemnantRush.Phase.Trial; i++) { Chat.lines.Clear(); host.Do("wait 60"); }
+                var line = ReiLines.ByCue[(int)ReiCue.RushStart].Single(l => l.text == Said);
+                Assert.Contains(line.ev, Util.playedSounds);
             }
             finally { Defaults(host); }
         }
