@@ -14,7 +14,7 @@ namespace Rei.Tests
         static void Go(Host host, string cmd, Vector3 v) => host.Do(FormattableString.Invariant($"{cmd} {v.x} {v.y} {v.z}"));
 
         // Waits (60 frames a second) until the plug-in's own timer starts a trial; the first comes 60-180 s in.
-        static ReiRemnantRush WaitTrial(Host host)
+        internal static ReiRemnantRush WaitTrial(Host host)
         {
             var rush = host.Rei.GetComponent<ReiRemnantRush>();
             for (int i = 0; i < 200 && rush.phase != ReiRemnantRush.Phase.Trial; i++) host.Do("wait 60");

@@ -51,8 +51,7 @@ namespace Rei.Tests
             using var host = Awake();
             try
             {
-                var rush = host.Rei.GetComponent<ReiRemnantRush>();
-                for (int i = 0; i < 200 && rush.phase != ReiRemnantRush.Phase.Trial; i++) { Chat.lines.Clear(); host.Do("wait 60"); }
+                TrialTests.WaitTrial(host);
                 var line = ReiLines.ByCue[(int)ReiCue.RushStart].Single(l => l.text == Said);
                 Assert.Contains(line.ev, Util.playedSounds);
             }
