@@ -427,8 +427,8 @@ namespace EvriNia.Survivors.Rei
                 return false;
             }
 
-            // Ease toward the move speed (at least the wall minimum speed) at a constant rate.
-            wallSpeed = Mathf.MoveTowards(wallSpeed, Mathf.Max(characterBody.moveSpeed, WallMinSpeed), 1.5f * dt);
+            // Ease toward the move speed at a constant rate; a slowed body runs out of speed.
+            wallSpeed = Mathf.MoveTowards(wallSpeed, characterBody.moveSpeed, 1.5f * dt);
             if (wallSpeed < WallMinSpeed * WallKeepFrac)
             {
                 EndWallrun(0.4f);
@@ -469,8 +469,8 @@ namespace EvriNia.Survivors.Rei
             if (characterDirection) characterDirection.forward = along;
             skate.heading = along;
             skate.wallNormal = wallNormal;
-            // Lean toward the wall side.
-            float want = Vector3.Dot(Vector3.Cross(Vector3.up, along), -wallNormal) > 0f ? -1f : 1f;
+            // Lean toward the wall side (turn is positive to the right).
+            float want = Vector3.Dot(Vector3.Cross(Vector3.up, along), -wallNormal) > 0f ? 1f : -1f;
             skate.turn = Mathf.MoveTowards(skate.turn, want, dt * 6f);
             return true;
         }
