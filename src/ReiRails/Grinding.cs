@@ -100,7 +100,9 @@ namespace ReiRails
             // no rails at all: nothing to ride, forget every rider
             if (GrindRail.All.Count == 0)
             {
-                // This also drops state for motors that were riding rails since destroyed.
+                // This also drops state for motors that were riding rails since destroyed, and
+                // announces the end of each ride still on.
+                foreach (var kv in state) if (kv.Value.on) onGrindChanged?.Invoke(kv.Key, false);
                 if (state.Count > 0) state.Clear();
                 return false;
             }
