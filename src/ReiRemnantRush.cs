@@ -686,6 +686,8 @@ namespace EvriNia.Survivors.Rei
             if (c) c.Shatter(finished);
             // The gain is capped. For example, 7 s + 4.5 s gives 10 s at tier 0, not 11.5.
             timer = Mathf.Min(maxTime, timer + perPoint);
+            // The ticks go on from the new second.
+            lastPulse = Mathf.CeilToInt(timer);
             lastGain = Time.time;
 
             Util.PlaySound(finished ? "Play_Rei_Trial_BreakFinal" : "Play_Rei_Trial_Break", gameObject);
