@@ -18,6 +18,8 @@ namespace EvriNia.Survivors.Rei.SkillStates
         public const float Range         = 60f;
 
         const float fireTime = 0.12f;              // the proven hit1, unscaled
+        const float ClipWeight = 1.4f;             // the clip plays this much slower than its length
+        const float LockFraction = 0.9f;           // share of the swing that only Skill priority cancels
         public int swingIndex;
         public void SetStep(int i) => swingIndex = i;
 
@@ -53,7 +55,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
             PlayCrossfade("FullBody, Override",
                 "Rei_Attack_" + SetName[set] + "_" + ("ABC"[i]),
-                "Slash.playbackRate", ClipLength[set, i] * Damage / attackSpeedStat, 0.04f);
+                "Slash.playbackRate", ClipLength[set, i] * ClipWeight / attackSpeedStat, 0.04f);
 
             var modelT = GetModelTransform();
             blade = modelT ? modelT.GetComponent<ReiBlade>() : null;
@@ -135,7 +137,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
         }
 
         public override EntityStates.InterruptPriority GetMinimumInterruptPriority()
-            => fixedAge < duration * FinisherDamage ? EntityStates.InterruptPriority.Skill : EntityStates.InterruptPriority.Any;
+            => fixedAge < duration * LockFraction ? EntityStates.InterruptPriority.Skill : EntityStates.InterruptPriority.Any;
 
         // The needles are fired on a clock, not all at once.
         const float NeedleGap = 0.07f;     // ~4 frames a-piece
