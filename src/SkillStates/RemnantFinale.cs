@@ -387,12 +387,13 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 cam.End();
                 cam = null;
             }
-            if (anim) anim.speed = 1f;
             // Restores collisions even when the state ends before the hop-out.
             if (isAuthority && characterMotor) characterMotor.Motor.SetMovementCollisionsSolvingActivation(true);
             // A finisher that never landed fires on exit, so the authority always deals the final
             // hit and refills stock.
             if (!struck && isAuthority) Strike();
+            // After the strike, whose hit-freeze no FixedUpdate will release now.
+            if (anim) anim.speed = 1f;
             if (blade)
             {
                 blade.SetTrail(true, true, false);
