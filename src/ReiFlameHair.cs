@@ -22,6 +22,8 @@ namespace EvriNia.Survivors.Rei
         /// materials.
         /// </summary>
         int style = -1;
+        /// <summary>The blank emission texture, made once and shared by every solid material.</summary>
+        static Texture2D white;
 
         readonly List<Vector3> v = new List<Vector3>();
         readonly List<Vector3> nrm = new List<Vector3>();
@@ -66,9 +68,12 @@ namespace EvriNia.Survivors.Rei
                     m.SetColor("_Color", col);
                     m.SetFloat("_Smoothness", 0.2f);
                     m.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
-                    var white = new Texture2D(2, 2);
-                    white.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
-                    white.Apply();
+                    if (!white)
+                    {
+                        white = new Texture2D(2, 2);
+                        white.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
+                        white.Apply();
+                    }
                     m.SetTexture("_EmTex", white);
                     m.SetColor("_EmColor", em);
                     m.SetFloat("_EmPower", 1f);
@@ -79,6 +84,13 @@ namespace EvriNia.Survivors.Rei
                     Solid(Color.white, new Color(0.30f, 0.28f, 0.34f)), };
             }
             if (mr) mr.sharedMaterials = mats;
+        }
+
+        // The mesh and materials are this hair's own, so they go with it.
+        void OnDestroy()
+        {
+            if (mesh) Destroy(mesh);
+            if (mats != null) foreach (var m in mats) if (m) Destroy(m);
         }
 
         public void Show(bool on) { if (mr && mr.enabled != on) mr.enabled = on; }
