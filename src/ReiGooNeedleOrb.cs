@@ -21,8 +21,6 @@ namespace EvriNia.Survivors.Rei
 
         public override void Begin()
         {
-            // The base spawns the needle's orb effect.
-            base.Begin();
             // Flight time never drops below MinFlight. At speed 90 a target 6 units away would
             // take about 0.067s, so the flight is raised to 0.14s (0.22s when full).
             duration = Mathf.Max(MinFlight(full), distanceToTarget / speed);
