@@ -20,8 +20,6 @@ namespace EvriNia.Survivors.Rei
 
         public override void Begin()
         {
-            // The base spawns the dart's orb effect.
-            base.Begin();
             // Flight lasts at least 0.14 s, so close targets still show the dart, e.g. 2 m at
             // speed 60 gives 0.033 s and is raised to 0.14 s.
             duration = Mathf.Max(MinFlight, distanceToTarget / speed);

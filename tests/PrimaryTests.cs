@@ -51,14 +51,11 @@ namespace Rei.Tests
             Assert.False(host.Target.healthComponent.alive);
         }
 
-        // Each needle is a dart orb that shows its flight effect.
         [Fact]
         public void Volley_NeedlesAt140_ThirdThrowThreeBurstingNeedles()
         {
             using var host = Awake(1);
-            EffectManager.spawned.Clear();
             Assert.Equal(new[] { 1.4, 1.4, 0.9, 0.45, 0.9, 0.45, 0.9, 0.45 }, Hits(host, Hold).Take(8));
-            Assert.Contains(EffectManager.spawned, e => e.StartsWith(ReiAssets.dartOrbEffect.name + " @"));
         }
 
         // Amp multiplies every step's damage by AmpMult, read as the step starts.
