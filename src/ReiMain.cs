@@ -41,7 +41,7 @@ namespace EvriNia.Survivors.Rei
         private float stuckTimer;
         private float restTimer;
         private Animator paramAnim;
-        private bool has097;
+        private bool hasWallride;
         private bool hasGrind;
         private float coastSpeed = -1f;
 
@@ -160,10 +160,10 @@ namespace EvriNia.Survivors.Rei
             Vector3 baseDir;
             if (beforeSpeed > 0.5f)
             {
-                Vector3 since = before / beforeSpeed;
+                Vector3 beforeDir = before / beforeSpeed;
                 baseDir = wish.sqrMagnitude > 0.01f
-                    ? Vector3.Slerp(since, wish.normalized, grounded ? GroundJumpTurn : AirJumpTurn)
-                    : since;
+                    ? Vector3.Slerp(beforeDir, wish.normalized, grounded ? GroundJumpTurn : AirJumpTurn)
+                    : beforeDir;
             }
             else
                 baseDir = impulseSpeed > 0.01f ? impulse / impulseSpeed : Vector3.zero;
@@ -373,19 +373,18 @@ namespace EvriNia.Survivors.Rei
                     characterMotor.jumpCount = 0;  // jumping off the start refreshes the air jump
                     skate.SyncJumps(0);
                 }
-                skate.Event(64);
+                skate.Event(ReiSkateController.EvWallStart);
             }
             else
             {
                 // Hold the same wall side for the whole run: re-probe toward the wall and end the
                 // run when it ends or becomes too flat.
-                Vector3 probeOrigin = origin;
                 Vector3 inward = -wallNormal;
                 // The keep probe reaches 1 unit further and allows slightly flatter normals (0.55)
                 // than the start probe (0.5), so small bumps don't end the run.
                 float keepReach = reach + 1f;
                 RaycastHit keep;
-                if (!Physics.Raycast(probeOrigin, inward, out keep, keepReach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+                if (!Physics.Raycast(origin, inward, out keep, keepReach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     || Mathf.Abs(keep.normal.y) > 0.55f)
                 {
                     EndWallrun(0.1f);       // wall ended on this side
@@ -450,7 +449,7 @@ namespace EvriNia.Survivors.Rei
                 // air jump.
                 characterMotor.jumpCount = thisWallRefreshed ? 1 : characterMotor.jumpCount + 1;
                 skate.SyncJumps(characterMotor.jumpCount);
-                skate.Event(32);  // wall-jump
+                skate.Event(ReiSkateController.EvWallKick);  // wall-jump
                 skate.heading = (along * wallSpeed + wallNormal * 10f).normalized;
                 EndWallrun(WallLetGoGrace);  // the hop ends the run
                 return true;
@@ -487,21 +486,21 @@ namespace EvriNia.Survivors.Rei
             bool coasting = coastSpeed > 0.5f;
             bool driving = (wallish || coasting);
 
-            // A controller without the 0.9.7 parameters still gets the base locomotion.
+            // A controller without these parameters still gets the base locomotion.
             if (paramAnim != animator)
             {
                 paramAnim = animator;
-                has097 = false;
+                hasWallride = false;
                 hasGrind = false;
                 foreach (AnimatorControllerParameter p in animator.parameters)
                 {
-                    if (p.name == "reiWallride") has097 = true;
+                    if (p.name == "reiWallride") hasWallride = true;
                     if (p.name == "reiGrind") hasGrind = true;
                 }
             }
             if (hasGrind) animator.SetBool("reiGrind", skate.grinding);
-            bool wallPose = has097 && ReiConfig.WallSlidePose.Value;
-            if (has097) animator.SetBool("reiWallride", wallish && wallPose);
+            bool wallPose = hasWallride && ReiConfig.WallSlidePose.Value;
+            if (hasWallride) animator.SetBool("reiWallride", wallish && wallPose);
             // Which side the wall is on, relative to the facing.
             if (wallPose && wallish && skate.wallNormal.sqrMagnitude > 0.5f)
             {
@@ -551,7 +550,7 @@ namespace EvriNia.Survivors.Rei
 
             restTimer = rest ? restTimer + Time.deltaTime : 0f;
             // Rest shows only after 6 s of continuous stillness.
-            if (has097) animator.SetBool("reiRest", restTimer > 6f);
+            if (hasWallride) animator.SetBool("reiRest", restTimer > 6f);
 
             // Rate-limited dump of the current animation state and layer weights.
             if (ReiConfig.AnimDebug.Value && isAuthority && moving && (debugTimer -= Time.deltaTime) <= 0f)

@@ -68,7 +68,7 @@ namespace EvriNia.Survivors.Rei
             {
                 body = Id(body.gameObject),
                 // Momentum ranges 0-1.5 and is packed into a byte.
-                momentum = (byte)Mathf.Clamp(Mathf.RoundToInt(s.momentum / 1.5f * 255f), 0, 255),
+                momentum = (byte)Mathf.Clamp(Mathf.RoundToInt(s.momentum / ReiSkateController.MaxOverspeed * 255f), 0, 255),
                 overdrive = (byte)Mathf.Clamp(Mathf.RoundToInt(s.overdrive * 255f), 0, 255),
                 turn = (sbyte)Mathf.Clamp(Mathf.RoundToInt(s.turn * 127f), -127, 127),
                 flags = (byte)((s.wallrunning ? 1 : 0) | (s.ampTimer > 0f ? 2 : 0) | (s.ampWaveTimer > 0f ? 4 : 0) | (s.grinding ? 8 : 0)),
@@ -208,7 +208,7 @@ namespace EvriNia.Survivors.Rei
                 if (!b || b.hasEffectiveAuthority) return; // our own client-side predicted copy
                 ReiSkateController s = go.GetComponent<ReiSkateController>();
                 // Reverses the packing in SendSkate. The flag bits must match the layout there.
-                if (s) s.ApplyRemote(momentum / 255f * 1.5f, overdrive / 255f, turn / 127f,
+                if (s) s.ApplyRemote(momentum / 255f * ReiSkateController.MaxOverspeed, overdrive / 255f, turn / 127f,
                     (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0, wallNormal, wallPoint, events, (flags & 8) != 0);
             }
         }

@@ -725,13 +725,13 @@ namespace EvriNia.Survivors.Rei
                     rootObject = gameObject
                 }, false);
 
-            GenericSkill secondary = Special;
-            if (secondary && strikeSkillDef)
+            GenericSkill special = Special;
+            if (special && strikeSkillDef)
             {
                 // Replaces the special with the strike at one charge until EndReady removes the
                 // override.
-                secondary.SetSkillOverride(this, strikeSkillDef, GenericSkill.SkillOverridePriority.Contextual);
-                secondary.stock = 1;
+                special.SetSkillOverride(this, strikeSkillDef, GenericSkill.SkillOverridePriority.Contextual);
+                special.stock = 1;
             }
             if (ReiAssets.strikeIndicator)
                 indicator = new Indicator(gameObject, ReiAssets.strikeIndicator);
@@ -763,9 +763,9 @@ namespace EvriNia.Survivors.Rei
         private void EndReady()
         {
             phase = Phase.Idle;
-            GenericSkill secondary = Special;
-            if (secondary && strikeSkillDef)
-                secondary.UnsetSkillOverride(this, strikeSkillDef, GenericSkill.SkillOverridePriority.Contextual);
+            GenericSkill special = Special;
+            if (special && strikeSkillDef)
+                special.UnsetSkillOverride(this, strikeSkillDef, GenericSkill.SkillOverridePriority.Contextual);
             if (indicator != null) { indicator.active = false; indicator.SetVisualizerInstantiated(false); indicator = null; }
             // Cleared so no stale lock survives into the next Ready phase.
             lockTarget = null;
