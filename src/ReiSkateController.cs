@@ -74,7 +74,7 @@ namespace EvriNia.Survivors.Rei
         SkillLocator skills;
         public void SyncJumps(int jc) { lastJumpCount = jc; }
 
-        public void ApplyRemote(float mom, float od, float trn, bool wall, bool amped, bool amped2, Vector3 wn, Vector3 wp, byte events, bool grind = false)
+        public void ApplyRemote(float mom, float od, float trn, bool wall, bool amped, bool ampedWave, Vector3 wn, Vector3 wp, byte events, bool grind = false)
         {
             // Events play before the new state is applied, so the jump clip choice reads the
             // momentum held before this snapshot.
@@ -89,7 +89,7 @@ namespace EvriNia.Survivors.Rei
             momentum = mom; overdrive = od; turn = trn; wallrunning = wall; wallNormal = wn; wallPoint = wp;
             // A synced stack must keep its window alive here, or a remote copy could never show a second stack.
             if (amped) ampTimer = Mathf.Max(ampTimer, 0.35f);
-            if (amped2) ampWaveTimer = Mathf.Max(ampWaveTimer, 0.35f);
+            if (ampedWave) ampWaveTimer = Mathf.Max(ampWaveTimer, 0.35f);
         }
 
         void NetSync()
@@ -296,10 +296,10 @@ namespace EvriNia.Survivors.Rei
                 {
                     grindLean = Mathf.MoveTowards(grindLean, lean, 4f * Time.deltaTime);
                     // Ride the rail and face along it.
-                    Vector3 hip = railDir; hip.y = 0f;
-                    if (hip.sqrMagnitude > 0.01f)
+                    Vector3 flatDir = railDir; flatDir.y = 0f;
+                    if (flatDir.sqrMagnitude > 0.01f)
                     {
-                        heading = hip.normalized;
+                        heading = flatDir.normalized;
                         if (body.characterDirection) body.characterDirection.forward = heading;
                     }
                     // Rail speed only raises momentum: an absorbed speed of 14 gives 0.5, and 28
@@ -417,8 +417,8 @@ namespace EvriNia.Survivors.Rei
             {
                 // The travel direction is laid onto the ground plane. Its dot with down is the
                 // sine of the slope along the path, e.g. 0.5 on a 30° descent.
-                Vector3 uphill = Vector3.ProjectOnPlane(horiz / horizSpeed, motor.estimatedGroundNormal).normalized;
-                slope = Vector3.Dot(uphill, Vector3.down);   // >0 downhill
+                Vector3 travelDir = Vector3.ProjectOnPlane(horiz / horizSpeed, motor.estimatedGroundNormal).normalized;
+                slope = Vector3.Dot(travelDir, Vector3.down);   // >0 downhill
             }
 
             // Momentum is built only by sustained travel and trimmed on stop.
@@ -778,7 +778,7 @@ namespace EvriNia.Survivors.Rei
                 bool wantTracker = (skills.special.skillDef && skills.special.skillDef.skillName == "ReiNeedle" && skills.special.stock > 0)
                     || (skills.primary && skills.primary.skillDef && skills.primary.skillDef.skillName == "ReiVolley");
                 // Written only on change, and only the authority toggles it.
-                if (((Behaviour)tracker).enabled != wantTracker) ((Behaviour)tracker).enabled = wantTracker;
+                if (tracker.enabled != wantTracker) tracker.enabled = wantTracker;
             }
 
             // ---- speed FOV (authority only) ----

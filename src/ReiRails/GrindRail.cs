@@ -167,8 +167,7 @@ namespace ReiRails
                     // This is the previous normal minus its component along the new tangent, d x
                     // (n x d) = n - d(d·n). Each ring's normal therefore stays as close as
                     // possible to the last one.
-                    Vector3 v = Vector3.Cross(d, Vector3.Cross(prevNormal, d));
-                    up = v.normalized;
+                    up = Vector3.Cross(d, Vector3.Cross(prevNormal, d)).normalized;
                 }
                 Vector3 normal = up;
                 if (normal.sqrMagnitude < 1e-6f) normal = Vector3.right;

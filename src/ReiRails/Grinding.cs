@@ -236,7 +236,7 @@ namespace ReiRails
                     // pick the travel direction from the line itself, not from where your velocity happens to
                     // point: the line often doubles back over itself, so a velocity test flips you the wrong
                     // way on a U.
-                    Vector3 here = next.Point(nextS, out Vector3 nextT);
+                    next.Point(nextS, out Vector3 nextT);
                     g.dir = Vector3.Dot(nextT, headedAt) >= 0 ? 1f : -1f;
                     g.speed = carry;
                 }
@@ -251,12 +251,12 @@ namespace ReiRails
             }
 
             // the velocity that puts your feet on the curve this frame
-            Vector3 target2 = rail.Point(g.s, out tangent) + Vector3.up * FootOffset;
+            Vector3 feetTarget = rail.Point(g.s, out tangent) + Vector3.up * FootOffset;
 
             // Displacement divided by dt moves the feet onto the curve in one step. The dt floor
             // avoids dividing by zero.
             float inv = 1f / Mathf.Max(dt, .001f);
-            Vector3 vel = (target2 - feet) * inv;
+            Vector3 vel = (feetTarget - feet) * inv;
 
             if (g.blend < 1f)
             {
@@ -264,7 +264,7 @@ namespace ReiRails
                 // This smoothstep eases the catch-up fraction from .25 to 1 over 0.2 s from blend
                 // 0, or about 0.12 s when AttachTo starts at .4.
                 float e = g.blend * g.blend * (3f - 2f * g.blend);
-                vel = (Vector3.Lerp(feet + g.lastVel * dt, target2, Mathf.Lerp(.25f, 1f, e)) - feet) * inv;
+                vel = (Vector3.Lerp(feet + g.lastVel * dt, feetTarget, Mathf.Lerp(.25f, 1f, e)) - feet) * inv;
             }
 
             // don't let one frame's noise shove you around
