@@ -156,7 +156,7 @@ namespace EvriNia.Survivors.Rei
                 return;
             }
             CharacterMotor m = body ? body.characterMotor : null;
-            bool grounded = (bool)m && m.isGrounded;
+            bool grounded = m && m.isGrounded;
             switch (a)
             {
                 case Anim.Interact:
@@ -202,7 +202,7 @@ namespace EvriNia.Survivors.Rei
         /// A state is playable only when the override layer resolved and contains it, so a missing
         /// clip is silently skipped.
         /// </summary>
-        private bool Has(string state) { return (bool)GetAnim() && overrideLayer >= 0 && anim.HasState(overrideLayer, Animator.StringToHash(state)); }
+        private bool Has(string state) { return GetAnim() && overrideLayer >= 0 && anim.HasState(overrideLayer, Animator.StringToHash(state)); }
 
         private void Play(string state, float duration, float fade)
         {
@@ -216,7 +216,7 @@ namespace EvriNia.Survivors.Rei
         private bool OverrideFree()
         {
             Animator a = GetAnim();
-            if ((bool)a && overrideLayer >= 0)
+            if (a && overrideLayer >= 0)
             {
                 if (a.GetCurrentAnimatorStateInfo(overrideLayer).IsName("BufferEmpty"))
                 {
@@ -261,7 +261,7 @@ namespace EvriNia.Survivors.Rei
             {
                 return false;
             }
-            Survivors.Rei.ReiLines.Line[] list = Survivors.Rei.ReiLines.ByCue[(int)cue];
+            ReiLines.Line[] list = ReiLines.ByCue[(int)cue];
             if (list.Length == 0)
             {
                 return false;
@@ -269,7 +269,7 @@ namespace EvriNia.Survivors.Rei
             float now = Time.time;
             // The floor keeps Gap / freq and cooldown / freq finite: at 0.05, Gap becomes 220 s. A
             // setting of exactly 0 is checked separately below.
-            float freq = Mathf.Max(0.05f, Survivors.Rei.ReiConfig.VoiceFrequency.Value);
+            float freq = Mathf.Max(0.05f, ReiConfig.VoiceFrequency.Value);
             // Death skips both the alive check and the talking-over check, so it can cut into a
             // line already playing.
             bool dead = cue == ReiCue.Death;   // the one event that happens while he is down
@@ -288,7 +288,7 @@ namespace EvriNia.Survivors.Rei
             int last, idx;
             // Every refusal here, a zero frequency included, hands off to the cue's fallback emote
             // if it has one, rolled at 65%.
-            if (Survivors.Rei.ReiConfig.VoiceFrequency.Value <= 0f
+            if (ReiConfig.VoiceFrequency.Value <= 0f
                 || (!r.force && now < nextAny)
                 || (nextCue.TryGetValue(cue, out t) && now < t)
                 || UnityEngine.Random.value > Mathf.Clamp01(r.chance * freq))
@@ -372,7 +372,7 @@ namespace EvriNia.Survivors.Rei
             else
             {
                 CharacterMotor m = body.characterMotor;   // occasional happy emote for kills made in the air
-                if ((bool)m && !m.isGrounded) { ServerEmote(Emote.Happy, 0.10f, 6f); }
+                if (m && !m.isGrounded) { ServerEmote(Emote.Happy, 0.10f, 6f); }
             }
         }
 
@@ -405,16 +405,16 @@ namespace EvriNia.Survivors.Rei
             {
                 if (idx >= 0 && idx < EmoteEv.Length)
                 {
-                    Survivors.Rei.ReiVoice.Play(gameObject, EmoteEv[idx], 1f, 0.4f);
+                    ReiVoice.Play(gameObject, EmoteEv[idx], 1f, 0.4f);
                 }
                 return;
             }
             // Cue and index come from the network, so both are range-checked before indexing.
-            if (cue >= Survivors.Rei.ReiLines.ByCue.Length || idx < 0)
+            if (cue >= ReiLines.ByCue.Length || idx < 0)
             {
                 return;
             }
-            Survivors.Rei.ReiLines.Line[] list = Survivors.Rei.ReiLines.ByCue[cue];
+            ReiLines.Line[] list = ReiLines.ByCue[cue];
             if (idx >= list.Length)
             {
                 return;
@@ -422,12 +422,12 @@ namespace EvriNia.Survivors.Rei
             // Set before the mute check, so a client with voice lines off still knows when he is
             // speaking.
             speakingUntil = Time.time + Duration(list[idx].text);
-            if (!Survivors.Rei.ReiConfig.VoiceLines.Value)
+            if (!ReiConfig.VoiceLines.Value)
             {
                 return;
             }
             Util.PlaySound(list[idx].ev, gameObject);   // played on the speaker = spatialized
-            if (Survivors.Rei.ReiConfig.VoiceSubtitles.Value)
+            if (ReiConfig.VoiceSubtitles.Value)
             {
                 Chat.AddMessage("<color=#7fe9ff>Rei:</color> <i>" + list[idx].text + "</i>");
             }
@@ -504,7 +504,7 @@ namespace EvriNia.Survivors.Rei
             }
             cancelRise -= Time.deltaTime;
             Animator a = GetAnim();
-            if ((bool)a && overrideLayer >= 0 && a.GetCurrentAnimatorStateInfo(overrideLayer).IsName("Rei_SpawnRise"))
+            if (a && overrideLayer >= 0 && a.GetCurrentAnimatorStateInfo(overrideLayer).IsName("Rei_SpawnRise"))
             {
                 // Slightly above the 2 m/s start threshold, so drift that let the rise begin
                 // doesn't end it at once.
@@ -531,10 +531,10 @@ namespace EvriNia.Survivors.Rei
                 {
                     stageDone = true;
                     CharacterMaster m = body.master;
-                    float until;
+                    float diedAt;
                     // The death time is stored per master because the body is replaced. It counts
                     // only within 25 s and is consumed on use.
-                    if (m && lastDeath.TryGetValue(m, out until) && Time.time - until < 25f)
+                    if (m && lastDeath.TryGetValue(m, out diedAt) && Time.time - diedAt < 25f)
                     {
                         lastDeath.Remove(m);   // arriving shortly after a death
                         ServerSay(ReiCue.Revive);
@@ -786,10 +786,10 @@ namespace EvriNia.Survivors.Rei
             List<ReiChatter> found = new List<ReiChatter>();
             foreach (CharacterBody b in CharacterBody.readOnlyInstancesList)
             {
-                if ((bool)b && (bool)b.healthComponent && b.healthComponent.alive)
+                if (b && b.healthComponent && b.healthComponent.alive)
                 {
                     ReiChatter r = b.GetComponent<ReiChatter>();
-                    if ((bool)r)
+                    if (r)
                     {
                         found.Add(r);
                     }

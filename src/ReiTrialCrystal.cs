@@ -96,8 +96,7 @@ namespace EvriNia.Survivors.Rei
             float phase = sides == 6 ? 30f : 45f;
             Vector3 P(int k, float r, float y)
             {
-                // The constant is π/180, converting degrees to radians.
-                float a = 0.017453292f * (phase + 360f * k / sides);
+                float a = Mathf.Deg2Rad * (phase + 360f * k / sides);
                 return new Vector3(Mathf.Cos(a) * r, y, Mathf.Sin(a) * r);
             }
             void Tri(Vector3 a, Vector3 p, Vector3 s)
@@ -209,7 +208,7 @@ namespace EvriNia.Survivors.Rei
                 {
                     // The edge lines sit on the glass body's corners at radius 0.45, just outside
                     // its 0.44 faces.
-                    float a = 0.017453292f * (30 + 60 * i);
+                    float a = Mathf.Deg2Rad * (30 + 60 * i);
                     var p = new Vector3(Mathf.Cos(a) * 0.45f, 0f, Mathf.Sin(a) * 0.45f);
                     // These lines are parented to visual in local space, so they scale and spin
                     // with it. The width is 0.035 × Size = 0.04725.
@@ -224,7 +223,7 @@ namespace EvriNia.Survivors.Rei
                     rg.loop = true;
                     for (int i = 0; i < 6; i++)
                     {
-                        float a = 0.017453292f * (30 + 60 * i);
+                        float a = Mathf.Deg2Rad * (30 + 60 * i);
                         rg.SetPosition(i, new Vector3(Mathf.Cos(a) * 0.45f, ry, Mathf.Sin(a) * 0.45f));
                     }
                 }
