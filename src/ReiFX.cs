@@ -25,7 +25,7 @@ namespace EvriNia.Survivors.Rei
         public static GameObject DartTemplate;
         public static bool Toon;
         public static GameObject Sparks;
-        static Material glowMat;
+        static Material toonGlowMat;
         static readonly string[] ToonTextures =
         {
             "fxs_slash", "fxs_edge", "fxs_ring", "fxs_core",
@@ -123,7 +123,7 @@ namespace EvriNia.Survivors.Rei
                         if (DashOverlay.HasProperty(p)) DashOverlay.SetColor(p, new Color(0.2f, 0.95f, 1f, 1f));
                     GooOverlay = new Material(fx);
                     foreach (string p in new[] { "_TintColor", "_Color" })
-                        if (GooOverlay.HasProperty(p)) GooOverlay.SetColor(p, new Color(0.2f, 0.55f, 1f, 1f));
+                        if (GooOverlay.HasProperty(p)) GooOverlay.SetColor(p, BoostBlue);
                 }
             }
             catch { }
@@ -365,7 +365,7 @@ namespace EvriNia.Survivors.Rei
         {
             try
             {
-                glowMat = glow;
+                toonGlowMat = glow;
                 toonSrc = Addressables.LoadAssetAsync<Material>("RoR2/Base/Common/VFX/matGenericFlash.mat").WaitForCompletion();
                 if (!toonSrc) return false;
                 foreach (string n in ToonTextures)
@@ -463,7 +463,7 @@ namespace EvriNia.Survivors.Rei
             {
                 case Pal.Magenta: return new Color(1f, 0.15f, 0.72f);
                 case Pal.Red: return new Color(0.95f, 0.08f, 0.16f);
-                case Pal.Blue: return new Color(0.2f, 0.55f, 1f);
+                case Pal.Blue: return BoostBlue;
                 case Pal.Pale: return new Color(0.6f, 0.92f, 1f);
                 // Covers Cyan and any palette value not listed above.
                 default: return new Color(0.2f, 0.92f, 1f);
@@ -509,10 +509,10 @@ namespace EvriNia.Survivors.Rei
             // Example: 4 shards give 4 sparks, 6 give 5, 8 give 6. With shards 0 there are still
             // 2.
             ToonSparks(go, Pal.Pale, shards / 2 + 2, s);
-            // glowMat is only set once BuildToon has run, and the flash is skipped without it.
-            if (glowMat)
+            // toonGlowMat is only set once BuildToon has run, and the flash is skipped without it.
+            if (toonGlowMat)
             {
-                var fl = PS(go, "flash", glowMat, out var fr);
+                var fl = PS(go, "flash", toonGlowMat, out var fr);
                 var fm = fl.main;
                 fm.startLifetime = 0.08f; fm.startSpeed = 0f; fm.startSize = 1.3f * s;
                 Color pc = PalColor(pal);

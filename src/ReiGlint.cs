@@ -69,7 +69,7 @@ namespace EvriNia.Survivors.Rei
             foreach (var ps in visualPrefab.GetComponentsInChildren<ParticleSystem>(true))
             {
                 var main = ps.main;
-                var c = main.startColor.color; float a = c.a;
+                float a = main.startColor.color.a;
                 // A start alpha of zero is replaced with 1 so the particles stay visible.
                 main.startColor = new ParticleSystem.MinMaxGradient(new Color(ReiAssets.Magenta.r, ReiAssets.Magenta.g, ReiAssets.Magenta.b, a <= 0f ? 1f : a));
             }

@@ -151,9 +151,9 @@ namespace EvriNia.Survivors.Rei
                 float along = reverse ? t : 1f - t;
                 // This gives a 0.15-wide soft front. The 1.15 factor makes the far end reach full
                 // alpha exactly when head reaches 1.
-                float reveal1 = Mathf.Clamp01((head * 1.15f - along) / 0.15f);
+                float revealAlpha = Mathf.Clamp01((head * 1.15f - along) / 0.15f);
                 // Alpha alone; the colour comes from the atlas frame.
-                var c = new Color(1f, 1f, 1f, reveal1 * fade);
+                var c = new Color(1f, 1f, 1f, revealAlpha * fade);
                 cols[i * 2] = c;
                 cols[i * 2 + 1] = c;
             }
