@@ -171,11 +171,11 @@ namespace EvriNia.Survivors.Rei
                 centre += outer[i];
             }
             centre /= n;
-            var shown = go.AddComponent<ReiSlashImprint>();
+            var imprint = go.AddComponent<ReiSlashImprint>();
             // Must be set before Init, because Init calls Rebuild, which picks the toon or plain
             // path from this flag.
-            shown.toon = toon;
-            shown.Init(mf, inner, outer, centre, hot);
+            imprint.toon = toon;
+            imprint.Init(mf, inner, outer, centre, hot);
 
             // Hand a copy of the same arc to the echo replay of the body.
             var cm = GetComponent<RoR2.CharacterModel>();
@@ -185,8 +185,7 @@ namespace EvriNia.Survivors.Rei
                 // centre is a struct and is captured by value.
                 var echoInner = (Vector3[])inner.Clone();
                 var echoOuter = (Vector3[])outer.Clone();
-                var echoMaterial = toon;
-                ReiEcho.Replay(cm.body.gameObject, () => SpawnImprint(echoInner, echoOuter, centre, hot, echoMaterial));
+                ReiEcho.Replay(cm.body.gameObject, () => SpawnImprint(echoInner, echoOuter, centre, hot, toon));
             }
         }
 

@@ -28,7 +28,7 @@ namespace EvriNia.Survivors.Rei
         private static bool replaying;
 
         CharacterBody body;
-        public bool Active => (bool)body && buff && body.HasBuff(buff);
+        public bool Active => body && buff && body.HasBuff(buff);
         public bool Trail => Active && trailBuff && body.HasBuff(trailBuff);
 
         void Awake() { body = GetComponent<CharacterBody>(); }
@@ -114,7 +114,7 @@ namespace EvriNia.Survivors.Rei
             public int count;
             public Mesh[] baked = new Mesh[12];
             public Mesh[] meshes = new Mesh[12];
-            public Matrix4x4[] mats = new Matrix4x4[12];
+            public Matrix4x4[] matrices = new Matrix4x4[12];
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace EvriNia.Survivors.Rei
                 catch { continue; }
                 s.meshes[s.count] = m;
                 // Scale is one because BakeMesh with useScale already includes it.
-                s.mats[s.count] = Matrix4x4.TRS(r.transform.position, r.transform.rotation, Vector3.one);
+                s.matrices[s.count] = Matrix4x4.TRS(r.transform.position, r.transform.rotation, Vector3.one);
                 s.count++;
             }
             foreach (var mr in blades)
@@ -196,7 +196,7 @@ namespace EvriNia.Survivors.Rei
                 // Blades reference the shared mesh and are not baked, so ClearGhost destroys only
                 // the baked meshes.
                 s.meshes[s.count] = mf.sharedMesh;
-                s.mats[s.count] = mr.transform.localToWorldMatrix;
+                s.matrices[s.count] = mr.transform.localToWorldMatrix;
                 s.count++;
             }
         }
@@ -262,7 +262,7 @@ namespace EvriNia.Survivors.Rei
                 var m = ghost.meshes[i];
                 if (!m) continue;
                 for (int sm = 0; sm < m.subMeshCount; sm++)
-                    Graphics.DrawMesh(m, ghost.mats[i], mat, 0, null, sm, blk, ShadowCastingMode.Off, false);
+                    Graphics.DrawMesh(m, ghost.matrices[i], mat, 0, null, sm, blk, ShadowCastingMode.Off, false);
             }
         }
 
@@ -326,7 +326,7 @@ namespace EvriNia.Survivors.Rei
             if (trailBuff && r.attackerBody.HasBuff(trailBuff))
                 foreach (float dl in TrailDelays)
                 {
-                    var t = new DamageInfo
+                    var trailInfo = new DamageInfo
                     {
                         attacker = info.attacker, inflictor = info.inflictor,
                         damage = info.damage / DamageMult * TrailMult, crit = info.crit, position = info.position,
@@ -334,8 +334,8 @@ namespace EvriNia.Survivors.Rei
                         damageType = info.damageType, damageColorIndex = DamageColorIndex.Bleed,
                         procChainMask = info.procChainMask,
                     };
-                    DamageAPI.AddModdedDamageType(t, EchoDamage);
-                    echo.hits.Add(new PendingHit { at = Time.fixedTime + dl, info = t, victim = r.victim });
+                    DamageAPI.AddModdedDamageType(trailInfo, EchoDamage);
+                    echo.hits.Add(new PendingHit { at = Time.fixedTime + dl, info = trailInfo, victim = r.victim });
                 }
         }
 

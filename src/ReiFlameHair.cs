@@ -99,7 +99,7 @@ namespace EvriNia.Survivors.Rei
         /// Uniform Catmull-Rom: t = 0 returns b and t = 1 returns c, so the curve passes through
         /// every input point.
         /// </summary>
-        static Vector3 CR(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t)
+        static Vector3 CatmullRom(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t)
             => 0.5f * (2f * b + (-a + c) * t + (2f * a - 5f * b + 4f * c - d) * t * t + (-a + 3f * b - 3f * c + d) * t * t * t);
 
         public void Build(Vector3[] pts, float unit, float time, Vector3 back)
@@ -115,7 +115,7 @@ namespace EvriNia.Survivors.Rei
             // missing neighbour.
             for (int i = 0; i < n0 - 1; i++)
                 for (int k = 0; k < Sub; k++)
-                    s[i * Sub + k] = CR(pts[Mathf.Max(0, i - 1)], pts[i], pts[i + 1], pts[Mathf.Min(n0 - 1, i + 2)], k / (float)Sub);
+                    s[i * Sub + k] = CatmullRom(pts[Mathf.Max(0, i - 1)], pts[i], pts[i + 1], pts[Mathf.Min(n0 - 1, i + 2)], k / (float)Sub);
             // k never reaches Sub, so the last point is set here explicitly.
             s[n - 1] = pts[n0 - 1];
 
@@ -142,8 +142,8 @@ namespace EvriNia.Survivors.Rei
                     float taper = Mathf.Lerp(0.85f, 1.55f, Mathf.Sin(Mathf.Min(1f, t * 1.6f) * Mathf.PI * 0.5f)) * Mathf.Sqrt(Mathf.Max(0f, 1f - t * t * t));
                     // Two sine waves make the flicker. Together they vary the radius by at most
                     // ±11%.
-                    float len = 1f + 0.07f * Mathf.Sin(time * 4.2f + t * 9f) + 0.04f * Mathf.Sin(time * 7.3f - t * 13f);
-                    float r = span * taper * len * mul;
+                    float flicker = 1f + 0.07f * Mathf.Sin(time * 4.2f + t * 9f) + 0.04f * Mathf.Sin(time * 7.3f - t * 13f);
+                    float r = span * taper * flicker * mul;
                     // At t = 0.5 the alpha is 0.9375 on the outer shell and 0.84 on the inner one.
                     float alpha = Mathf.Clamp01(1f - Mathf.Pow(t, 4f)) * (layer == 0 ? 1f : 0.9f);
 

@@ -145,9 +145,9 @@ namespace EvriNia.Survivors.Rei
                     {
                         // Relies on the object name following "Skin<Name>_<Part>": the 4
                         // characters of "Skin" are cut, up to the first '_'.
-                        var emCol = g.name.Substring(4, g.name.IndexOf('_') - 4);  // SkinPurified_Hair -> Purified
+                        var outfit = g.name.Substring(4, g.name.IndexOf('_') - 4);  // SkinPurified_Hair -> Purified
                         // energy parts glow in the outfit's colour
-                        if (g.name.EndsWith("_Energy") && EnergyColor.TryGetValue(emCol, out var ec)) { m = new Material(m); m.SetColor("_EmColor", ec); }
+                        if (g.name.EndsWith("_Energy") && EnergyColor.TryGetValue(outfit, out var ec)) { m = new Material(m); m.SetColor("_EmColor", ec); }
                         // Echo: near-white body, dark red cape
                         if (g.name == "SkinEcho_Body") { m = new Material(m); m.SetColor("_Color", new Color(0.93f, 0.92f, 0.96f)); m.SetTexture("_EmTex", WhiteTex); m.SetColor("_EmColor", new Color(0.1f, 0.09f, 0.12f)); m.SetFloat("_Smoothness", 0.25f); }
                         // This and the other Echo and Purified overrides run only for materials

@@ -120,8 +120,8 @@ namespace EvriNia.Survivors.Rei
             // The value is clamped to 0.08-0.30, with 0.15 used when there is no neck bone.
             // Example: unit 0.12 gives k = 0.8, so the main chain is 2.1 * 0.8 = 1.68 long.
             unit = headTop ? Mathf.Clamp(Vector3.Distance(head.position, headTop.position), 0.08f, 0.30f) : 0.15f;
-            var bodyTE = FindDeep(transform, "ReiBody");            // used to hide the hair while her body is hidden
-            if (bodyTE) bodyRenderer = bodyTE.GetComponent<Renderer>();
+            var bodyTransform = FindDeep(transform, "ReiBody");            // used to hide the hair while her body is hidden
+            if (bodyTransform) bodyRenderer = bodyTransform.GetComponent<Renderer>();
             // If the material is missing, the component is disabled. body then stays null, which
             // also stops LateUpdate.
             if (!ReiAssets.smokePuffMaterial) { enabled = false; return; }
@@ -292,9 +292,9 @@ namespace EvriNia.Survivors.Rei
             }
             // No body mesh found counts as visible.
             bool bodyVisible = !bodyRenderer || (bodyRenderer.enabled && bodyRenderer.gameObject.activeInHierarchy);
-            if (!bodyR) bodyR = body.GetComponent<ParticleSystemRenderer>();
+            if (!plumeRenderer) plumeRenderer = body.GetComponent<ParticleSystemRenderer>();
             bool showPlume = bodyVisible && flameStyle == 0;
-            if (bodyR.enabled != showPlume) bodyR.enabled = showPlume;      // flame mode swaps the plume out
+            if (plumeRenderer.enabled != showPlume) plumeRenderer.enabled = showPlume;      // flame mode swaps the plume out
             // The flame is created only the first time a flame style is needed. After a switch
             // back to style 0 it is kept and just hidden.
             if (!flame && flameStyle != 0)
@@ -415,7 +415,7 @@ namespace EvriNia.Survivors.Rei
         }
 
         CharacterModel cm;
-        ParticleSystemRenderer bodyR;
+        ParticleSystemRenderer plumeRenderer;
         Vector3 Facing()
         {
             // her own compass - CharacterDirection.forward is the body's yaw.
