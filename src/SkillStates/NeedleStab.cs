@@ -320,7 +320,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 float eff = characterBody.attackSpeed / baseAS - 1f;
                 // Attack speed granted by the amp doesn't count toward the bonus.
                 if (ctrl && ctrl.Amped)
-                    eff -= 0.4f * ctrl.AmpStacks;
+                    eff -= ReiSkateController.AmpAttackSpeed * ctrl.AmpStacks;
                 dmg *= 1f + AttackSpeedToDamage * Mathf.Max(0f, eff);
             }
             // Uses the health captured on enter and doubles damage below 33% combined health.
@@ -363,7 +363,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 || kills.lastKillTime >= enterTime;
 
             // Refunds only while chainStabs is under 3, so a third killing stab ends the chain.
-            if (killed && kills.chainStabs < 3)
+            if (killed && kills.chainStabs < ReiKills.MaxChainStabs)
             {
                 // A kill refunds the stock and lets the next stab extend the chain.
                 if (skillLocator.special.stock < skillLocator.special.maxStock)
@@ -380,7 +380,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             }
             else
             {
-                if (kills.chainStabs >= 3 && killed)
+                if (kills.chainStabs >= ReiKills.MaxChainStabs && killed)
                     ReiVoice.Force(gameObject, "Play_Rei_VO_Laugh", 2f);
                 kills.chainPending = false;
             }
@@ -417,8 +417,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
         public override void OnDeserialize(NetworkReader reader)
         {
             base.OnDeserialize(reader);
-            HurtBoxReference r = reader.ReadHurtBoxReference();
-            target = r.ResolveHurtBox();
+            target = reader.ReadHurtBoxReference().ResolveHurtBox();
             fallbackPoint = reader.ReadVector3();
         }
     }

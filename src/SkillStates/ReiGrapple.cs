@@ -154,7 +154,7 @@ namespace EvriNia.Survivors.Rei.SkillStates {
 
             // 1) a crystal in your reticle — the trial moment.
             ReiRemnantRush rush = GetComponent<ReiRemnantRush>();
-            ReiTrialCrystal c = rush ? rush.AimedCrystal(aim, 25f) : null;
+            ReiTrialCrystal c = rush ? rush.AimedCrystal(aim, ReiRemnantRush.GrappleRange) : null;
             crystal = c;
             if (c) {
                 mode = Mode.Crystal;
@@ -267,10 +267,9 @@ namespace EvriNia.Survivors.Rei.SkillStates {
                 attached = true;
                 Util.PlaySound("Play_Rei_Grapple_Attach", base.gameObject);
                 Util.PlaySound("Play_Rei_Boost", base.gameObject);
-                Vector3 v0 = characterMotor.velocity;
                 // Only velocity already heading at the target counts, floored at 20. Starting
                 // still or moving away still opens at 20 m/s.
-                startSpeed = Mathf.Max(20f, Vector3.Dot(v0, (TargetPos - Core).normalized));
+                startSpeed = Mathf.Max(20f, Vector3.Dot(characterMotor.velocity, (TargetPos - Core).normalized));
                 Vector3 dash = (TargetPos - Core).normalized;
                 if (ReiFX.DashLines) EffectManager.SpawnEffect(ReiFX.DashLines, new EffectData { origin = Core, rotation = Util.QuaternionSafeLookRotation(dash), scale = 1f, rootObject = base.gameObject }, false);
                 if (isAuthority) ShakeEmitter.CreateSimpleShakeEmitter(Core, new Wave { amplitude = 0.6f, frequency = 25f }, 0.15f, 8f, true);
@@ -452,11 +451,10 @@ namespace EvriNia.Survivors.Rei.SkillStates {
             if ((!held && attachAge >= MinHold) || attachAge >= MaxPull || dist < ArriveDist) { Release(false); return; }
             if (inputBank && inputBank.jump.justPressed) { Release(true); return; }
 
-            float r = Mathf.Max(PullSpd, Mathf.Min(entrySpeed, PullCap));
-            float spd = Mathf.Lerp(Mathf.Min(startSpeed, PullCap), r, Mathf.Clamp01(attachAge / PullRamp));
-            Vector3 want = dir * spd;
+            float want = Mathf.Max(PullSpd, Mathf.Min(entrySpeed, PullCap));
+            float spd = Mathf.Lerp(Mathf.Min(startSpeed, PullCap), want, Mathf.Clamp01(attachAge / PullRamp));
             // Floaty & exploratory: the pull eases in over a beat rather than holding a fixed vector.
-            SetVelocity(Vector3.Lerp(characterMotor.velocity, want, 1f - Mathf.Exp(-22f * Time.fixedDeltaTime)));
+            SetVelocity(Vector3.Lerp(characterMotor.velocity, dir * spd, 1f - Mathf.Exp(-22f * Time.fixedDeltaTime)));
         }
 
         void Release(bool jump) {

@@ -287,10 +287,9 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 + Vector3.up * Mathf.Lerp(0.55f, 1f, progress);
             Vector3 lookAt = target + Vector3.up * Mathf.Lerp(0.25f, 1f, progress);
 
-            Vector3 from = lookAt, to = desired;
             // If world geometry lies between the look point and the camera, the camera is moved to
             // 0.3 short of the hit, toward the look point.
-            if (Physics.Linecast(from, to, out RaycastHit hit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(lookAt, desired, out RaycastHit hit, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 desired = hit.point + (lookAt - desired).normalized * 0.3f;
 
             state.position = desired;

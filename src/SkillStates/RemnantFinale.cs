@@ -47,11 +47,11 @@ namespace EvriNia.Survivors.Rei.SkillStates
         // speed and per 20 crit.
         public static int SlashCount(CharacterBody b, int points)
         {
-            int points1 = Mathf.Max(1, points);
-            if (!b) return points1;
+            int minSlashes = Mathf.Max(1, points);
+            if (!b) return minSlashes;
             return Mathf.Clamp(
-                points1 + Mathf.FloorToInt(Mathf.Max(0f, b.attackSpeed / Mathf.Max(0.01f, b.baseAttackSpeed) - 1f) / 0.25f)
-                + Mathf.FloorToInt(Mathf.Max(0f, b.crit) / 20f), points1, 14);
+                minSlashes + Mathf.FloorToInt(Mathf.Max(0f, b.attackSpeed / Mathf.Max(0.01f, b.baseAttackSpeed) - 1f) / 0.25f)
+                + Mathf.FloorToInt(Mathf.Max(0f, b.crit) / 20f), minSlashes, 14);
         }
 
         public override void OnEnter()
@@ -82,11 +82,11 @@ namespace EvriNia.Survivors.Rei.SkillStates
         {
             // Stands off by the victim's body radius plus 3.2. Weak-point targets get no radius
             // added.
-            float wing = 3.2f;
+            float standOff = 3.2f;
             var hc = target ? target.healthComponent : null;
-            if (hc && hc.body && !(target && target.isSniperTarget)) wing += hc.body.radius;
+            if (hc && hc.body && !(target && target.isSniperTarget)) standOff += hc.body.radius;
             float angle = i * 137.5f; // golden angle — 15 strokes never read as a loop
-            Vector3 p = Target + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * wing;
+            Vector3 p = Target + Quaternion.Euler(0f, angle, 0f) * Vector3.forward * standOff;
             // Bodies clip through ground that slopes — sample it and never fly under.
             p.y = Mathf.Max(p.y, GroundY(p)) + 1.2f + 0.5f * Mathf.Sin(i * 1.7f);
             return p;
@@ -162,8 +162,8 @@ namespace EvriNia.Survivors.Rei.SkillStates
             base.FixedUpdate();
             float dt = Time.fixedDeltaTime;
             phaseTime += dt;
-            Vector3 target = Target;
-            Vector3 flat = target - transform.position;
+            Vector3 targetPos = Target;
+            Vector3 flat = targetPos - transform.position;
             flat.y = 0f;
             Vector3 want = flat.sqrMagnitude > 0.01f ? flat.normalized : (characterDirection ? characterDirection.forward : transform.forward);
             if (characterDirection) ReiSkateController.Face(characterDirection, want, dt, 1440f);
@@ -236,7 +236,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 // The peak is 9 above the victim and 2 back along facing. Speed is the remaining
                 // distance over the time left, with a 0.06 s floor and a 90 cap. 18 units with 0.3
                 // s left gives 60.
-                Vector3 toPeak = (target - want * 2f + Vector3.up * 9f) - transform.position;
+                Vector3 toPeak = (targetPos - want * 2f + Vector3.up * 9f) - transform.position;
                 Vector3 v = Vector3.ClampMagnitude(toPeak / Mathf.Max(rise - phaseTime, 0.06f), 90f);
                 KeepAboveGround(ref v);
                 characterMotor.velocity = v;
@@ -259,10 +259,10 @@ namespace EvriNia.Survivors.Rei.SkillStates
             else if (phase == 3)
             {
                 // Plunge to just short of the victim, never below the ground.
-                Vector3 drop = target - want * 0.8f;
+                Vector3 drop = targetPos - want * 0.8f;
                 float floor = GroundY(drop);
                 // With no ground found, the drop point is held no lower than the victim.
-                drop.y = float.IsNegativeInfinity(floor) ? Mathf.Max(drop.y, target.y) : Mathf.Max(floor + 0.05f, drop.y);
+                drop.y = float.IsNegativeInfinity(floor) ? Mathf.Max(drop.y, targetPos.y) : Mathf.Max(floor + 0.05f, drop.y);
                 Vector3 toPlunge = drop - transform.position;
                 Vector3 v = toPlunge.normalized * Mathf.Min(120f, toPlunge.magnitude / dt);
                 KeepAboveGround(ref v);
@@ -344,11 +344,11 @@ namespace EvriNia.Survivors.Rei.SkillStates
             if (ReiAssets.needleSpikeEffect)
                 EffectManager.SpawnEffect(ReiAssets.needleSpikeEffect, new EffectData { origin = at, rotation = Quaternion.LookRotation(Vector3.down), scale = 5f }, false);
             // Shockwave ring flying outward (VFX only).
-            ReiShockwave.Spawn(at, 14f);
+            ReiShockwave.Spawn(at, ReiRemnantRush.FinaleRadius);
             // Two wide horizontal sweeps over the strike point.
-            Vector3 aimAt = characterDirection ? characterDirection.forward : transform.forward;
-            ReiSlashArc.Spawn(at + Vector3.up, aimAt,  90f, false, 5f, false, false, true);
-            ReiSlashArc.Spawn(at + Vector3.up, aimAt,   0f, true,  4.5f, false, true, false);
+            Vector3 facing = characterDirection ? characterDirection.forward : transform.forward;
+            ReiSlashArc.Spawn(at + Vector3.up, facing,  90f, false, 5f, false, false, true);
+            ReiSlashArc.Spawn(at + Vector3.up, facing,   0f, true,  4.5f, false, true, false);
             ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = 5f, frequency = 26f }, 0.6f, 50f, true);
             if (!isAuthority) return;
 
@@ -358,10 +358,10 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 attacker = gameObject,
                 inflictor = gameObject,
                 teamIndex = GetTeam(),
-                baseDamage = 38f * damageStat,
+                baseDamage = ReiRemnantRush.FinaleDamage * damageStat,
                 baseForce = 3000f,
                 position = at,
-                radius = 14f,
+                radius = ReiRemnantRush.FinaleRadius,
                 falloffModel = BlastAttack.FalloffModel.None,
                 procCoefficient = 1f,
                 crit = RollCrit(),
