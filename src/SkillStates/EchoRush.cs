@@ -10,14 +10,14 @@ namespace EvriNia.Survivors.Rei.SkillStates
         {
             base.OnEnter();
 
-            bool finish = false;
+            bool trail = false;
             var kills = GetComponent<ReiKills>();
             if (isAuthority && kills && kills.echoCharges > 0)
             {
                 kills.echoCharges--;
-                finish = true;
+                trail = true;
             }
-            Begin(gameObject, characterBody, isAuthority, finish);
+            Begin(gameObject, characterBody, isAuthority, trail);
 
             outer.SetNextStateToMain();
         }
@@ -27,9 +27,9 @@ namespace EvriNia.Survivors.Rei.SkillStates
             if (!body) return;
 
             if (authority && ReiEcho.buff)
-                body.AddTimedBuffAuthority(ReiEcho.buff.buffIndex, 7f);
+                body.AddTimedBuffAuthority(ReiEcho.buff.buffIndex, ReiEcho.Duration);
             if (authority && trail && ReiEcho.trailBuff)
-                body.AddTimedBuffAuthority(ReiEcho.trailBuff.buffIndex, 7f);
+                body.AddTimedBuffAuthority(ReiEcho.trailBuff.buffIndex, ReiEcho.Duration);
 
             Util.PlaySound("Play_Rei_Perfect_Release", go);
             Util.PlaySound("Play_Rei_Slash_Glisten", go);

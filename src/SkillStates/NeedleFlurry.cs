@@ -19,7 +19,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
         Vector3 point;
         int done;
-        float age;
+        float flurryAge;
         ReiBlade blade;
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
         {
             base.FixedUpdate();
             float dt = Time.fixedDeltaTime;
-            age += dt;
+            flurryAge += dt;
             int total = Mathf.Max(1, slashes);
             Vector3 toT = Target - transform.position; toT.y = 0f;
             if (characterDirection && toT.sqrMagnitude > 0.01f) ReiSkateController.Face(characterDirection, toT.normalized, dt, 1440f);
@@ -131,9 +131,9 @@ namespace EvriNia.Survivors.Rei.SkillStates
             }
 
             // one slash every 0.13s, each 0.052s ahead of its slot
-            if (age >= 0.13f * (done + 1) - 0.052f && done < total) { Slash(done); done++; }
+            if (flurryAge >= 0.13f * (done + 1) - 0.052f && done < total) { Slash(done); done++; }
             // after the last slot, hand off to the finisher
-            if (done >= total && age >= 0.13f * total && isAuthority)
+            if (done >= total && flurryAge >= 0.13f * total && isAuthority)
             {
                 // With 4 slashes, they land at 0.078, 0.208, 0.338 and 0.468s, at most one per
                 // step, and the hand-off comes at 0.52s. A dead or lost target reaches the

@@ -73,17 +73,17 @@ public class ReiCombo : BaseMeleeAttack {
         clipLength = ClipLength[set, hit];
         // For example, Set A hit 1 gives 0.185 * 1.2 = 0.222, so baseDuration is 0.222 + 0.45 =
         // 0.672.
-        float canTime = CancelTime[set, hit] * Weight;
+        float cancelTime = CancelTime[set, hit] * Weight;
 
         // basic hits stay snappy; the finisher (third hit) runs longer
-        baseDuration = finisher ? 0.95f : canTime + 0.45f;
+        baseDuration = finisher ? 0.95f : cancelTime + 0.45f;
         // The hit window is fixed in base seconds (0.085 to 0.21) whatever the clip. Dividing by
         // baseDuration turns it into fractions, e.g. 0.127 to 0.313 when baseDuration is 0.672.
         attackStartPercentTime = 0.085f / baseDuration;
         attackEndPercentTime = 0.21f / baseDuration;
         // Flooring at 0.21 keeps early exit from opening before the hit window closes. Set A hit 1
         // gives max(0.222, 0.21) / 0.672 ≈ 0.33; the finisher gives 0.66 / 0.95 ≈ 0.69.
-        earlyExitPercentTime = (finisher ? 0.66f : Mathf.Max(canTime, 0.21f)) / baseDuration;
+        earlyExitPercentTime = (finisher ? 0.66f : Mathf.Max(cancelTime, 0.21f)) / baseDuration;
 
         damageCoefficient = hit == 0 ? DamageA : hit == 1 ? DamageB : DamageC;
         amped = skate && skate.Amped;

@@ -78,10 +78,10 @@ namespace EvriNia.Survivors.Rei.SkillStates
             var skater = GetComponent<ReiSkateController>();
             float amp = skater ? skater.AmpMult : 1f;
             // momentum adds up to 30% damage
-            float catchStrike = 1f + 0.3f * (skater ? Mathf.Clamp01(skater.momentum) : 0f);
+            float momentumBonus = 1f + 0.3f * (skater ? Mathf.Clamp01(skater.momentum) : 0f);
             // Charge 0.5 gives lerp(4, 9) = 6.5; full momentum makes it 8.45, before amp. Launch
             // multiplies by damageStat.
-            damage = Mathf.Lerp(ReiCrescentWave.MinDamage, ReiCrescentWave.MaxDamage, charge) * catchStrike * amp;
+            damage = Mathf.Lerp(ReiCrescentWave.MinDamage, ReiCrescentWave.MaxDamage, charge) * momentumBonus * amp;
             // Crit is rolled only on the authority. Other machines keep false, and their blades
             // are visual only.
             crit = isAuthority && (perfect || RollCrit());
@@ -156,7 +156,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             var crescent = ReiCrescent.Fire(gameObject, pos + dir * 1.2f, dir, roll);
             crescent.wave = true;
             crescent.size = size;
-            crescent.speed = 75f;
+            crescent.speed = BladeSpeed;
             crescent.life = 0.6f;
             var skater = GetComponent<ReiSkateController>();
             crescent.amped = skater && skater.Amped;

@@ -51,11 +51,11 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
             // A miss counts as fully open at 12. side becomes 1 when the +right direction has at
             // least as much room, so ties, including open ground, keep the default side.
-            float rightOpen = Physics.Raycast(p, -right, out RaycastHit h1, 12f, LayerIndex.world.mask)
+            float leftOpen = Physics.Raycast(p, -right, out RaycastHit h1, 12f, LayerIndex.world.mask)
                 ? h1.distance : 12f;
-            float leftOpen = Physics.Raycast(p, right, out RaycastHit h2, 12f, LayerIndex.world.mask)
+            float rightOpen = Physics.Raycast(p, right, out RaycastHit h2, 12f, LayerIndex.world.mask)
                 ? h2.distance : 12f;
-            side = leftOpen >= rightOpen ? 1f : -1f;
+            side = rightOpen >= leftOpen ? 1f : -1f;
         }
 
         public void Punch() => punch = 1f;
@@ -138,12 +138,12 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
             // The first frame snaps. After that, position eases over about 0.3s, capped at 60 per
             // second. The 0.001 floor keeps the step above zero.
-            Vector3 pos = has ? Vector3.SmoothDamp(last.position, desired, ref vel, 0.3f, 60f, Mathf.Max(dt, 0.001f)) : desired;
+            Vector3 pos = hasLast ? Vector3.SmoothDamp(last.position, desired, ref vel, 0.3f, 60f, Mathf.Max(dt, 0.001f)) : desired;
 
             // Looks at a point 45% of the way from the raised target back to Rei, so both stay
             // framed.
             Vector3 lookTarget = Vector3.Lerp(tPos + Vector3.up * 0.8f, bodyPos, 0.45f);
-            lookAt = has ? Vector3.SmoothDamp(lookAt, lookTarget, ref lookVel, 0.12f, Mathf.Infinity, Mathf.Max(dt, 0.001f)) : lookTarget;
+            lookAt = hasLast ? Vector3.SmoothDamp(lookAt, lookTarget, ref lookVel, 0.12f, Mathf.Infinity, Mathf.Max(dt, 0.001f)) : lookTarget;
 
             // A Punch decays from 1 to 0 in 0.4s, taking the fov from 66 back to 60.
             punch = Mathf.MoveTowards(punch, 0f, dt * 2.5f);
@@ -153,7 +153,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
             state.fov = 60f + 6f * punch;
 
             last = state;
-            has = true;
+            hasLast = true;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
 
         private float side = 1f;
         private float lastTime;
-        private bool has;
+        private bool hasLast;
         private CameraState last;
         private Vector3 vel;
         private Vector3 lookAt;

@@ -80,8 +80,8 @@ namespace EvriNia.Survivors.Rei.SkillStates
             {
                 // n evenly spaced points. loop joins the last point to the first, so no duplicate
                 // endpoint is needed.
-                float b = i * Mathf.PI * 2f / n;
-                lr.SetPosition(i, new Vector3(Mathf.Cos(b) * r, 0f, Mathf.Sin(b) * r));
+                float angle = i * Mathf.PI * 2f / n;
+                lr.SetPosition(i, new Vector3(Mathf.Cos(angle) * r, 0f, Mathf.Sin(angle) * r));
             }
             var col = new Color(c.r, c.g, c.b, a);
             lr.startColor = col;

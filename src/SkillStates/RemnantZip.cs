@@ -51,14 +51,14 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 // Rush triggers Echo — and, from Needle, grants a fresh Flurry.
                 {
                     var sp = skillLocator ? skillLocator.special : null;
-                    var k = GetComponent<ReiKills>();
-                    if (sp && sp.baseSkill && sp.baseSkill.skillName == "ReiEchoRush" && k) k.echoCharges = 3;
+                    var kills = GetComponent<ReiKills>();
+                    if (sp && sp.baseSkill && sp.baseSkill.skillName == "ReiEchoRush" && kills) kills.echoCharges = ReiEcho.Charges;
                 }
                 EchoRush.FromFinalStrike(characterBody);
                 {
                     var sp = skillLocator ? skillLocator.special : null;
-                    var k = GetComponent<ReiKills>();
-                    if (sp && sp.baseSkill && sp.baseSkill.skillName == "ReiNeedle" && k) k.flurryCharges = 5;
+                    var kills = GetComponent<ReiKills>();
+                    if (sp && sp.baseSkill && sp.baseSkill.skillName == "ReiNeedle" && kills) kills.flurryCharges = NeedleFlurry.Charges;
                 }
                 // Tethered endpoints stay untargetable through the carry.
                 characterBody.AddTimedBuffAuthority(RoR2Content.Buffs.HiddenInvincibility.buffIndex, 1.4f);
