@@ -67,15 +67,15 @@ namespace EvriNia
 
             // Register the sound bank before the survivor and content packs
             // are set up.
-            string rbDir = Path.GetDirectoryName(Info.Location);
+            string pluginDir = Path.GetDirectoryName(Info.Location);
             // Resolved against the folder holding this plugin's DLL, not the game folder.
-            string rbPath = Path.Combine(rbDir, "Soundbanks", "ReiBank.sound");
+            string bankPath = Path.Combine(pluginDir, "Soundbanks", "ReiBank.sound");
             // A missing bank only logs a warning. Startup goes on and registers the character
             // without its sounds.
-            if (File.Exists(rbPath))
-                R2API.SoundAPI.SoundBanks.Add(rbPath);
+            if (File.Exists(bankPath))
+                R2API.SoundAPI.SoundBanks.Add(bankPath);
             else
-                Log.Warning("ReiBank.sound not found at " + rbPath);
+                Log.Warning("ReiBank.sound not found at " + bankPath);
 
             // Rei's network registration.
             Survivors.Rei.ReiNet.Register();

@@ -263,7 +263,7 @@ namespace EvriNia.Survivors.Henry
             };
             AddPrimarySkills();
             AddSecondarySkills();
-            AddUtiitySkills();
+            AddUtilitySkills();
             AddSpecialSkills();
         }
 
@@ -366,7 +366,7 @@ namespace EvriNia.Survivors.Henry
             });
 
             // ALT secondary: the Crescent Wave, on a 5 s cooldown.
-            SkillDef sustainedSkillDef = Skills.CreateSkillDef(new SkillDefInfo
+            SkillDef waveSkillDef = Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "ReiCrescentWave",
                 skillNameToken = HENRY_PREFIX + "SECONDARY_WAVE_NAME",
@@ -388,11 +388,11 @@ namespace EvriNia.Survivors.Henry
                 forceSprintDuringState = false
             });
 
-            Skills.AddSecondarySkills(bodyPrefab, grappleSkillDef, sustainedSkillDef);
+            Skills.AddSecondarySkills(bodyPrefab, grappleSkillDef, waveSkillDef);
         }
 
         // Utility slot: BOOST DASH (default) + GooBoost (alt)
-        private void AddUtiitySkills()
+        private void AddUtilitySkills()
         {
             Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Utility, false);
 
@@ -423,7 +423,7 @@ namespace EvriNia.Survivors.Henry
             });
 
             // ALT utility: GooBoost, on its own state machine and at no stock cost.
-            SkillDef brackishSkillDef = Skills.CreateSkillDef(new SkillDefInfo
+            SkillDef gooBoostSkillDef = Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "ReiGooBoost",
                 skillNameToken = HENRY_PREFIX + "UTILITY_GOOBOOST_NAME",
@@ -446,7 +446,7 @@ namespace EvriNia.Survivors.Henry
             });
 
             // boostSkillDef first so the default is the DASH; the GooBoost is its variant.
-            Skills.AddUtilitySkills(bodyPrefab, boostSkillDef, brackishSkillDef);
+            Skills.AddUtilitySkills(bodyPrefab, boostSkillDef, gooBoostSkillDef);
         }
 
         // Special slot: the needle (default) + the Echo Rush (alt)
@@ -502,7 +502,7 @@ namespace EvriNia.Survivors.Henry
                 activationStateMachineName = "Weapon2",
                 interruptPriority = EntityStates.InterruptPriority.Any,
                 baseMaxStock = 1,
-                baseRechargeInterval = 16f,
+                baseRechargeInterval = ReiEcho.Cooldown,
                 isCombatSkill = false,
                 mustKeyPress = true,
                 cancelSprintingOnActivation = false,
@@ -609,18 +609,18 @@ namespace EvriNia.Survivors.Henry
             var skate = sender.GetComponent<ReiSkateController>();
             if (skate) args.moveSpeedMultAdd += skate.Bonus;      // skate running pace bonus
             // attack speed +40% per amp stack, move speed +33% while amped
-            if ((bool)skate && skate.Amped)
+            if (skate && skate.Amped)
             {
                 // Example: 3 amp stacks add 1.2, meaning +120% attack speed. The +0.33 move speed
                 // below is flat, whatever the stack count.
-                args.attackSpeedMultAdd += 0.4f * skate.AmpStacks;
-                args.moveSpeedMultAdd += 0.33f;
+                args.attackSpeedMultAdd += ReiSkateController.AmpAttackSpeed * skate.AmpStacks;
+                args.moveSpeedMultAdd += ReiSkateController.AmpMoveSpeed;
             }
             // armor +30 while a goo boost is on
-            if ((bool)skate && skate.gooBoosting)
+            if (skate && skate.gooBoosting)
             {
                 // Added on top of the base armor of 10, giving 40 while boosting.
-                args.armorAdd += 30f;
+                args.armorAdd += GooBoost.Armor;
             }
         }
     }
