@@ -233,11 +233,11 @@ namespace EvriNia.Survivors.Rei
             // There is one block per ghost layer, so each layer keeps its own tint.
             if (blocks == null)
                 blocks = new MaterialPropertyBlock[] { new MaterialPropertyBlock(), new MaterialPropertyBlock(), new MaterialPropertyBlock() };
-            DrawGhost(Delay, new Color(1f, DamageMult, 0.9f, 0.85f * ghostAlpha), blocks[0], mat);
+            DrawGhost(Delay, new Color(1f, 0.35f, 0.9f, 0.85f * ghostAlpha), blocks[0], mat);
             if (trailAlpha > 0f) // trail echoes, dimmer each
             {
-                DrawGhost(TrailDelays[0], new Color(0.8f, DamageMult, 1f, 0.6f * trailAlpha), blocks[1], mat);
-                DrawGhost(TrailDelays[1], new Color(0.55f, DamageMult, 1f, 0.42f * trailAlpha), blocks[2], mat);
+                DrawGhost(TrailDelays[0], new Color(0.8f, 0.35f, 1f, 0.6f * trailAlpha), blocks[1], mat);
+                DrawGhost(TrailDelays[1], new Color(0.55f, 0.35f, 1f, 0.42f * trailAlpha), blocks[2], mat);
             }
         }
 
@@ -287,7 +287,7 @@ namespace EvriNia.Survivors.Rei
             if (!src) return null;
             ghostMat = new Material(src) { name = "matReiEchoGhost" };
             foreach (var p in new[] { "_TintColor", "_Color" })
-                if (ghostMat.HasProperty(p)) ghostMat.SetColor(p, new Color(1f, DamageMult, 0.9f, 1f));
+                if (ghostMat.HasProperty(p)) ghostMat.SetColor(p, new Color(1f, 0.35f, 0.9f, 1f));
             return ghostMat;
         }
 

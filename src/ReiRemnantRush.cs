@@ -482,7 +482,7 @@ namespace EvriNia.Survivors.Rei
                     // about 3.36–3.6 m.
                     float step = Mathf.Lerp(3f, 5f, Mathf.Max(0.3f, tier) * UnityEngine.Random.Range(0.6f, 1f));
                     // 1.2–2.2 m above the start ground, with the floor far below.
-                    Vector3 candidate = ground + dir * (d + step) + Vector3.up * UnityEngine.Random.Range(1.2f, RadiusPerSpeed);
+                    Vector3 candidate = ground + dir * (d + step) + Vector3.up * UnityEngine.Random.Range(1.2f, 2.2f);
                     // Breaks rather than continues: once one spot past the edge fails, farther
                     // steps in this direction are not tried.
                     if (!Valid(candidate, ground, true)) break; // drop goes nowhere: not a place
@@ -541,7 +541,7 @@ namespace EvriNia.Survivors.Rei
                 if (++tried > 40) break;
                 Vector3 standOn = cand.Value;
                 // Hovers 2.2–3.8 m above the node, or 1.4 m if the higher spot fails.
-                Vector3 c = standOn + Vector3.up * UnityEngine.Random.Range(RadiusPerSpeed, 3.8f);
+                Vector3 c = standOn + Vector3.up * UnityEngine.Random.Range(2.2f, 3.8f);
                 if (!Valid(c, standOn, false))
                 {
                     // Lower concealment: a rail, edge, parapet or observation node.
@@ -577,7 +577,7 @@ namespace EvriNia.Survivors.Rei
                 if (hit.normal.y < 0.6f) continue;
                 if (Mathf.Abs(hit.point.y - from.y) > 12f) continue;
 
-                Vector3 candidate = hit.point + Vector3.up * UnityEngine.Random.Range(RadiusPerSpeed, 3.8f);
+                Vector3 candidate = hit.point + Vector3.up * UnityEngine.Random.Range(2.2f, 3.8f);
                 if (!Valid(candidate, hit.point, false)) continue;
 
                 pos = candidate;

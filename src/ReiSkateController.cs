@@ -138,7 +138,7 @@ namespace EvriNia.Survivors.Rei
                 if (anim)
                 {
                     // Long jump while already moving fast.
-                    bool running = momentum > GooBoostBonus || (body && body.isSprinting);
+                    bool running = momentum > 0.30f || (body && body.isSprinting);
                     anim.CrossFadeInFixedTime(running && anim.HasState(0, JumpLongHash) ? JumpLongHash : JumpHash, 0.06f, 0);
                     // Locomotion yields to the jump clip for 0.30 s. Update counts this down.
                     jumpAnimLock = 0.30f;
@@ -447,7 +447,7 @@ namespace EvriNia.Survivors.Rei
             float runSpeed = body.moveSpeed * (body.isSprinting ? 1f : 0.7f);
             // Drains 2.5 per second when grounded input yields under 30% of run speed while
             // momentum is above 0.25.
-            if (grounded && holdingMove && horizSpeed < runSpeed * GooBoostBonus && momentum > AmpDamage) momentum -= 2.5f * dt;
+            if (grounded && holdingMove && horizSpeed < runSpeed * 0.30f && momentum > 0.25f) momentum -= 2.5f * dt;
             // Clamped after all adjustments, so slope gain and drains cannot leave 0..1.5.
             momentum = Mathf.Clamp(momentum, 0f, MaxOverspeed);
             if (overdrive > 0f)
@@ -699,7 +699,7 @@ namespace EvriNia.Survivors.Rei
                 main.simulationSpace = ParticleSystemSimulationSpace.Local;
                 main.maxParticles = 40;
                 var shape = ps.shape;
-                shape.enabled = true; shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = GooBoostBonus;
+                shape.enabled = true; shape.shapeType = ParticleSystemShapeType.Sphere; shape.radius = 0.3f;
                 var emission = ps.emission;
                 emission.rateOverTime = 22f;
                 var tsa = ps.textureSheetAnimation;
@@ -789,7 +789,7 @@ namespace EvriNia.Survivors.Rei
             if (cam.fovOverride >= 0f && !Mathf.Approximately(cam.fovOverride, lastFov)) { lastFov = -1f; return; }
             // -1 releases the override when slow. Example: momentum 1 and overdrive 0.5 give 60 +
             // 1.3·SpeedFov.
-            float want = (momentum > 0.05f || overdrive > 0.02f) ? 60f + fovGain * (momentum + GrappleItemShare * overdrive) : -1f;
+            float want = (momentum > 0.05f || overdrive > 0.02f) ? 60f + fovGain * (momentum + 0.6f * overdrive) : -1f;
             // lastFov records this controller's own write, so the ownership check can tell it
             // apart from another writer's.
             cam.fovOverride = lastFov = want;

@@ -118,7 +118,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 t.material = ReiAssets.speedTrailMaterial;
                 t.time = 0.45f;
                 t.minVertexDistance = 0.1f;
-                t.widthCurve = new AnimationCurve(new Keyframe(0f, AmpAfter), new Keyframe(0.4f, 1f), new Keyframe(1f, 0f));
+                t.widthCurve = new AnimationCurve(new Keyframe(0f, 1.5f), new Keyframe(0.4f, 1f), new Keyframe(1f, 0f));
                 t.colorGradient = new Gradient
                 {
                     colorKeys = new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(new Color(0.35f, 0.75f, 1f), 0.25f), new GradientColorKey(new Color(0.1f, 0.25f, 1f), 1f) },

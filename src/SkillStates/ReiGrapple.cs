@@ -329,8 +329,8 @@ namespace EvriNia.Survivors.Rei.SkillStates {
             // Ramps from the attach-time closing speed to want over ZipRamp (0.1 s). At SpeedScale
             // 1, entering at 30 m/s gives a want of 45; entering at 60 gives 50, the cap.
             float baseSpd = Mathf.Lerp(Mathf.Min(startSpeed, ZipCap), want, Mathf.Clamp01(attachAge / ZipRamp));
-            // MaxZip serves here as a distance. Example: radius 2 gives close = 1.2 + 1.4 = 2.6 m.
-            float close = MaxZip + TargetRadius * 0.7f;    // the centre is on the hitbox surface, so stop short of sharing its space
+            // Example: radius 2 gives close = 1.2 + 1.4 = 2.6 m.
+            float close = 1.2f + TargetRadius * 0.7f;    // the centre is on the hitbox surface, so stop short of sharing its space
             // Speed is capped so one tick never carries you past the stop point. With 1 m left at
             // a 0.02 s step, the cap is 50 m/s.
             Vector3 zipV = dir * Mathf.Min(baseSpd, Mathf.Max(0f, dist - close) / dt);
