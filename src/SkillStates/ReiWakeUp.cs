@@ -198,7 +198,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
     // The way out once you act during the clutch: the off-balance recovery, then back to main.
     public class ReiWakeRecover : BaseState
     {
-        public const float Time_ = 0.5f;
+        public const float Duration = 0.5f;
 
         public override void OnEnter()
         {
@@ -217,7 +217,7 @@ namespace EvriNia.Survivors.Rei.SkillStates
                 characterMotor.velocity = v;
             }
             // Back to main after 0.5 s, decided by the authority.
-            if (isAuthority && fixedAge >= Time_) outer.SetNextStateToMain();
+            if (isAuthority && fixedAge >= Duration) outer.SetNextStateToMain();
         }
 
         public override void OnExit()

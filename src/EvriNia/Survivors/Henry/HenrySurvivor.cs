@@ -14,7 +14,7 @@ namespace EvriNia.Survivors.Henry
     public class HenrySurvivor : SurvivorBase<HenrySurvivor>
     {
         /// <summary>
-        /// Tokens at 43, 44, 226, 227, 423 and 424 spell this prefix out literally instead of
+        /// Some tokens in this file spell this prefix out literally instead of
         /// building on it, so changing the value here means changing those strings as well.
         /// </summary>
         public const string HENRY_PREFIX = "TORTAZO_REI_";
