@@ -473,7 +473,7 @@ namespace EvriNia.Survivors.Henry
 
             // the remnant strike: its skilldef is stored on ReiRemnantRush.strikeSkillDef
             // so that component can hand it out; it is not added to any family here.
-            EvriNia.Survivors.Rei.ReiRemnantRush.strikeSkillDef = Skills.CreateSkillDef(new SkillDefInfo
+            ReiRemnantRush.strikeSkillDef = Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "ReiRemnantStrike",
                 skillNameToken = HENRY_PREFIX + "SPECIAL_STRIKE_NAME",
